@@ -1,0 +1,7 @@
+using System.Web.UI;
+
+
+namespace CALMENO.UI
+{
+	public delegate void  PageChangedEventHandler(object src, PageChangedEventArgs e);
+}
