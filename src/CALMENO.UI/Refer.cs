@@ -859,7 +859,7 @@ namespace CALMENO.UI
             }
 
             txtName.Attributes.Add("title", _license.RegHtml);
-            if (!this.DesignMode) Ajax.Utility.RegisterTypeForAjax(typeof(JSTools));
+            if (!this.DesignMode) Ajax.Utility.RegisterTypeForAjax(typeof(Refer));
 
             string _strOnDbClick = _strOnDblClick;
             string _blnBool = this.ShowWindowToParent ? "true" : "false";

@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.SessionState;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using CALMENO.Model;
 
 namespace CALMENO.UI
 {
