@@ -1,0 +1,409 @@
+// Stand-in for the Unity engine (UnityEngine core objects: Object, GameObject, Component, Behaviour, MonoBehaviour,
+// the script lifecycle and the frame loop). Plain and small: no scene files, no renderer.
+// Lifecycle as in Unity: AddComponent on an active object runs Awake then OnEnable; an inactive object's behaviours
+// wake when it becomes active; Start runs before a behaviour's first Update; EngineHost.Step runs Update, LateUpdate
+// and OnGUI of enabled behaviours on active objects; Destroy takes effect at the end of the frame and runs OnDisable
+// and OnDestroy; a destroyed Object compares equal to null.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+
+    public class Object
+    {
+        private static int nextId;
+        private readonly int instanceId = ++nextId;
+        internal bool destroyed;
+
+        public virtual string name { get; set; } = "";
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID() => instanceId;
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aNull = ReferenceEquals(a, null) || a.destroyed;
+            bool bNull = ReferenceEquals(b, null) || b.destroyed;
+            if (aNull || bNull) return aNull && bNull;
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && this == null;
+        public override int GetHashCode() => instanceId;
+        public override string ToString() => name + " (" + GetType().Name + ")";
+
+        /// <summary>Destroyed at the end of the current frame (EngineHost.Step), as in Unity.</summary>
+        public static void Destroy(Object obj)
+        {
+            if (obj) Engine.QueueDestroy(obj);
+        }
+
+        public static void Destroy(Object obj, float delay) => Destroy(obj);
+
+        public static void DestroyImmediate(Object obj)
+        {
+            if (obj) Engine.DestroyNow(obj);
+        }
+
+        public static void DontDestroyOnLoad(Object target) { }
+
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
+            FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
+
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject go in Engine.Objects.ToArray())
+            {
+                if (!go || (findObjectsInactive == FindObjectsInactive.Exclude && !go.activeInHierarchy)) continue;
+                if (go is T g) found.Add(g);
+                foreach (Component c in go.components)
+                    if (c is T t && !c.destroyed) found.Add(t);
+            }
+            return found.ToArray();
+        }
+
+        public static T FindFirstObjectByType<T>() where T : Object
+        {
+            T[] all = FindObjectsByType<T>(FindObjectsSortMode.None);
+            return all.Length > 0 ? all[0] : null;
+        }
+
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
+    }
+
+    public class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        private bool activeSelfValue = true;
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name) : this(name, null) { }
+
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            bool rect = components != null && Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            Attach(rect ? new RectTransform() : new Transform());
+            Engine.Objects.Add(this);
+            if (components != null)
+                foreach (Type t in components)
+                    if (t != typeof(Transform) && t != typeof(RectTransform)) AddComponent(t);
+        }
+
+        public Transform transform { get; private set; }
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool activeSelf => activeSelfValue;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (destroyed || !activeSelfValue) return false;
+                Transform p = transform.parent;
+                return p == null || p.gameObject.activeInHierarchy;
+            }
+        }
+
+        public bool CompareTag(string t) => tag == t;
+
+        public void SetActive(bool value)
+        {
+            if (value == activeSelfValue) return;
+            bool parentActive = transform.parent == null || transform.parent.gameObject.activeInHierarchy;
+            activeSelfValue = value;
+            if (parentActive) Engine.Propagate(this, value);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            if (type == typeof(RectTransform))
+            {
+                if (transform is RectTransform existing) return existing;
+                var rt = new RectTransform();
+                rt.TakeOver(transform);
+                components.Remove(transform);
+                transform.destroyed = true;
+                Attach(rt);
+                return rt;
+            }
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type need in new[] { req.m_Type0, req.m_Type1 })
+                    if (need != null && GetComponent(need) == null) AddComponent(need);
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.gameObject = this;
+            components.Add(c);
+            if (c is Behaviour b && activeInHierarchy) Engine.Wake(b);
+            return c;
+        }
+
+        private void Attach(Transform t)
+        {
+            t.gameObject = this;
+            components.Insert(0, t);
+            transform = t;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components)
+                if (!c.destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null && !(component is Object o && !o);
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (Component c in components)
+                if (!c.destroyed && c is T t) list.Add(t);
+            return list.ToArray();
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            T[] all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : default;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list);
+            return list.ToArray();
+        }
+
+        private static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            list.AddRange(go.GetComponents<T>());
+            foreach (Transform child in go.transform.children.ToArray())
+                Collect(child.gameObject, includeInactive, list);
+        }
+
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T c = t.gameObject.GetComponent<T>();
+                if (c != null && !(c is Object o && !o)) return c;
+            }
+            return default;
+        }
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject != null ? gameObject.transform : null;
+        public override string name { get => gameObject != null ? gameObject.name : ""; set { if (gameObject != null) gameObject.name = value; } }
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+
+        public bool CompareTag(string t) => gameObject.CompareTag(t);
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+    }
+
+    public class Behaviour : Component
+    {
+        private bool enabledValue = true;
+        internal bool awoken;
+        internal bool started;
+
+        public bool enabled
+        {
+            get => enabledValue;
+            set
+            {
+                if (enabledValue == value) return;
+                enabledValue = value;
+                if (awoken && gameObject != null && gameObject.activeInHierarchy)
+                    Engine.Send(this, value ? "OnEnable" : "OnDisable");
+            }
+        }
+
+        public bool isActiveAndEnabled => enabledValue && awoken && gameObject != null && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public Type m_Type1;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class Header : Attribute { public Header(string header) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class Tooltip : Attribute { public Tooltip(string tooltip) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class Range : Attribute { public Range(float min, float max) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class Min : Attribute { public Min(float min) { } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class TextArea : Attribute { public TextArea() { } public TextArea(int minLines, int maxLines) { } }
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class Space : Attribute { public Space() { } public Space(float height) { } }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class RuntimeInitializeOnLoadMethod : Attribute { public RuntimeInitializeOnLoadMethod() { } public RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType loadType) { } }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+
+    /// <summary>The engine's inner loop: live objects, lifecycle messages, the frame step and deferred destroys.</summary>
+    internal static class Engine
+    {
+        internal static readonly List<GameObject> Objects = new List<GameObject>();
+        private static readonly List<Object> pendingDestroy = new List<Object>();
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+
+        internal static void Send(Behaviour b, string message)
+        {
+            MethodInfo m = Find(b.GetType(), message);
+            if (m == null) return;
+            try { m.Invoke(b, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        private static MethodInfo Find(Type type, string message)
+        {
+            if (messages.TryGetValue((type, message), out MethodInfo found)) return found;
+            for (Type t = type; t != null && t != typeof(Behaviour); t = t.BaseType)
+            {
+                found = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                    null, Type.EmptyTypes, null);
+                if (found != null) break;
+            }
+            messages[(type, message)] = found;
+            return found;
+        }
+
+        /// <summary>Awake (once) and OnEnable of a behaviour whose object is active.</summary>
+        internal static void Wake(Behaviour b)
+        {
+            if (!b.awoken)
+            {
+                b.awoken = true;
+                Send(b, "Awake");
+            }
+            if (b.enabled && !b.destroyed && b.gameObject.activeInHierarchy) Send(b, "OnEnable");
+        }
+
+        /// <summary>An object turned active or inactive (its parent being active): wake or disable its tree.</summary>
+        internal static void Propagate(GameObject go, bool active)
+        {
+            if (!go.activeSelf) return;
+            foreach (Component c in go.components.ToArray())
+            {
+                if (!(c is Behaviour b) || b.destroyed) continue;
+                if (active) Wake(b);
+                else if (b.awoken && b.enabled) Send(b, "OnDisable");
+            }
+            foreach (Transform child in go.transform.children.ToArray())
+                Propagate(child.gameObject, active);
+        }
+
+        internal static void QueueDestroy(Object obj)
+        {
+            if (!pendingDestroy.Contains(obj)) pendingDestroy.Add(obj);
+        }
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (obj.destroyed) return;
+            if (obj is GameObject go)
+            {
+                foreach (Transform child in go.transform.children.ToArray())
+                    DestroyNow(child.gameObject);
+                bool active = go.activeInHierarchy;
+                foreach (Component c in go.components.ToArray())
+                    EndBehaviour(c, active);
+                if (go.transform.parent != null) go.transform.parent.children.Remove(go.transform);
+                foreach (Component c in go.components) c.destroyed = true;
+                go.destroyed = true;
+                Objects.Remove(go);
+            }
+            else if (obj is Component c)
+            {
+                if (c is Transform) throw new InvalidOperationException("Can't destroy Transform component of '" + c.name + "'.");
+                EndBehaviour(c, c.gameObject.activeInHierarchy);
+                c.destroyed = true;
+                c.gameObject.components.Remove(c);
+            }
+            else obj.destroyed = true;
+        }
+
+        private static void EndBehaviour(Component c, bool active)
+        {
+            if (!(c is Behaviour b) || !b.awoken || b.destroyed) return;
+            if (active && b.enabled) Send(b, "OnDisable");
+            Send(b, "OnDestroy");
+        }
+
+        /// <summary>One frame: Start (first time), Update, LateUpdate, OnGUI, then the destroys queued in it.</summary>
+        internal static void Frame()
+        {
+            List<Behaviour> live = LiveBehaviours();
+            foreach (Behaviour b in live)
+                if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
+            foreach (string message in new[] { "Update", "LateUpdate", "OnGUI" })
+                foreach (Behaviour b in live)
+                    if (b.started && b.isActiveAndEnabled && !b.destroyed) Send(b, message);
+            FlushDestroys();
+        }
+
+        internal static void FlushDestroys()
+        {
+            while (pendingDestroy.Count > 0)
+            {
+                Object[] batch = pendingDestroy.ToArray();
+                pendingDestroy.Clear();
+                foreach (Object o in batch) DestroyNow(o);
+            }
+        }
+
+        private static List<Behaviour> LiveBehaviours()
+        {
+            var list = new List<Behaviour>();
+            foreach (GameObject go in Objects.ToArray())
+                if (go.activeInHierarchy)
+                    foreach (Component c in go.components)
+                        if (c is Behaviour b) list.Add(b);
+            return list;
+        }
+    }
+}
