@@ -260,6 +260,12 @@ namespace UnityEngine
         public static void print(object message) => Debug.Log(message);
     }
 
+    /// <summary>A data asset: created with CreateInstance (no asset files here, so Resources.Load finds none).</summary>
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -326,7 +332,6 @@ namespace UnityEngine
         /// <summary>An object turned active or inactive (its parent being active): wake or disable its tree.</summary>
         internal static void Propagate(GameObject go, bool active)
         {
-            if (!go.activeSelf) return;
             foreach (Component c in go.components.ToArray())
             {
                 if (!(c is Behaviour b) || b.destroyed) continue;
@@ -334,7 +339,7 @@ namespace UnityEngine
                 else if (b.awoken && b.enabled) Send(b, "OnDisable");
             }
             foreach (Transform child in go.transform.children.ToArray())
-                Propagate(child.gameObject, active);
+                if (child.gameObject.activeSelf) Propagate(child.gameObject, active);
         }
 
         internal static void QueueDestroy(Object obj)
