@@ -165,6 +165,7 @@ namespace UnityEngine
         public static Camera main => Object.FindFirstObjectByType<Camera>() is Camera c && c.enabled ? c : null;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;

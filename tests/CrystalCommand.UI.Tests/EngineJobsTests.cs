@@ -3,10 +3,12 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
+// The engine stand-in is one process-wide world (objects, prefs, time): tests in this assembly run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CrystalCommand.UI.Tests
 {
     /// <summary>Panel-independent jobs run through the engine stand-in's frame loop.</summary>
-    [Collection("Engine")]
     public class EngineJobsTests
     {
         public EngineJobsTests() => EngineHost.Reset();
