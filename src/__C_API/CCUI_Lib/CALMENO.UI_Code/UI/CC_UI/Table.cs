@@ -3741,7 +3741,7 @@ namespace CALMENO.UI
                     {
                         Ajax.Utility.RegisterTypeForAjax(typeof(CALMENO.UI.Table));
                         Ajax.Utility.RegisterTypeForAjax(typeof(CALMENO.Utility.DataCache));
-                        this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), "U", "<script>T_UpdateCacheTime('" + _strCacheID + "');</script>");
+                        this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), "U" + _strCacheID, "<script>T_UpdateCacheTime('" + _strCacheID + "');</script>");
                     }
                 }
                 //绑定，否则不加载内容，已经加载的，则跳过
