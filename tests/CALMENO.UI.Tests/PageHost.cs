@@ -4,6 +4,9 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
+// One HttpContext and page at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CALMENO.UI.Tests
 {
     /// <summary>Runs a page through the ASP.NET life cycle with the given controls and returns its HTML.</summary>
