@@ -25,7 +25,5 @@ namespace CrystalCommand.Core
         public override bool Equals(object obj) => obj is EntityKey other && Equals(other);
 
         public override int GetHashCode() => HashCode.Combine(MatchUid, Id);
-
-        public override string ToString() => MatchUid + ":" + Id;
     }
 }

@@ -75,8 +75,5 @@ namespace CrystalCommand.Presentation
             AppliedStamp = stamp;
             AppliedViewerTeam = viewerTeam;
         }
-
-        /// <summary>Lifts the fog (e.g. a revealed map).</summary>
-        public void Clear() => HasFog = false;
     }
 }
