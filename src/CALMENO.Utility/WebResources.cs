@@ -1,0 +1,23 @@
+using System.Web.UI;
+
+// CALMENO.UI 的嵌入资源（脚本、样式、图片），声明后 ClientScript.GetWebResourceUrl 才能输出
+[assembly: WebResource("CALMENO.UI.Resources_min.JavaScript.Table_Control.js", "text/javascript")]
+[assembly: WebResource("CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js", "text/javascript")]
+[assembly: WebResource("CALMENO.UI.Resources_min.JavaScript.Table_KeyUpDown.js", "text/javascript")]
+[assembly: WebResource("CALMENO.UI.Resources_min.JavaScript.Refer_Control.js", "text/javascript")]
+[assembly: WebResource("CALMENO.UI.Resources_min.JavaScript.UI_PopRefer.js", "text/javascript")]
+[assembly: WebResource("CALMENO.UI.Resources_min.JavaScript.UI_Windows.js", "text/javascript")]
+[assembly: WebResource("CALMENO.UI.Resources_min.CSS.Table_Control.css", "text/css")]
+[assembly: WebResource("CALMENO.UI.Resources_min.CSS.Table_DragCol.css", "text/css")]
+[assembly: WebResource("CALMENO.UI.Resources_min.CSS.UI_PopRefer.css", "text/css")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-first.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-first-disabled.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-prev.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-prev-disabled.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-next.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-next-disabled.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-last.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.page-last-disabled.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.table_title_bg.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.table_title_bg_ncheck.gif", "image/gif")]
+[assembly: WebResource("CALMENO.UI.Resources.Images.arrow.png", "image/png")]
