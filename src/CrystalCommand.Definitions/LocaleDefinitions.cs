@@ -49,6 +49,7 @@ namespace CrystalCommand.Definitions
             { "train", "TRAIN", "ANTRENEAZĂ" },
             { "queue", "QUEUE", "COADĂ" },
             { "unavailable", "Unavailable", "Indisponibil" },
+            { "requires", "Requires %s", "Necesită %s" },
             { "lowPower", "LOW POWER", "ENERGIE SCĂZUTĂ" },
             { "sell", "Sell", "Vinde" },
             { "repair", "Repair", "Repară" },

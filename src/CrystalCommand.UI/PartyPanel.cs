@@ -355,7 +355,7 @@ namespace CrystalCommand.UI
         private void ApplyLayout(MenuBreakpoint bp, Vector2 sa)
         {
             if (panel == null) { return; }
-            float rowH = (bp == MenuBreakpoint.Compact || bp == MenuBreakpoint.Split) ? 46f : 44f;
+            float rowH = (bp == MenuBreakpoint.Compact || bp == MenuBreakpoint.Narrow) ? 46f : 44f;
             if (bp == MenuBreakpoint.Compact)
             {
                 panel.anchorMin = panel.anchorMax = panel.pivot = new Vector2(1f, 0.5f);
@@ -364,7 +364,7 @@ namespace CrystalCommand.UI
                 panel.sizeDelta = new Vector2(pw, ph);
                 panel.anchoredPosition = new Vector2(-8f, 0f);
             }
-            else if (bp == MenuBreakpoint.Split)
+            else if (bp == MenuBreakpoint.Narrow)
             {
                 panel.anchorMin = panel.anchorMax = panel.pivot = new Vector2(0.5f, 0.5f);
                 panel.sizeDelta = new Vector2(Mathf.Max(120f, sa.x - 16f), Mathf.Max(120f, sa.y - 16f));

@@ -1414,7 +1414,7 @@ namespace CrystalCommand.UI
                 else
                 {
                     UnitDefinition uDef = default;
-                    UnitDefinitions.TryGet(unitId, ref uDef);
+                    UnitDefinitions.TryGet(unitId, out uDef);
                     string dName = uDef != null && !string.IsNullOrEmpty(uDef.DisplayName) ? uDef.DisplayName : unitId;
                     double dCost = uDef != null ? uDef.Cost : 0.0;
                     card.CachedLockedEntry.DefinitionId = unitId;
