@@ -98,8 +98,15 @@ function T_C_R(id, tr, type, fun, run) {
 // Deletes the row of the clicked delete mark (or focused cell); fun runs first and cancels by returning false.
 function T_TR_DC(fun) {
     var tr = window.event.target.closest("tr");
+    window.event.stopPropagation();
     if (fun && eval(fun) === false) return;
+    var tb = tr.closest("table"), no = 0;
     tr.parentNode.removeChild(tr);
+    tb.setAttribute("TableRowCount", tb.getAttribute("TableRowCount") - 1);
+    for (var i = 0; i < tb.rows.length; i++) {
+        var c = tb.rows[i].cells[0] && tb.rows[i].cells[0].querySelector("input");
+        if (c) c.value = ++no;
+    }
 }
 
 // Asyn mode: scrolled to the bottom, the next page's rows are fetched and appended.

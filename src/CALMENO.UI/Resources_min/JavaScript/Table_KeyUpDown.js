@@ -13,12 +13,15 @@ function KT_KeyUD(e, fun) {
         }
         no++;
         d.innerHTML = document.getElementById(pre + "__tr__2").outerHTML.replace(/__(tr|td|I)__2(?=__|")/g, "__$1__" + no)
-            .replace("##No##", +tr.cells[0].querySelector("input").value + 1).replace(/##1##/g, "true").replace(/##0##/g, "false");
+            .replace(/##1##/g, "true").replace(/##0##/g, "false");
         n = d.rows[0];
         n.style.display = "";
         tr.parentNode.insertBefore(n, tr.nextSibling);
-        for (var r = n.nextElementSibling; r; r = r.nextElementSibling) r.cells[0].querySelector("input").value++;
         tb.setAttribute("TableRowCount", +tb.getAttribute("TableRowCount") + 1);
+        for (var j = 0, no = 0; j < tb.rows.length; j++) {
+            var c = tb.rows[j].cells[0] && tb.rows[j].cells[0].querySelector("input");
+            if (c) c.value = ++no;
+        }
     }
     var c = n && n.id && n.cells[td.cellIndex] ? n.cells[td.cellIndex].querySelector("[KeyboardUpDown=true]") : null;
     if (c) c.focus();
