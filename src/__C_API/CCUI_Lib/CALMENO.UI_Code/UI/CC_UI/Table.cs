@@ -2406,7 +2406,7 @@ namespace CALMENO.UI
             }
             if (tmpH > 0)
             {
-                _div.Style.Add("height", tmpH.ToString());
+                _div.Style.Add("height", tmpH.ToString() + "px");
             }
         }
         #endregion
