@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using CrystalCommand.Core;
+using CrystalCommand.Definitions;
+using CrystalCommand.Input;
+using CrystalCommand.Match;
 using CrystalCommand.Presentation;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace CrystalCommand.UI
 {
@@ -16,5 +23,327 @@ namespace CrystalCommand.UI
         void RequestProduceUnit(long buildingId, string unitId);
         void RequestCancelProduction(long buildingId, int queueIndex, string unitId);
         void RequestRestartMatch();
+    }
+
+    /// <summary>
+    /// The start of the HUD: creates the canvas and every panel, binds each to the running match and the services,
+    /// and wires the hooks the panels expose. The match mode is set on the object, as a scene sets it.
+    /// </summary>
+    public sealed class HudLayoutHost : MonoBehaviour, IHudActionIngress
+    {
+        /// <summary>The match this scene runs: Pvp, Coop, Blitz, Sandbox or Training.</summary>
+        public MatchKind Mode = MatchKind.Pvp;
+
+        private const long Me = LocalMatch.LocalOwner;
+        private static readonly string[] SpawnUnits = { "Rifleman", "RocketSoldier", "LightTank", "HeavyTank", "Gunship" };
+        private static readonly string[] Tracks = { "Crystal Dawn", "Iron Front", "Ion Night" };
+
+        private readonly SelectionState _selection = new SelectionState();
+        private readonly FogView _fog = new FogView();
+        private readonly SnapshotTrainMenuView _trainView = new SnapshotTrainMenuView();
+        private HudMatchViews _views;
+        private LocalMatch _match;
+        private bool _hudVisible;
+        private string _placing;
+        private WorldPosition _placeAt;
+        private Vector2 _pressAt;
+        private float _nextFog;
+        private int _spawnIndex, _spawnCount = 1, _track;
+        private bool _musicStopped;
+
+        private DesktopActions _desktop;
+        private ProductionPanel _production;
+        private BuildPanel _build;
+        private PlacementConfirmBar _placement;
+        private EconomyHud _economy;
+        private SelectionPanel _selectionPanel;
+        private MinimapPanel _minimap;
+        private SettingsPanel _settings;
+        private ScorePanel _score;
+        private BlitzPanel _blitz;
+        private SandboxPanel _sandbox;
+        private TrainingPanel _training;
+        private MatchResult _result;
+        private BaseAlertBanner _alert;
+        private IonStormEffects _storm;
+
+        public LocalMatch Match => _match;
+        public IRtsCamera RtsCamera => _views?.Camera;
+
+        private void Start()
+        {
+            _match = new LocalMatch(Mode);
+            HudCanvasUtil.EnsureCanvas(gameObject, out _);
+            if (EventSystem.current == null) new GameObject("EventSystem", typeof(EventSystem));
+            Camera cam = Camera.main ?? new GameObject("Main Camera", typeof(Camera)).GetComponent<Camera>();
+            _views = new HudMatchViews(() => _match, _selection);
+            _desktop = gameObject.AddComponent<DesktopActions>();
+
+            _production = Panel<ProductionPanel>("ProductionPanel");
+            _build = Panel<BuildPanel>("BuildPanel");
+            _placement = Panel<PlacementConfirmBar>("PlacementConfirmBar");
+            _economy = Panel<EconomyHud>("EconomyHud");
+            _selectionPanel = Panel<SelectionPanel>("SelectionPanel");
+            _minimap = Panel<MinimapPanel>("MinimapPanel");
+            _score = Panel<ScorePanel>("ScorePanel");
+            _blitz = Panel<BlitzPanel>("BlitzPanel");
+            _sandbox = Panel<SandboxPanel>("SandboxPanel");
+            _training = Panel<TrainingPanel>("TrainingPanel");
+            _result = Panel<MatchResult>("MatchResult");
+            _alert = Panel<BaseAlertBanner>("BaseAlertBanner");
+            _settings = Panel<SettingsPanel>("SettingsPanel");
+            Panel<HoverHint>("HoverHint").Bind(_desktop, _views, _views.Camera, _views);
+            Panel<SelectionBoxRenderer>("SelectionBoxRenderer").Bind(_desktop);
+            _storm = Panel<IonStormEffects>("IonStormEffects");
+            _storm.Bind(cam);
+
+            Func<string, string, Sprite> icons = (kind, id) =>
+            {
+                UnitIconSet set = UnitIconSet.Load();
+                return set == null ? null : UnitIconKeys.Resolve(Faction.Player, id, set.Find);
+            };
+            _production.Bind(_views, _trainView, unitId => RequestProduceUnit(_views.ActiveBuildingId, unitId),
+                (index, unitId) => RequestCancelProduction(_views.ActiveBuildingId, index, unitId));
+            _production.BindBuildingActions(_views.SelectedOwnBuilding, key => _match.Sell(Me, key.Id), key => _match.Repair(Me, key.Id));
+            _production.SetIconResolver(icons);
+            _production.SetTabChangedHandler(tab => _build.SetVisible(_hudVisible && tab == HudSidebarTab.Build));
+            _production.SetSidebarCollapsedHandler(_build.SetSidebarCollapsed);
+            _build.Bind(_views, RequestPlaceBuilding);
+            _build.SetIconResolver(icons);
+            _placement.Bind(PlaceBuilding, EndPlacement);
+            _selectionPanel.Bind(() => _match.Project(LocalMatch.LocalTeam), _selection, (kind, payload) => _match.Command(Me, kind, payload));
+            _selectionPanel.SetHostView(_views);
+            _selectionPanel.OnRequestPossession = key => CenterOn(key);
+            _minimap.Bind(() => _match.Project(LocalMatch.LocalTeam));
+            _minimap.SetCameraAction(p => _views.Camera.CenterOn(p));
+            _minimap.SetOrderAction(p => _match.Order(Me, _selection.SelectedUnits.Select(k => k.Id), p));
+            _minimap.SetFogView(_fog);
+            _minimap.SetHostView(_views);
+            _minimap.SetCameraView(_views.Camera);
+            _score.Bind(() => _match.Project(LocalMatch.LocalTeam));
+            _score.SetScoreSource(ScoreRows);
+            _blitz.Bind(() => _match.Kind == MatchKind.Blitz ? _match.BlitzRemaining : double.NaN, BlitzResult, RequestRestartMatch, ShowLobby);
+            _sandbox.Bind(() => _match.Options, o => _match.SetOptions(o), () => _match.ResetScene(), ShowLobby);
+            _sandbox.SetCounts(() => _match.Entities.Count(e => e.Owner == Me && e.Kind == EntityKind.Unit),
+                () => _match.Entities.Count(e => e.Owner == Me && e.Kind == EntityKind.Building), LocalMatch.UnitLimit, LocalMatch.BuildingLimit);
+            _sandbox.SetSpawnTools(() => FactionCatalog.DisplayName(Faction.Player, SpawnUnits[_spawnIndex], LocaleAdapter.CurrentLocale == UiLocale.Ro),
+                () => _spawnIndex = (_spawnIndex + 1) % SpawnUnits.Length, () => _spawnCount, () => _spawnCount = _spawnCount == 1 ? 5 : 1,
+                () => Spawn(Me), () => Spawn(LocalMatch.EnemyOwner));
+            _training.Bind(() => _match.Training(), () => _match.Restart(), ShowLobby);
+            _training.BindRetry(() => _match.RetryStep());
+            _result.Bind(_views, RequestRestartMatch);
+            _alert.SetJumpAction(p => _views.Camera.CenterOn(p));
+            _settings.Bind(() => LocaleAdapter.CurrentLocale == UiLocale.Ro ? "ro" : "en",
+                loc => LocaleAdapter.CurrentLocale = string.Equals(loc, "ro", StringComparison.OrdinalIgnoreCase) ? UiLocale.Ro : UiLocale.En,
+                g => PlayerPrefs.GetFloat("cc.volume." + g, 1f), (g, v) => PlayerPrefs.SetFloat("cc.volume." + g, v));
+            _settings.SetMuteHandlers(g => PlayerPrefs.GetInt("cc.mute." + g, 0) == 1, (g, m) => PlayerPrefs.SetInt("cc.mute." + g, m ? 1 : 0));
+            _settings.SetMusicHandlers(() => Tracks[_track], () => _musicStopped, () => _track = (_track + Tracks.Length - 1) % Tracks.Length,
+                () => _musicStopped = !_musicStopped, () => _track = (_track + 1) % Tracks.Length);
+            _settings.SetGraphicsHandlers(() => (GraphicsQuality)PlayerPrefs.GetInt("cc.graphics", 0), t => PlayerPrefs.SetInt("cc.graphics", (int)t));
+            _settings.SetFullscreenHandlers(() => DesktopDisplay.Available, () => DesktopDisplay.IsFullscreen, DesktopDisplay.ToggleFullscreen);
+            _settings.SetLeaveAction(Leave);
+
+            StartMatch(_match);
+        }
+
+        private T Panel<T>(string name) where T : Component
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(transform, false);
+            var rect = (RectTransform)go.transform;
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.offsetMin = rect.offsetMax = Vector2.zero;
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>Runs a new match under the HUD and shows the panels its mode uses.</summary>
+        private void StartMatch(LocalMatch match)
+        {
+            _match = match;
+            Mode = match.Kind;
+            _selection.Clear();
+            _desktop.Bind(match.MatchUid, new PlayerIdentity(Me, LocalMatch.LocalTeam), _selection, _views, _views.Camera, _views);
+            _minimap.SetBlueprint(match.Blueprint);
+            _views.Camera.CenterOn(new WorldPosition(160, 0, 160));
+            ResetPanels();
+            SetHudVisible(true);
+        }
+
+        private void ResetPanels()
+        {
+            EndPlacement();
+            _production.ResetMatchLifecycle();
+            _build.ResetMatchLifecycle();
+            _economy.ResetMatchLifecycle();
+            _selectionPanel.ResetMatchLifecycle();
+            _minimap.ResetMatchLifecycle();
+            _settings.ResetMatchLifecycle();
+            _score.ResetMatchLifecycle();
+            _blitz.ResetMatchLifecycle();
+            _sandbox.ResetMatchLifecycle();
+            _training.ResetMatchLifecycle();
+            _storm.ResetMatchLifecycle();
+            _alert.Clear();
+        }
+
+        private void SetHudVisible(bool visible)
+        {
+            _hudVisible = visible;
+            _production.SetVisible(visible);
+            _build.SetVisible(visible && _production.ActiveTab == HudSidebarTab.Build);
+            _economy.SetVisible(visible);
+            _selectionPanel.SetVisible(visible);
+            _minimap.SetVisible(visible);
+            if (!visible) _score.SetOpen(false);
+            _settings.SetVisible(visible);
+            _blitz.SetVisible(visible && Mode == MatchKind.Blitz);
+            _sandbox.SetVisible(visible && Mode == MatchKind.Sandbox);
+            _training.SetVisible(visible && Mode == MatchKind.Training);
+            _result.gameObject.SetActive(visible);
+            if (visible) _desktop.Bind(_match.MatchUid, new PlayerIdentity(Me, LocalMatch.LocalTeam), _selection, _views, _views.Camera, _views);
+            else _desktop.Unbind();
+        }
+
+        private void Update()
+        {
+            if (_match == null || !_hudVisible) return;
+            bool paused = (Mode == MatchKind.Sandbox || Mode == MatchKind.Training) && _settings.IsOpen;
+            _settings.SetPaused(paused);
+            if (!paused) _match.Advance(Time.deltaTime);
+
+            var economy = new SnapshotEconomyView(_match.Economy(Me));
+            _economy.Bind(economy);
+            _production.SetEconomyView(economy);
+            _build.SetEconomyView(economy);
+            _minimap.SetEconomyView(economy);
+            _views.FillTrainMenu(_trainView, _production.ActiveTab);
+            _build.SetTopInset(_production.ContentTopInset);
+            MatchEntity selected = _views.SelectedOwn();
+            _production.NotifySelectedBuilding(selected?.DefinitionId, selected?.Id ?? 0L);
+            _storm.SetActive(_match.StormActive);
+            while (_match.Alerts.Count > 0)
+            {
+                var (cue, at) = _match.Alerts.Dequeue();
+                _alert.Show(LocaleBindings.CueAlertText(cue), at);
+                _minimap.ShowAlert(at);
+            }
+            if (Time.unscaledTime >= _nextFog)
+            {
+                _nextFog = Time.unscaledTime + 0.5f;
+                _fog.Apply(48, 48, _match.VisibilityGrid(LocalMatch.LocalTeam, 48, 48), _match.Stamp, LocalMatch.LocalTeam);
+            }
+            if (_placing != null)
+            {
+                if (!_views.IsPointerOverUi(UnityEngine.Input.mousePosition) && _views.Camera.TryScreenToGround(UnityEngine.Input.mousePosition, out WorldPosition ground))
+                    _placeAt = ground;
+                _placement.Present(true, CanPlace(), 148f, _minimap.ReservedWidth);
+            }
+        }
+
+        /// <summary>World clicks the desktop input leaves to the start: a click on an own building selects it,
+        /// a right click orders the selected units to the ground point.</summary>
+        private void LateUpdate()
+        {
+            if (!_hudVisible) return;
+            Vector2 mouse = UnityEngine.Input.mousePosition;
+            if (UnityEngine.Input.GetMouseButtonDown(0)) _pressAt = mouse;
+            if (_views.IsPointerOverUi(mouse) || !_views.Camera.TryScreenToGround(mouse, out WorldPosition ground)) return;
+            if (UnityEngine.Input.GetMouseButtonUp(0) && Vector2.Distance(_pressAt, mouse) < DesktopActions.DragThreshold
+                && _selection.SelectedUnits.Count == 0)
+            {
+                MatchEntity building = _match.Entities.FirstOrDefault(e => e.Owner == Me && e.Kind == EntityKind.Building
+                    && Math.Abs(e.X - ground.X) <= PickRadius.BuildingRadius && Math.Abs(e.Z - ground.Z) <= PickRadius.BuildingRadius);
+                if (building != null) _selection.SelectBuilding(_match.Key(building));
+            }
+            if (UnityEngine.Input.GetMouseButtonUp(1) && _selection.SelectedUnits.Count > 0)
+                _match.Order(Me, _selection.SelectedUnits.Select(k => k.Id), ground);
+        }
+
+        /// <summary>Hotkeys the player presses over the HUD.</summary>
+        public bool Hotkey(string key)
+        {
+            switch (key)
+            {
+                case "Tab": return _score.Toggle();
+                case "Escape": return _settings.Toggle();
+                case "S": return _selectionPanel.RequestStop();
+                case "X": return _selectionPanel.RequestScatter();
+                case "A": return _selectionPanel.RequestStance(UnitStance.Aggressive);
+                case "G": return _selectionPanel.RequestStance(UnitStance.Guard);
+                case "H": return _selectionPanel.RequestStance(UnitStance.HoldFire);
+                default: return false;
+            }
+        }
+
+        public void RequestPlaceBuilding(string definitionId)
+        {
+            if (_match.BuildState(Me, definitionId) == SafeRefusal.UpgradeLocked) return;
+            _placing = definitionId;
+            MatchEntity yard = _match.Entities.FirstOrDefault(e => e.Owner == Me && e.DefinitionId == "ConstructionYard");
+            int n = _match.Entities.Count(e => e.Owner == Me && e.Kind == EntityKind.Building);
+            _placeAt = new WorldPosition((yard?.X ?? 160) + 30 * (n % 4 - 1), 0, (yard?.Z ?? 160) - 30 - 20 * (n / 4));
+            _build.SetPlacementActive(definitionId);
+        }
+
+        public void RequestProduceUnit(long buildingId, string unitId) => _match.Train(Me, buildingId, unitId);
+
+        public void RequestCancelProduction(long buildingId, int queueIndex, string unitId) => _match.Cancel(Me, buildingId, queueIndex, unitId);
+
+        public void RequestRestartMatch()
+        {
+            _match.Restart();
+            StartMatch(_match);
+        }
+
+        private bool CanPlace() => _placing != null && _match.BuildState(Me, _placing) == SafeRefusal.None
+            && !_match.Entities.Any(e => e.Kind == EntityKind.Building && Math.Abs(e.X - _placeAt.X) < 12 && Math.Abs(e.Z - _placeAt.Z) < 12);
+
+        private void PlaceBuilding()
+        {
+            if (CanPlace() && _match.Place(Me, _placing, _placeAt.X, _placeAt.Z) == SafeRefusal.None) EndPlacement();
+        }
+
+        private void EndPlacement()
+        {
+            _placing = null;
+            _build.SetPlacementActive(null);
+            _placement.Hide();
+        }
+
+        private void Spawn(long owner)
+        {
+            _views.Camera.TryScreenToGround(new Vector2(Screen.width / 2f, Screen.height / 2f), out WorldPosition centre);
+            _match.Spawn(owner, SpawnUnits[_spawnIndex], _spawnCount, centre);
+        }
+
+        private void CenterOn(EntityKey key)
+        {
+            MatchEntity e = _match.Get(key.Id);
+            if (e != null) _views.Camera.CenterOn(new WorldPosition(e.X, 0, e.Z));
+        }
+
+        private IReadOnlyList<HudScoreRow> ScoreRows() => _match.Players.Select(p => new HudScoreRow(p.Name, p.Team, p.Kills, p.Losses,
+            p.Owner == Me ? (long)p.Credits : (long?)null,
+            p.Owner == Me ? HudScoreRelation.Own : p.Team == LocalMatch.LocalTeam ? HudScoreRelation.Friendly : HudScoreRelation.Enemy)).ToList();
+
+        private string BlitzResult()
+        {
+            if (_match.Kind != MatchKind.Blitz || _match.Outcome == null) return null;
+            string reason = _match.Reason == Contracts.MatchEndReasons.TimeUp ? "timeout" : _match.Reason == Contracts.MatchEndReasons.Surrender ? "abandon" : "bases";
+            return _match.Outcome + ":" + reason;
+        }
+
+        /// <summary>Settings' leave: a running versus match is surrendered (its result shows); otherwise back to the lobby.</summary>
+        private void Leave()
+        {
+            if (_match.Outcome == null && (Mode == MatchKind.Pvp || Mode == MatchKind.Coop || Mode == MatchKind.Blitz)) _match.Surrender(Me);
+            else ShowLobby();
+        }
+
+        private void ShowLobby()
+        {
+            SetHudVisible(false);
+        }
     }
 }
