@@ -15,7 +15,7 @@ namespace CrystalCommand.Example
     public static class Program
     {
         private const string Help =
-            "commands: click <path> | type <path> <text> | point <x> <y> | press [button] | release [button] | tap <x> <y> [button]\n" +
+            "commands: click <path> | type <path> <text> | slide <path> <value> | point <x> <y> | press [button] | release [button] | tap <x> <y> [button]\n" +
             "          drag <x1> <y1> <x2> <y2> | key <Tab|Escape|S|X|A|G|H> | step <frames> [seconds per frame]\n" +
             "          print [name] | show <path> | world | urls | pref <key> | help | quit";
 
@@ -29,6 +29,7 @@ namespace CrystalCommand.Example
             EngineHost.SetScreen(1280, 720);
             var hud = new GameObject("Hud").AddComponent<HudLayoutHost>();
             hud.Mode = mode;
+            hud.SavePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "crystalcommand-progress.sav");
             EngineHost.Step();
             Console.WriteLine("Crystal Command HUD, mode " + mode + ", screen 1280x720 (origin bottom left).");
             Console.WriteLine(Help);
@@ -60,6 +61,7 @@ namespace CrystalCommand.Example
                             int cut = rest.IndexOf(' ');
                             EngineHost.Type(Resolve(cut < 0 ? rest : rest.Substring(0, cut)), cut < 0 ? "" : rest.Substring(cut + 1));
                             break;
+                        case "slide": EngineHost.Find(Resolve(w[1])).GetComponent<UnityEngine.UI.Slider>().value = Num(w[2]); break;
                         case "point": EngineHost.MovePointer(Num(w[1]), Num(w[2])); break;
                         case "press": EngineHost.PressPointer(w.Length > 1 ? int.Parse(w[1]) : 0); break;
                         case "release": EngineHost.ReleasePointer(w.Length > 1 ? int.Parse(w[1]) : 0); break;

@@ -5,7 +5,11 @@ using CrystalCommand.Core;
 using CrystalCommand.Definitions;
 using CrystalCommand.Input;
 using CrystalCommand.Match;
+using CrystalCommand.Networking;
+using CrystalCommand.Platform;
+using CrystalCommand.Platform.Game;
 using CrystalCommand.Presentation;
+using CrystalCommand.Servers;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -34,9 +38,13 @@ namespace CrystalCommand.UI
         /// <summary>The match this scene runs: Pvp, Coop, Blitz, Sandbox or Training.</summary>
         public MatchKind Mode = MatchKind.Pvp;
 
+        /// <summary>The file the local progress is saved in (the player's data folder); none keeps it in memory only.</summary>
+        public string SavePath;
+
         private const long Me = LocalMatch.LocalOwner;
         private static readonly string[] SpawnUnits = { "Rifleman", "RocketSoldier", "LightTank", "HeavyTank", "Gunship" };
-        private static readonly string[] Tracks = { "Crystal Dawn", "Iron Front", "Ion Night" };
+        private static readonly string[] Tracks = { "Crossing the Chasm", "Ossuary 6 - Air", "Deep Haze", "Movement Proposition", "Five Armies",
+            "Volatile Reaction", "Clash Defiant", "Prelude and Action", "Grave Blow" };
 
         private readonly SelectionState _selection = new SelectionState();
         private readonly FogView _fog = new FogView();
@@ -66,6 +74,17 @@ namespace CrystalCommand.UI
         private MatchResult _result;
         private BaseAlertBanner _alert;
         private IonStormEffects _storm;
+
+        private IdentityAdapter _identity;
+        private PartyCoordinator _partyRoom;
+        private MatchProfileServer _profileServer;
+        private LocalProgressStore _store;
+        private PartyMatchDescriptor _partyMatch;
+        private bool _inLobby, _rewarded;
+        private SignInPanel _signIn;
+        private PartyPanel _party;
+        private ProfilePanel _profile;
+        private OnlineProgressPanel _online;
 
         public LocalMatch Match => _match;
         public IRtsCamera RtsCamera => _views?.Camera;
@@ -143,6 +162,27 @@ namespace CrystalCommand.UI
             _settings.SetFullscreenHandlers(() => DesktopDisplay.Available, () => DesktopDisplay.IsFullscreen, DesktopDisplay.ToggleFullscreen);
             _settings.SetLeaveAction(Leave);
 
+            // Services: the sign-in, private-room and match/profile servers are in-memory stand-ins here.
+            var identityServer = new IdentityServer();
+            _identity = new IdentityAdapter(identityServer);
+            _partyRoom = new PartyCoordinator(new PartyServer(identityServer), _identity);
+            _profileServer = new MatchProfileServer(identityServer);
+            _store = new LocalProgressStore(SavePath);
+            _store.Load();
+            Panel<LocalPersistenceView>("LocalPersistenceView").Bind(() => _store.Status);
+            _profile = Panel<ProfilePanel>("ProfilePanel");
+            _profile.Bind(() => LocalPersistenceAdapter.ToProfileSnapshot(_store.Status, _store.Record, LocaleAdapter.CurrentLocale));
+            _online = Panel<OnlineProgressPanel>("OnlineProgressPanel");
+            _online.Bind(_profileServer.Connect(() => _identity.SessionToken));
+            _signIn = Panel<SignInPanel>("SignInPanel");
+            _signIn.Bind(_identity);
+            _party = Panel<PartyPanel>("PartyPanel");
+            _party.Bind(_partyRoom);
+            _party.OnAccountRequested = _signIn.Show;
+            _party.OnProfileRequested = _online.ShowProfile;
+            _party.OnLeaderboardRequested = _online.ShowLeaderboard;
+            _party.OnMatchLaunched = LaunchPartyMatch;
+
             StartMatch(_match);
         }
 
@@ -162,6 +202,8 @@ namespace CrystalCommand.UI
         {
             _match = match;
             Mode = match.Kind;
+            _rewarded = false;
+            _inLobby = false;
             _selection.Clear();
             _desktop.Bind(match.MatchUid, new PlayerIdentity(Me, LocalMatch.LocalTeam), _selection, _views, _views.Camera, _views);
             _minimap.SetBlueprint(match.Blueprint);
@@ -207,6 +249,7 @@ namespace CrystalCommand.UI
 
         private void Update()
         {
+            if (_inLobby && !_party.IsOpen && !_signIn.IsOpen && !_online.IsOpen && !_profile.IsOpen) _party.Show();
             if (_match == null || !_hudVisible) return;
             bool paused = (Mode == MatchKind.Sandbox || Mode == MatchKind.Training) && _settings.IsOpen;
             _settings.SetPaused(paused);
@@ -222,6 +265,7 @@ namespace CrystalCommand.UI
             MatchEntity selected = _views.SelectedOwn();
             _production.NotifySelectedBuilding(selected?.DefinitionId, selected?.Id ?? 0L);
             _storm.SetActive(_match.StormActive);
+            if (_match.Outcome != null && !_rewarded) Reward();
             while (_match.Alerts.Count > 0)
             {
                 var (cue, at) = _match.Alerts.Dequeue();
@@ -267,6 +311,7 @@ namespace CrystalCommand.UI
             {
                 case "Tab": return _score.Toggle();
                 case "Escape": return _settings.Toggle();
+                case "P": return _profile.Toggle();
                 case "S": return _selectionPanel.RequestStop();
                 case "X": return _selectionPanel.RequestScatter();
                 case "A": return _selectionPanel.RequestStance(UnitStance.Aggressive);
@@ -341,9 +386,38 @@ namespace CrystalCommand.UI
             else ShowLobby();
         }
 
+        /// <summary>Back to the lobby: the private-room panel, from which a party match is launched.</summary>
         private void ShowLobby()
         {
             SetHudVisible(false);
+            _inLobby = true;
+            _party.Show();
+        }
+
+        private void LaunchPartyMatch(PartyMatchDescriptor match)
+        {
+            _party.Hide();
+            _partyMatch = match;
+            _views.IsHost = _partyRoom.Room == null || _partyRoom.Room.HostOwner == _partyRoom.OwnOwner;
+            _online.SetMatchContext(null);
+            StartMatch(new LocalMatch(match.Kind, match.Stamp.MatchUid));
+        }
+
+        /// <summary>A finished versus match gives XP: 100 for a win, 40 otherwise, plus 2 per full minute up to 30, when it
+        /// lasted two minutes. It is saved locally; a party match is reported to the profile server as well.</summary>
+        private void Reward()
+        {
+            _rewarded = true;
+            if (Mode == MatchKind.Sandbox || Mode == MatchKind.Training) return;
+            long xp = _match.ServerTime < MatchProfileServer.MinEligibleSeconds ? 0 : (_match.Outcome == "victory" ? 100 : 40) + 2 * Math.Min(30, (long)(_match.ServerTime / 60));
+            if (xp > 0) _store.Award(xp);
+            if (_partyMatch == null) return;
+            long me = _partyRoom.OwnOwner;
+            int myTeam = _partyMatch.TeamFor(me), winner = _match.Outcome == "victory" ? myTeam : _match.Outcome == "defeat" ? -myTeam : 0;
+            var winners = _partyMatch.Players.Where(p => winner != 0 && (winner > 0 ? _partyMatch.TeamFor(p.Owner) == winner : _partyMatch.TeamFor(p.Owner) != myTeam)).Select(p => p.Owner).ToList();
+            var losers = _partyMatch.Players.Select(p => p.Owner).Where(o => winner != 0 && !winners.Contains(o)).ToList();
+            _profileServer.RecordMatch(_partyMatch.Stamp, _partyMatch.Mode, _match.ServerTime, winners, losers);
+            _online.SetMatchContext(_partyMatch.Stamp);
         }
     }
 }

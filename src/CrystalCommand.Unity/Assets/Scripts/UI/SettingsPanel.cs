@@ -677,6 +677,31 @@ namespace CrystalCommand.UI
             _helpButtonText.raycastTarget = false;
 
 
+            // 6. Language row
+            GameObject langRowGo = new GameObject("LanguageRow", typeof(RectTransform));
+            langRowGo.transform.SetParent(_panelRoot, false);
+            _langRowRect = langRowGo.GetComponent<RectTransform>();
+            _langRowRect.anchorMin = new Vector2(0f, 1f);
+            _langRowRect.anchorMax = new Vector2(1f, 1f);
+            _langRowRect.pivot = new Vector2(0f, 1f);
+
+            GameObject langLblGo = new GameObject("LanguageLabel", typeof(RectTransform), typeof(Text));
+            langLblGo.transform.SetParent(_langRowRect, false);
+            RectTransform langLblRT = langLblGo.GetComponent<RectTransform>();
+            langLblRT.anchorMin = new Vector2(0f, 0f);
+            langLblRT.anchorMax = new Vector2(0.5f, 1f);
+            langLblRT.offsetMin = new Vector2(12f, 0f);
+            langLblRT.offsetMax = Vector2.zero;
+
+            _langLabelText = langLblGo.GetComponent<Text>();
+            _langLabelText.fontSize = 11;
+            _langLabelText.alignment = TextAnchor.MiddleLeft;
+            _langLabelText.color = new Color(0.886f, 0.902f, 0.922f, 1f);
+            _langLabelText.raycastTarget = false;
+
+            _btnLangEn = CreateLangButton(_langRowRect, "EN", () => SelectLocale("en"), out _btnLangEnBg, out _btnLangEnText);
+            _btnLangRo = CreateLangButton(_langRowRect, "RO", () => SelectLocale("ro"), out _btnLangRoBg, out _btnLangRoText);
+
             // 7. Graphics Row
             GameObject gfxRowGo = new GameObject("GraphicsRow", typeof(RectTransform));
             gfxRowGo.transform.SetParent(_panelRoot, false);
@@ -1222,7 +1247,7 @@ namespace CrystalCommand.UI
             }
 
             // Language row (0-height slot).
-            float rowH = 0f;
+            float rowH = _touch ? 52f : 36f;
             if (_langRowRect != null)
             {
                 _langRowRect.sizeDelta = new Vector2(0f, rowH);
@@ -1374,7 +1399,7 @@ namespace CrystalCommand.UI
             
             // Row heights
             float headerH = 36f;
-            float langH = 0f;
+            float langH = _touch ? 52f : 36f;
             bool hasGfx = (_getGraphicsTier != null || _setGraphicsTier != null);
             float gfxH = hasGfx ? (_touch ? 52f : 36f) : 0f;
             bool hasDisplay = HasFullscreenRow;
