@@ -16,7 +16,7 @@ namespace CrystalCommand.Example
     {
         private const string Help =
             "commands: click <path> | type <path> <text> | slide <path> <value> | point <x> <y> | press [button] | release [button] | tap <x> <y> [button]\n" +
-            "          drag <x1> <y1> <x2> <y2> | key <Tab|Escape|S|X|A|G|H> | step <frames> [seconds per frame]\n" +
+            "          drag <x1> <y1> <x2> <y2> | key <Tab|Escape|P|R|V|I|S|X|A|G|H> | step <frames> [seconds per frame]\n" +
             "          print [name] | show <path> | world | urls | pref <key> | help | quit";
 
         public static int Main(string[] args)
@@ -30,7 +30,7 @@ namespace CrystalCommand.Example
             var hud = new GameObject("Hud").AddComponent<HudLayoutHost>();
             hud.Mode = mode;
             hud.SavePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "crystalcommand-progress.sav");
-            EngineHost.Step();
+            EngineHost.Step(2);
             Console.WriteLine("Crystal Command HUD, mode " + mode + ", screen 1280x720 (origin bottom left).");
             Console.WriteLine(Help);
 
@@ -138,12 +138,15 @@ namespace CrystalCommand.Example
             UnityEngine.UI.Graphic g = go.GetComponent<UnityEngine.UI.Graphic>();
             if (g != null) text += " color " + g.color;
             if (g is UnityEngine.UI.Image img && img.type == UnityEngine.UI.Image.Type.Filled) text += " fill " + img.fillAmount.ToString("0.##", CultureInfo.InvariantCulture);
+            if (g is UnityEngine.UI.RawImage raw && raw.texture is Texture2D tex)
+                text += " texture " + tex.width + "x" + tex.height + ", " + tex.GetPixels32().Count(c => c.a > 0) + " pixels drawn";
             Console.WriteLine(text);
         }
 
         /// <summary>What the battlefield shows: the entities the local team sees, with their screen points.</summary>
         private static void World(HudLayoutHost hud)
         {
+            if (hud.RtsCamera is HudTopDownCamera cam) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "camera looks at ({0:0},{1:0})", cam.X, cam.Z));
             foreach (ViewEntityDto e in hud.Match.Project(1).Entities.OrderBy(e => e.Key.Id))
             {
                 bool on = hud.RtsCamera.TryWorldToScreen(e.Position, out Vector2 p);

@@ -55,7 +55,6 @@ namespace CrystalCommand.UI
         private string _placing;
         private WorldPosition _placeAt;
         private Vector2 _pressAt;
-        private float _nextFog;
         private int _spawnIndex, _spawnCount = 1, _track;
         private bool _musicStopped;
 
@@ -272,9 +271,8 @@ namespace CrystalCommand.UI
                 _alert.Show(LocaleBindings.CueAlertText(cue), at);
                 _minimap.ShowAlert(at);
             }
-            if (Time.unscaledTime >= _nextFog)
+            if (_fog.AppliedStamp != _match.Stamp)
             {
-                _nextFog = Time.unscaledTime + 0.5f;
                 _fog.Apply(48, 48, _match.VisibilityGrid(LocalMatch.LocalTeam, 48, 48), _match.Stamp, LocalMatch.LocalTeam);
             }
             if (_placing != null)
@@ -312,6 +310,9 @@ namespace CrystalCommand.UI
                 case "Tab": return _score.Toggle();
                 case "Escape": return _settings.Toggle();
                 case "P": return _profile.Toggle();
+                case "R": return _selectionPanel.RequestAbility();
+                case "V": return _selectionPanel.RequestUnload();
+                case "I": return _selectionPanel.RequestFpsPossession();
                 case "S": return _selectionPanel.RequestStop();
                 case "X": return _selectionPanel.RequestScatter();
                 case "A": return _selectionPanel.RequestStance(UnitStance.Aggressive);

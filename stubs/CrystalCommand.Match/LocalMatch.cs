@@ -354,6 +354,16 @@ namespace CrystalCommand.Match
                 case CommandKind.Unload:
                     MatchEntity carrier = payload.Target.HasValue ? Get(payload.Target.Value.Id) : null;
                     if (carrier == null || carrier.Owner != owner) return false;
+                    if (SupplyConfig.IsDecoy(carrier.DefinitionId))
+                    {
+                        MatchEntity truck = entities.FirstOrDefault(t => t.Owner == owner && SupplyConfig.IsTruck(t.DefinitionId)
+                            && t.Decoys < DecoySlots && Dist(t, carrier.X, carrier.Z) <= 20);
+                        if (truck == null) return false;
+                        truck.Decoys++;
+                        entities.Remove(carrier);
+                        projection = null;
+                        return true;
+                    }
                     if (SupplyConfig.IsTruck(carrier.DefinitionId))
                     {
                         for (; carrier.Decoys > 0; carrier.Decoys--) Add(owner, SupplyConfig.DecoyId, carrier.X + 6 * carrier.Decoys, carrier.Z - 6);
@@ -379,7 +389,7 @@ namespace CrystalCommand.Match
             else if (ability == "Reclaim" && u.DefinitionId == "Engineer") u.ReclaimArmed = !u.ReclaimArmed;
             else if (ability == "LoadDecoy" && SupplyConfig.IsTruck(u.DefinitionId))
             {
-                if (u.Deploy == SupplyDeployState.Deployed && u.ChargeEndsAt == null && u.Decoys < DecoySlots && u.Pool > 0)
+                if (u.ChargeEndsAt == null && u.Decoys < DecoySlots && u.Pool > 0 && Pay(u.Owner, CostOf(SupplyConfig.DecoyId), out _))
                     u.ChargeEndsAt = ServerTime + DecoyChargeSeconds;
             }
             else if (ability == null && SupplyConfig.IsTruck(u.DefinitionId))
@@ -637,9 +647,12 @@ namespace CrystalCommand.Match
         public bool[] VisibilityGrid(int team, int width, int height)
         {
             var grid = new bool[width * height];
-            for (int z = 0; z < height; z++)
-                for (int x = 0; x < width; x++)
-                    grid[z * width + x] = Sees(team, (x + 0.5) * Blueprint.MapWidth / width, (z + 0.5) * Blueprint.MapHeight / height);
+            double cx = Blueprint.MapWidth / width, cz = Blueprint.MapHeight / height;
+            foreach (MatchEntity e in entities.Where(e => e.Team == team && e.Hp > 0))
+                for (int z = Math.Max(0, (int)((e.Z - Sight) / cz)); z < Math.Min(height, (int)((e.Z + Sight) / cz) + 1); z++)
+                    for (int x = Math.Max(0, (int)((e.X - Sight) / cx)); x < Math.Min(width, (int)((e.X + Sight) / cx) + 1); x++)
+                        grid[z * width + x] |= Dist(e, (x + 0.5) * cx, (z + 0.5) * cz) <= Sight;
+            if (Options.RevealFog) Array.Fill(grid, true);
             return grid;
         }
 
