@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using CrystalCommand.Core;
+using CrystalCommand.Networking;
+using CrystalCommand.Platform;
 using CrystalCommand.UI;
 using UnityEngine;
 
@@ -17,6 +20,7 @@ namespace CrystalCommand.Example
         private const string Help =
             "commands: click <path> | type <path> <text> | slide <path> <value> | point <x> <y> | press [button] | release [button] | tap <x> <y> [button]\n" +
             "          drag <x1> <y1> <x2> <y2> | key <Tab|Escape|P|R|V|I|S|X|A|G|H> | step <frames> [seconds per frame]\n" +
+            "          friend <invite code> (another player joins the room and readies up)\n" +
             "          print [name] | show <path> | world | urls | pref <key> | help | quit";
 
         public static int Main(string[] args)
@@ -79,6 +83,7 @@ namespace CrystalCommand.Example
                             EngineHost.Step();
                             EngineHost.ReleasePointer();
                             break;
+                        case "friend": Friend(hud, rest); break;
                         case "key": Console.WriteLine(hud.Hotkey(rest) ? "handled" : "not handled"); break;
                         default: Console.WriteLine("unknown command; " + Help); continue;
                     }
@@ -90,6 +95,17 @@ namespace CrystalCommand.Example
                 }
             }
             return 0;
+        }
+
+        /// <summary>Another player, on another machine, signs up, joins the room by its invite code and readies up.</summary>
+        private static void Friend(HudLayoutHost hud, string invite)
+        {
+            var identity = new IdentityAdapter(hud.IdentityServer);
+            identity.RegisterAsync("friend" + Environment.TickCount % 10000, "friend-pass-1").Wait();
+            var room = new PartyCoordinator(hud.PartyServer, identity);
+            room.JoinAsync(invite).Wait();
+            room.SetReadyAsync(true, Faction.Syndicate).Wait();
+            Console.WriteLine(room.Room != null ? "a friend joined and is ready" : "the friend could not join: " + room.Error);
         }
 
         private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -116,10 +132,16 @@ namespace CrystalCommand.Example
         /// <summary>A path as EngineHost takes it: the path itself, or the full path of the one active object whose path ends with it.</summary>
         private static string Resolve(string path)
         {
-            string[] found = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-                .Where(t => t.gameObject.activeInHierarchy).Select(FullPath)
-                .Where(p => p == path || p.EndsWith("/" + path, StringComparison.Ordinal)).Distinct().ToArray();
-            return found.Length == 1 ? found[0] : path;
+            Transform[] found = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Where(t => t.gameObject.activeInHierarchy && (FullPath(t) == path || FullPath(t).EndsWith("/" + path, StringComparison.Ordinal))).ToArray();
+            // A name holding '/' can't stand in a path: EngineHost finds such an object by its unique name.
+            bool pathable = found.Length == 1 && !Ancestry(found[0]).Any(t => t.name.Contains('/'));
+            return pathable ? FullPath(found[0]) : path;
+        }
+
+        private static IEnumerable<Transform> Ancestry(Transform t)
+        {
+            for (; t != null; t = t.parent) yield return t;
         }
 
         private static string FullPath(Transform t) => t.parent == null ? t.name : FullPath(t.parent) + "/" + t.name;

@@ -41,6 +41,11 @@ namespace CrystalCommand.UI
         /// <summary>The file the local progress is saved in (the player's data folder); none keeps it in memory only.</summary>
         public string SavePath;
 
+        /// <summary>The servers the online clients talk to; in-memory stand-ins are made for those not set.</summary>
+        public IdentityServer IdentityServer;
+        public PartyServer PartyServer;
+        public MatchProfileServer ProfileServer;
+
         private const long Me = LocalMatch.LocalOwner;
         private static readonly string[] SpawnUnits = { "Rifleman", "RocketSoldier", "LightTank", "HeavyTank", "Gunship" };
         private static readonly string[] Tracks = { "Crossing the Chasm", "Ossuary 6 - Air", "Deep Haze", "Movement Proposition", "Five Armies",
@@ -76,7 +81,6 @@ namespace CrystalCommand.UI
 
         private IdentityAdapter _identity;
         private PartyCoordinator _partyRoom;
-        private MatchProfileServer _profileServer;
         private LocalProgressStore _store;
         private PartyMatchDescriptor _partyMatch;
         private bool _inLobby, _rewarded;
@@ -162,17 +166,18 @@ namespace CrystalCommand.UI
             _settings.SetLeaveAction(Leave);
 
             // Services: the sign-in, private-room and match/profile servers are in-memory stand-ins here.
-            var identityServer = new IdentityServer();
-            _identity = new IdentityAdapter(identityServer);
-            _partyRoom = new PartyCoordinator(new PartyServer(identityServer), _identity);
-            _profileServer = new MatchProfileServer(identityServer);
+            IdentityServer ??= new IdentityServer();
+            PartyServer ??= new PartyServer(IdentityServer);
+            ProfileServer ??= new MatchProfileServer(IdentityServer);
+            _identity = new IdentityAdapter(IdentityServer);
+            _partyRoom = new PartyCoordinator(PartyServer, _identity);
             _store = new LocalProgressStore(SavePath);
             _store.Load();
             Panel<LocalPersistenceView>("LocalPersistenceView").Bind(() => _store.Status);
             _profile = Panel<ProfilePanel>("ProfilePanel");
             _profile.Bind(() => LocalPersistenceAdapter.ToProfileSnapshot(_store.Status, _store.Record, LocaleAdapter.CurrentLocale));
             _online = Panel<OnlineProgressPanel>("OnlineProgressPanel");
-            _online.Bind(_profileServer.Connect(() => _identity.SessionToken));
+            _online.Bind(ProfileServer.Connect(() => _identity.SessionToken));
             _signIn = Panel<SignInPanel>("SignInPanel");
             _signIn.Bind(_identity);
             _party = Panel<PartyPanel>("PartyPanel");
@@ -417,7 +422,7 @@ namespace CrystalCommand.UI
             int myTeam = _partyMatch.TeamFor(me), winner = _match.Outcome == "victory" ? myTeam : _match.Outcome == "defeat" ? -myTeam : 0;
             var winners = _partyMatch.Players.Where(p => winner != 0 && (winner > 0 ? _partyMatch.TeamFor(p.Owner) == winner : _partyMatch.TeamFor(p.Owner) != myTeam)).Select(p => p.Owner).ToList();
             var losers = _partyMatch.Players.Select(p => p.Owner).Where(o => winner != 0 && !winners.Contains(o)).ToList();
-            _profileServer.RecordMatch(_partyMatch.Stamp, _partyMatch.Mode, _match.ServerTime, winners, losers);
+            ProfileServer.RecordMatch(_partyMatch.Stamp, _partyMatch.Mode, _match.ServerTime, winners, losers);
             _online.SetMatchContext(_partyMatch.Stamp);
         }
     }
