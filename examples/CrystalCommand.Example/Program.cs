@@ -19,7 +19,7 @@ namespace CrystalCommand.Example
     {
         private const string Help =
             "commands: click <path> | type <path> <text> | slide <path> <value> | point <x> <y> | press [button] | release [button] | tap <x> <y> [button]\n" +
-            "          drag <x1> <y1> <x2> <y2> | key <Tab|Escape|P|R|V|I|S|X|A|G|H> | step <frames> [seconds per frame]\n" +
+            "          drag <x1> <y1> <x2> <y2> | key <Tab|Escape|P|R|V|I|S|X|A|G|H|Up|Down|Left|Right> | step <frames> [seconds per frame]\n" +
             "          friend <invite code> (another player joins the room and readies up)\n" +
             "          print [name] | show <path> | world | urls | pref <key> | help | quit";
 

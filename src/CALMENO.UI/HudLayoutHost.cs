@@ -323,6 +323,10 @@ namespace CrystalCommand.UI
                 case "A": return _selectionPanel.RequestStance(UnitStance.Aggressive);
                 case "G": return _selectionPanel.RequestStance(UnitStance.Guard);
                 case "H": return _selectionPanel.RequestStance(UnitStance.HoldFire);
+                case "Up": case "Down": case "Left": case "Right":
+                    HudTopDownCamera cam = _views.Camera;
+                    cam.CenterOn(new WorldPosition(cam.X + (key == "Left" ? -40 : key == "Right" ? 40 : 0), 0, cam.Z + (key == "Down" ? -40 : key == "Up" ? 40 : 0)));
+                    return true;
                 default: return false;
             }
         }

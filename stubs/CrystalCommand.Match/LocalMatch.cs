@@ -71,7 +71,7 @@ namespace CrystalCommand.Match
         public const long LocalOwner = 1, EnemyOwner = 2, AllyOwner = 3;
         public const int LocalTeam = 1;
         public const double Sight = 90, BlitzSeconds = 600, StormEvery = 240, StormLength = 60, IncomePerRefinery = 5;
-        public const double TowerDamage = 20, TowerRange = 30, DecoyChargeSeconds = 4;
+        public const double TowerDamage = 5, TowerRange = 24, DecoyChargeSeconds = 4;
         public const int QueueLimit = 5, UnitLimit = 60, BuildingLimit = 30, DecoySlots = 3;
 
         private readonly List<MatchEntity> entities = new List<MatchEntity>();
@@ -146,8 +146,9 @@ namespace CrystalCommand.Match
             AddPlayer(EnemyOwner, 2, "Syndicate", Faction.Syndicate, 1500);
             Add(LocalOwner, "ConstructionYard", 160, 160);
             Add(LocalOwner, "PowerPlant", 130, 190);
-            Add(EnemyOwner, "ConstructionYard", 608, 608);
-            if (Kind == MatchKind.Training)
+            bool training = Kind == MatchKind.Training;
+            Add(EnemyOwner, "ConstructionYard", training ? 160 : 608, training ? 520 : 608);
+            if (training)
             {
                 Add(EnemyOwner, "GuardTower", 160, 330);
                 for (int i = 0; i < 3; i++) Add(LocalOwner, "Rifleman", 200 + 8 * i, 210);
