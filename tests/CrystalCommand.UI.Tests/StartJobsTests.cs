@@ -150,6 +150,10 @@ namespace CrystalCommand.UI.Tests
         public void SelectionShowsUnitsAndSendsAbilityStopScatterAndStance()
         {
             Start(MatchKind.Pvp);
+            Tap(830, 400);
+            EngineHost.Step(20);
+            Assert.Equal("SUPPORT\n[R]", Text("AbilityButton/Text"));
+            Assert.True(Shown("FpsButton"));
             Drag(740, 350, 800, 400);
             Assert.StartsWith("Selected: 3\n3× Rifleman", Text("SelectionPanelRoot/InfoText"));
             Click("AbilityButton", 20);

@@ -1329,7 +1329,6 @@ namespace CrystalCommand.UI
                     _abilityButtonOutline.effectColor = _supplyDeployed ? new Color(0.3137f, 0.7843f, 0.3922f, 1f) : new Color(0.9019f, 0.6667f, 0.1961f, 1f);
                     _abilityButtonText.color = new Color(1f, 0.9725f, 0.8824f, 1f);
                 }
-                return;
             }
             else
             {
