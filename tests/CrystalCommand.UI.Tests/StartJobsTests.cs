@@ -22,6 +22,7 @@ namespace CrystalCommand.UI.Tests
             EngineHost.Reset();
             EngineHost.SetScreen(1280, 720);
             LocaleAdapter.CurrentLocale = UiLocale.En;
+            UiScale.SetUser(1f);
         }
 
         public void Dispose()
