@@ -57,7 +57,7 @@ namespace CrystalCommand.UI
         private bool Step(int direction)
         {
             if (entries.Count == 0) return false;
-            int idx = -1;
+            int idx = direction < 0 ? entries.Count : -1;
             for (int i = 0; i < entries.Count; i++)
             {
                 if (string.Equals(entries[i].Id, current, StringComparison.Ordinal)) { idx = i; break; }
