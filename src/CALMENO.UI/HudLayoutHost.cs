@@ -48,8 +48,7 @@ namespace CrystalCommand.UI
 
         private const long Me = LocalMatch.LocalOwner;
         private static readonly string[] SpawnUnits = { "Rifleman", "RocketSoldier", "LightTank", "HeavyTank", "Gunship" };
-        private static readonly string[] Tracks = { "Crossing the Chasm", "Ossuary 6 - Air", "Deep Haze", "Movement Proposition", "Five Armies",
-            "Volatile Reaction", "Clash Defiant", "Prelude and Action", "Grave Blow" };
+        private static readonly string[] Tracks = { "Track 1", "Track 2", "Track 3" };
 
         private readonly SelectionState _selection = new SelectionState();
         private readonly FogView _fog = new FogView();

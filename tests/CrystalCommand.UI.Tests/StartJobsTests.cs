@@ -200,7 +200,7 @@ namespace CrystalCommand.UI.Tests
             Assert.Equal(0.4f, PlayerPrefs.GetFloat("cc.volume.Sfx", 1f), 3);
             Assert.Equal(1, PlayerPrefs.GetInt("cc.mute.Bgm", 0));
             Click("BtnMusicNext", 20);
-            Assert.Equal("Ossuary 6 - Air", Text("MusicTitle"));
+            Assert.Equal("Track 2", Text("MusicTitle"));
             Click("BtnReportBug");
             Assert.Contains("type=bug", EngineHost.OpenedUrls.Single());
             Click("LeaveButton", 2);
