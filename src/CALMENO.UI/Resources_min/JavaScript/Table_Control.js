@@ -5,11 +5,9 @@ function T_LoadPage(id, iPage, sort) {
     var tb = document.getElementById(id + "__tbIS"), cid = tb.getAttribute("CacheID");
     if (sort == null) sort = tb.getAttribute("SortField");
     var fill = function (r) {
-        var v = r.value || [];
-        if (r.error || v[1]) { alert(r.error || v[1]); return; }
-        var d = document.createElement("div"), pg = document.getElementById(id + "__Pgdiv");
-        d.innerHTML = v[0].split("$$Error$$")[0];
-        var t = d.getElementsByTagName("table")[0];
+        var d = T_AjaxHTML(r), pg = document.getElementById(id + "__Pgdiv");
+        if (!d) return;
+        var t = d.getElementsByTagName("table")[0], v = r.value;
         t.id = id + "__tbIS";
         t.setAttribute("CacheID", cid);
         tb.parentNode.replaceChild(t, tb);
@@ -20,6 +18,15 @@ function T_LoadPage(id, iPage, sort) {
     if (sort) CALMENO.UI.Table.GetHTMLSortForAjax(cid, iPage, sort, fill);
     else CALMENO.UI.Table.GetHTMLForAjax(cid, iPage, fill);
     return false;
+}
+
+// The HTML of a GetHTMLForAjax / GetHTMLSortForAjax answer in a detached div, or null after alerting its error.
+function T_AjaxHTML(r) {
+    var v = r.value || [];
+    if (r.error || v[1]) { alert(r.error || v[1]); return null; }
+    var d = document.createElement("div");
+    d.innerHTML = v[0].split("$$Error$$")[0];
+    return d;
 }
 
 // Sorts the list by field on the server: ascending, or descending when it is already sorted ascending by it.
@@ -100,10 +107,15 @@ function T_TR_DC(fun) {
     var tr = window.event.target.closest("tr");
     window.event.stopPropagation();
     if (fun && eval(fun) === false) return;
-    var tb = tr.closest("table"), no = 0;
+    var tb = tr.closest("table");
     tr.parentNode.removeChild(tr);
     tb.setAttribute("TableRowCount", tb.getAttribute("TableRowCount") - 1);
-    for (var i = 0; i < tb.rows.length; i++) {
+    T_Renumber(tb);
+}
+
+// Input mode: the row numbers (first input of each row) count 1, 2, ... again after a row was added or deleted.
+function T_Renumber(tb) {
+    for (var i = 0, no = 0; i < tb.rows.length; i++) {
         var c = tb.rows[i].cells[0] && tb.rows[i].cells[0].querySelector("input");
         if (c) c.value = ++no;
     }
@@ -116,10 +128,8 @@ function T_OnScroll(id) {
     tb.setAttribute("NextNeedGet", "false");
     var iPage = +tb.getAttribute("PageIndex") + 1;
     CALMENO.UI.Table.GetHTMLForAjax(tb.getAttribute("CacheID"), iPage, function (r) {
-        var v = r.value || [];
-        if (r.error || v[1]) { alert(r.error || v[1]); return; }
-        var d = document.createElement("div");
-        d.innerHTML = v[0].split("$$Error$$")[0];
+        var d = T_AjaxHTML(r);
+        if (!d) return;
         var t = d.getElementsByTagName("table")[0];
         while (t.rows.length > 2) tb.rows[0].parentNode.appendChild(t.rows[2]);
         tb.setAttribute("PageIndex", iPage);

@@ -18,10 +18,7 @@ function KT_KeyUD(e, fun) {
         n.style.display = "";
         tr.parentNode.insertBefore(n, tr.nextSibling);
         tb.setAttribute("TableRowCount", +tb.getAttribute("TableRowCount") + 1);
-        for (var j = 0, no = 0; j < tb.rows.length; j++) {
-            var c = tb.rows[j].cells[0] && tb.rows[j].cells[0].querySelector("input");
-            if (c) c.value = ++no;
-        }
+        T_Renumber(tb);
     }
     var c = n && n.id && n.cells[td.cellIndex] ? n.cells[td.cellIndex].querySelector("[KeyboardUpDown=true]") : null;
     if (c) c.focus();
