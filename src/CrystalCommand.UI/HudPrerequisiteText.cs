@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CrystalCommand.Core;
 using CrystalCommand.Definitions;
 
 namespace CrystalCommand.UI
@@ -25,15 +26,7 @@ namespace CrystalCommand.UI
         /// <summary>Display name of a building in the current UI language; the id itself when unknown.</summary>
         public static string BuildingName(string buildingId)
         {
-            if (string.IsNullOrEmpty(buildingId))
-            {
-                return string.Empty;
-            }
-            if (!BuildingDefinitions.TryGet(buildingId, out BuildingDefinition def))
-            {
-                return buildingId;
-            }
-            return LocaleAdapter.CurrentLocale == UiLocale.Ro && !string.IsNullOrEmpty(def.DisplayNameRo) ? def.DisplayNameRo : def.DisplayName;
+            return FactionCatalog.DisplayName(Faction.Player, buildingId, LocaleAdapter.CurrentLocale == UiLocale.Ro);
         }
 
         /// <summary>"Requires X, Y" in the given language; empty when there are no names.</summary>
