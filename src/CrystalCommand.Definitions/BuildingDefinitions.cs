@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CrystalCommand.Definitions
 {
@@ -29,7 +30,7 @@ namespace CrystalCommand.Definitions
     /// <summary>The building roster, by id.</summary>
     public static class BuildingDefinitions
     {
-        private static readonly Dictionary<string, BuildingDefinition> ById = Index(new[]
+        private static readonly Dictionary<string, BuildingDefinition> ById = new[]
         {
             new BuildingDefinition { Id = "ConstructionYard", DisplayName = "Construction Yard", DisplayNameRo = "Șantier de construcții",
                 Cost = 2500, BuildTime = 30, Hp = 2000, EnergyProduction = 10, FootprintX = 3, FootprintZ = 3,
@@ -59,19 +60,12 @@ namespace CrystalCommand.Definitions
                 Cost = 500, BuildTime = 10, Hp = 700, EnergyConsumption = 10, FootprintX = 1, FootprintZ = 1 },
             new BuildingDefinition { Id = "Derrick", DisplayName = "Oil Derrick", DisplayNameRo = "Sondă de petrol",
                 Cost = 0, BuildTime = 0, Hp = 500, NeutralIncome = 120 },
-        });
+        }.ToDictionary(d => d.Id, StringComparer.Ordinal);
 
         public static bool TryGet(string id, out BuildingDefinition definition)
         {
             definition = null;
             return id != null && ById.TryGetValue(id, out definition);
-        }
-
-        private static Dictionary<string, BuildingDefinition> Index(BuildingDefinition[] definitions)
-        {
-            var index = new Dictionary<string, BuildingDefinition>(StringComparer.Ordinal);
-            foreach (BuildingDefinition d in definitions) index.Add(d.Id, d);
-            return index;
         }
     }
 }

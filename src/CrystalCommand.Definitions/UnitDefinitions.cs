@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CrystalCommand.Core;
 
 namespace CrystalCommand.Definitions
@@ -35,7 +36,7 @@ namespace CrystalCommand.Definitions
     /// <summary>The unit roster, by id.</summary>
     public static class UnitDefinitions
     {
-        private static readonly Dictionary<string, UnitDefinition> ById = Index(new[]
+        private static readonly Dictionary<string, UnitDefinition> ById = new[]
         {
             new UnitDefinition { Id = "Rifleman", DisplayName = "Rifleman", DisplayNameRo = "Pușcaș", Producer = "Barracks",
                 Cost = 100, BuildTime = 5, Damage = 12, Range = 18, Speed = 5,
@@ -64,19 +65,12 @@ namespace CrystalCommand.Definitions
                 Cost = 400, BuildTime = 8, Damage = 0, Range = 0, Speed = 18 },
             new UnitDefinition { Id = SupplyConfig.DecoyId, DisplayName = "Decoy", DisplayNameRo = "Momeală", Producer = null,
                 Cost = 75, BuildTime = 4, Damage = 0, Range = 0, Speed = 5 },
-        });
+        }.ToDictionary(d => d.Id, StringComparer.Ordinal);
 
         public static bool TryGet(string id, out UnitDefinition definition)
         {
             definition = null;
             return id != null && ById.TryGetValue(id, out definition);
-        }
-
-        private static Dictionary<string, UnitDefinition> Index(UnitDefinition[] definitions)
-        {
-            var index = new Dictionary<string, UnitDefinition>(StringComparer.Ordinal);
-            foreach (UnitDefinition d in definitions) index.Add(d.Id, d);
-            return index;
         }
     }
 }
