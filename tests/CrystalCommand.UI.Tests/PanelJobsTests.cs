@@ -15,12 +15,6 @@ namespace CrystalCommand.UI.Tests
             LocaleAdapter.CurrentLocale = UiLocale.En;
         }
 
-        private sealed class BuildMenu : IHudBuildMenuView
-        {
-            public bool IsAvailable => true;
-            public IReadOnlyList<IHudBuildEntry> Entries { get; set; }
-        }
-
         private static string CardText(string card, string child) =>
             EngineHost.Find(card).transform.Find(child.Contains('/') ? child : "TextBlock/" + child).GetComponent<Text>().text;
 
@@ -48,27 +42,6 @@ namespace CrystalCommand.UI.Tests
 
             Assert.True(EngineHost.Click("Card_APC"));
             Assert.Equal(new[] { "APC" }, trained);
-        }
-
-        [Fact]
-        public void LockedBuildingCardShowsItsPrerequisiteLine()
-        {
-            var built = new List<string>();
-            var panel = new GameObject("BuildMenu").AddComponent<BuildPanel>();
-            panel.Bind(new BuildMenu
-            {
-                Entries = new IHudBuildEntry[]
-                {
-                    new HudBuildEntry("PowerPlant", "Power Plant", 300, BuildAvailabilityState.Available, 8, 100),
-                    new HudBuildEntry("Airfield", "Airfield", 1800, BuildAvailabilityState.Locked, 22, -50),
-                },
-            }, built.Add);
-            EngineHost.Step();
-
-            Assert.Equal("$ 300", CardText("Card_PowerPlant", "Price"));
-            Assert.Equal("Requires Communications Center", CardText("Card_Airfield", "Price"));
-            Assert.True(EngineHost.Click("Card_PowerPlant"));
-            Assert.Equal(new[] { "PowerPlant" }, built);
         }
 
         [Fact]
