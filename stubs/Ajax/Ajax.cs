@@ -5,12 +5,11 @@
 // Client convention (the client scripts rely on it):
 // - RegisterTypeForAjax(type) puts on the page a script defining a JS object named after the type's full name
 //   (e.g. CALMENO.UI.Table, CALMENO.Utility.DataCache, CALMENO.UI.Refer) with one function per [AjaxMethod] method,
-//   taking the method's arguments in order, then an optional callback.
+//   taking the method's arguments in order, then a callback.
 // - A call POSTs to <application root>/ajax.ashx the JSON {"type": "<full name>, <assembly>", "method": "<name>",
 //   "args": [...]}; the handler invokes the method on a new instance of the type and answers the JSON
 //   {"value": <result>, "error": null | "message"}. object[] results serialize as JSON arrays.
-// - With a callback the call is asynchronous and the callback receives that object; without one it is synchronous
-//   and returns it.
+// - The call is asynchronous; the callback receives that object.
 using System;
 using System.IO;
 using System.Reflection;
@@ -27,9 +26,7 @@ namespace Ajax
     [AttributeUsage(AttributeTargets.Method)]
     public class AjaxMethodAttribute : Attribute
     {
-        public AjaxMethodAttribute() { }
-        public AjaxMethodAttribute(HttpSessionStateRequirement requirement) { SessionState = requirement; }
-        public HttpSessionStateRequirement SessionState { get; }
+        public AjaxMethodAttribute(HttpSessionStateRequirement requirement) { }
     }
 
     public static class Utility
@@ -37,14 +34,15 @@ namespace Ajax
         public const string HandlerPath = "ajax.ashx";
 
         const string Core = @"function Ajax_Call(type, method, n, a) {
-  var args = Array.prototype.slice.call(a, 0, n), cb = typeof a[n] == 'function' ? a[n] : null;
-  var x = new XMLHttpRequest();
-  x.open('POST', Ajax_Url, cb != null);
+  var x = new XMLHttpRequest(), cb = a[n];
+  x.open('POST', Ajax_Url, true);
   x.setRequestHeader('Content-Type', 'application/json; charset=utf-8');
-  var done = function () { try { return JSON.parse(x.responseText); } catch (e) { return { value: null, error: x.status + ' ' + x.statusText }; } };
-  if (cb) x.onload = x.onerror = function () { cb(done()); };
-  x.send(JSON.stringify({ type: type, method: method, args: args }));
-  return cb ? null : done();
+  x.onload = x.onerror = function () {
+    var r;
+    try { r = JSON.parse(x.responseText); } catch (e) { r = { value: null, error: x.status + ' ' + x.statusText }; }
+    cb(r);
+  };
+  x.send(JSON.stringify({ type: type, method: method, args: Array.prototype.slice.call(a, 0, n) }));
 }
 ";
 
@@ -112,14 +110,10 @@ namespace Ajax
                 MethodInfo method = type.GetMethod((string)call["method"]);
                 if (method == null || !method.IsDefined(typeof(AjaxMethodAttribute), true))
                     throw new MissingMethodException(type.FullName, (string)call["method"]);
-                JArray posted = call["args"] as JArray ?? new JArray();
+                JArray posted = (JArray)call["args"];
                 ParameterInfo[] ps = method.GetParameters();
                 object[] args = new object[ps.Length];
-                for (int i = 0; i < ps.Length; i++)
-                {
-                    Type pt = ps[i].ParameterType;
-                    args[i] = i < posted.Count ? posted[i].ToObject(pt) : (pt.IsValueType ? Activator.CreateInstance(pt) : null);
-                }
+                for (int i = 0; i < ps.Length; i++) args[i] = posted[i].ToObject(ps[i].ParameterType);
                 value = method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), args);
             }
             catch (TargetInvocationException e)
