@@ -25,7 +25,6 @@ namespace CrystalCommand.UI
         private const int SpriteSize = 16;
         private const int SpriteBorder = 5;
 
-        private static readonly Font[] fonts = new Font[3];
         private static Sprite outline, cyan, disabled, glass, pill, primary, brackets;
 
         /// <summary>Raised when the menu fonts change; open dialogs re-resolve their labels.</summary>
@@ -60,20 +59,10 @@ namespace CrystalCommand.UI
             get { return brackets ?? (brackets = Make("MenuBrackets", (x, y, edge) => edge <= 1 && Corner(x) && Corner(y) ? Amber : Color.clear)); }
         }
 
-        /// <summary>The font of a role: the one set by <see cref="SetFonts"/>, else the built-in font.</summary>
+        /// <summary>The font of a role: the built-in font for every role.</summary>
         public static Font Resolve(FontRole role)
         {
-            return fonts[(int)role] ?? Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-        }
-
-        /// <summary>Sets the menu fonts (null keeps the built-in font for that role) and tells open dialogs.</summary>
-        public static void SetFonts(Font title, Font label, Font body)
-        {
-            fonts[(int)FontRole.Title] = title;
-            fonts[(int)FontRole.Label] = label;
-            fonts[(int)FontRole.Body] = body;
-            Action changed = FontsChanged;
-            if (changed != null) changed();
+            return Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         }
 
         public static Text Label(Transform parent, string name, FontRole role, int size, Color color, TextAnchor anchor = TextAnchor.MiddleLeft)
@@ -134,9 +123,7 @@ namespace CrystalCommand.UI
         /// <summary>One option of a row of choices (tabs); <see cref="SetChoice"/> marks the chosen one.</summary>
         public static Button Choice(Transform parent, string text, int size, out Text label)
         {
-            Button button = MakeButton(parent, text, text, size, OutlineSprite, Muted, Muted, out label);
-            label.alignment = TextAnchor.MiddleCenter;
-            return button;
+            return MakeButton(parent, text, text, size, OutlineSprite, Muted, Muted, out label);
         }
 
         public static void SetChoice(Button button, Text label, bool chosen)
