@@ -18,7 +18,7 @@ namespace CALMENO.Utility
         }
 
         private static readonly Dictionary<string, Entry> _dicCache = new Dictionary<string, Entry>();
-        public static TimeSpan Expiration = TimeSpan.FromMinutes(20);
+        private static readonly TimeSpan Expiration = TimeSpan.FromMinutes(20);
 
         /// <summary>写入缓存，成功返回""，否则返回错误信息</summary>
         public string WriteCache(DataTable dt, string strCacheID, string strTableXML)
