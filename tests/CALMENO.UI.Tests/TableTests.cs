@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -37,20 +38,26 @@ namespace CALMENO.UI.Tests
             return dt;
         }
 
-        static Table InputTable(System.Web.UI.Control form)
+        /// <summary>An input-mode table of Items(), set up further by setup before DataBind.</summary>
+        static string InputPage(Action<Table> setup)
         {
-            Table t = new Table { ID = "tin" };
-            form.Controls.Add(t);
-            t.ColumnsList.Add(Col("品名", "Name", TableColumnsType.General));
-            t.ColumnsList.Add(Col("单位", "Unit", TableColumnsType.DropDownList));
-            t.ColumnsList.Add(new TCols { ColumnsName = "数量", DataField = "Qty", SumCol = true });
-            t.ColumnsList.Add(Col("完成", "Done", TableColumnsType.CheckBox));
-            return t;
+            return PageHost.Render((page, form) =>
+            {
+                Table t = new Table { ID = "tin" };
+                form.Controls.Add(t);
+                t.ColumnsList.Add(Col("品名", "Name", TableColumnsType.General));
+                t.ColumnsList.Add(Col("单位", "Unit", TableColumnsType.DropDownList));
+                t.ColumnsList.Add(new TCols { ColumnsName = "数量", DataField = "Qty", SumCol = true });
+                t.ColumnsList.Add(Col("完成", "Done", TableColumnsType.CheckBox));
+                setup(t);
+                t.DataSource = Items();
+                t.DataBind();
+            });
         }
 
-        static string ListPage(int rows, string id = "tl")
+        static string ListPage(int rows)
         {
-            return PageHost.Render((page, form) => AddList(form, rows, id));
+            return PageHost.Render((page, form) => AddList(form, rows, "tl"));
         }
 
         static void AddList(System.Web.UI.Control form, int rows, string id)
@@ -79,12 +86,7 @@ namespace CALMENO.UI.Tests
         [Fact]
         public void InputMode_RendersRowsAsEditableCellsWithTemplateRow()
         {
-            string html = PageHost.Render((page, form) =>
-            {
-                Table t = InputTable(form);
-                t.DataSource = Items();
-                t.DataBind();
-            });
+            string html = InputPage(t => { });
             Assert.Contains("value=\"螺丝\"", html);
             Assert.Matches("<select [^>]*id=\"tin__td__3__2\"", html);
             Assert.Matches("type=\"checkbox\"[^>]*id=\"tin__td__3__4\" checked=\"checked\"", html);
@@ -97,13 +99,10 @@ namespace CALMENO.UI.Tests
         [Fact]
         public void SumRow_ShowsSumAndAverageBelowRows()
         {
-            string html = PageHost.Render((page, form) =>
+            string html = InputPage(t =>
             {
-                Table t = InputTable(form);
                 t.ColumnsList.Add(new TCols { ColumnsName = "单价", DataField = "Price", AvaCol = true });
                 t.ShowSumCol = TableSumColPos.Bottom;
-                t.DataSource = Items();
-                t.DataBind();
             });
             Assert.Contains("value=\"合计/平均\"", html);
             Assert.Matches("title=\"汇总\"><input type=\"text\" value=\"49.5\"", html);
@@ -198,13 +197,8 @@ namespace CALMENO.UI.Tests
         [Fact]
         public void TableRowDataBind_ColoursTheRowItIsGiven()
         {
-            string html = PageHost.Render((page, form) =>
-            {
-                Table t = InputTable(form);
-                t.TableRowDataBind += (s, e) => { if (e.Row.Cols["品名"].Text == "螺母") e.Row.BGColor = "#ff0000"; };
-                t.DataSource = Items();
-                t.DataBind();
-            });
+            string html = InputPage(t =>
+                t.TableRowDataBind += (s, e) => { if (e.Row.Cols["品名"].Text == "螺母") e.Row.BGColor = "#ff0000"; });
             Assert.Matches("id=\"tin__tr__4\"[^>]*bc=\"#ff0000\"[^>]*style=\"background-color:#ff0000;\"", html);
             Assert.DoesNotMatch("id=\"tin__tr__5\"[^>]*background-color", html);
         }
@@ -212,14 +206,11 @@ namespace CALMENO.UI.Tests
         [Fact]
         public void Unregistered_ShowsTheNoticeAndSkipsReferCellsAndFormatting()
         {
-            string html = PageHost.Render((page, form) =>
+            string html = InputPage(t =>
             {
-                Table t = InputTable(form);
                 t.ColumnsList.Add(Col("部门", "Name", TableColumnsType.Refer));
                 ((TCols)t.ColumnsList[2]).ColDataType = DataFieldType.Number;
                 ((TCols)t.ColumnsList[2]).ColDigits = 0;
-                t.DataSource = Items();
-                t.DataBind();
             });
             Assert.Contains("<div class=\".t_reginfo\" style=\"color:red;\">" + new License().RegHtml + "</div>", html);
             Assert.DoesNotContain("R_ShowWindow", html);
