@@ -23,7 +23,6 @@ namespace CrystalCommand.Platform.Game
         private readonly string path;
         private LocalStoreStatus status = new LocalStoreStatus(LocalStoreState.Loading, LocalStoreSource.Memory, string.Empty, -1, -1, false, 0);
         private LocalProgressRecord record;
-        private LocalStoreSource source = LocalStoreSource.Memory;
         private bool writable;
         private bool primaryGood;
         private int pendingWrites;
@@ -87,7 +86,7 @@ namespace CrystalCommand.Platform.Game
             if (record == null) Load();
             if (xp < 0L || xp > MaxXp - record.TotalXp)
             {
-                status = new LocalStoreStatus(LocalStoreState.Error, source, "invalid-record", Schema, record.Revision, writable, pendingWrites);
+                status = new LocalStoreStatus(LocalStoreState.Error, status.Source, "invalid-record", Schema, record.Revision, writable, pendingWrites);
                 return LocalAwardStatus.NoReward;
             }
             if (xp == 0L) return LocalAwardStatus.NoReward;
@@ -98,13 +97,12 @@ namespace CrystalCommand.Platform.Game
                 status = new LocalStoreStatus(status.State, status.Source, status.Reason, status.SchemaVersion, status.Revision, false, pendingWrites);
                 return status.State == LocalStoreState.Offline ? LocalAwardStatus.Offline : LocalAwardStatus.Pending;
             }
-            return Save(source, string.Empty) ? LocalAwardStatus.Saved : LocalAwardStatus.Pending;
+            return Save(status.Source, string.Empty) ? LocalAwardStatus.Saved : LocalAwardStatus.Pending;
         }
 
         private bool Save(LocalStoreSource from, string reason)
         {
             pendingWrites++;
-            source = from;
             SetStatus(LocalStoreState.Pending, from, reason, true);
             string temp = path + ".tmp";
             try
