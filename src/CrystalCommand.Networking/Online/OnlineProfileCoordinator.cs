@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using CrystalCommand.Platform;
 
 namespace CrystalCommand.Networking
 {
@@ -18,8 +19,7 @@ namespace CrystalCommand.Networking
         public const int TopCount = 50;
 
         private readonly IMatchHttpClient http;
-        private CancellationTokenSource pending;
-        private long generation;
+        private readonly PendingRequest request = new PendingRequest();
         private bool disposed;
         private bool feedbackFailed;
 
@@ -30,7 +30,7 @@ namespace CrystalCommand.Networking
 
         public OnlineProfileState State { get; private set; }
         public OnlineProfileError Error { get; private set; }
-        public bool IsBusy { get { return pending != null; } }
+        public bool IsBusy { get { return request.IsBusy; } }
         public OnlineCommanderProfile Profile { get; private set; }
         public OnlineLeaderboardPage Leaderboard { get; private set; }
 
@@ -72,12 +72,7 @@ namespace CrystalCommand.Networking
         /// <summary>Drops the request in flight; its late answer is ignored.</summary>
         public void Cancel()
         {
-            if (pending == null) return;
-            generation++;
-            pending.Cancel();
-            pending.Dispose();
-            pending = null;
-            Error = OnlineProfileError.Cancelled;
+            if (request.Cancel()) Error = OnlineProfileError.Cancelled;
         }
 
         public void Dispose()
@@ -94,29 +89,20 @@ namespace CrystalCommand.Networking
                 Error = OnlineProfileError.Busy;
                 return;
             }
-            CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
-            pending = cts;
-            long ticket = ++generation;
+            CancellationToken token = request.Begin(cancellation, out long ticket);
             MatchHttpResponse response;
             try
             {
-                response = await http.GetAsync(path, cts.Token);
+                response = await http.GetAsync(path, token);
             }
-            catch (OperationCanceledException) when (ticket == generation)
+            catch (Exception e)
             {
-                Finish(cts);
-                Error = OnlineProfileError.Cancelled;
+                if (!request.End(ticket)) return;
+                if (e is OperationCanceledException) Error = OnlineProfileError.Cancelled;
+                else Fail(OnlineProfileError.RequestFailed, profile);
                 return;
             }
-            catch (Exception)
-            {
-                if (ticket != generation) return;
-                Finish(cts);
-                Fail(OnlineProfileError.RequestFailed, profile);
-                return;
-            }
-            if (ticket != generation) return;  // canceled meanwhile
-            Finish(cts);
+            if (!request.End(ticket)) return;  // canceled meanwhile
             int code = response != null ? response.StatusCode : 0;
             if (code == 401 || code == 403)
             {
@@ -152,12 +138,6 @@ namespace CrystalCommand.Networking
             }
             State = OnlineProfileState.Confirmed;
             Error = OnlineProfileError.None;
-        }
-
-        private void Finish(CancellationTokenSource cts)
-        {
-            pending = null;
-            cts.Dispose();
         }
 
         private void Fail(OnlineProfileError error, bool profile)

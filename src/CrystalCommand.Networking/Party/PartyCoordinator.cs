@@ -16,8 +16,7 @@ namespace CrystalCommand.Networking
 
         private readonly IPartyService service;
         private readonly IdentityAdapter identity;
-        private CancellationTokenSource pending;
-        private long generation;
+        private readonly PendingRequest request = new PendingRequest();
         private PartyRoom room;
         private string inviteCode;
         private long roomOwner;
@@ -29,7 +28,7 @@ namespace CrystalCommand.Networking
             this.identity = identity;
         }
 
-        public bool IsBusy { get { return pending != null; } }
+        public bool IsBusy { get { return request.IsBusy; } }
         public PartyError Error { get; private set; }
         /// <summary>The signed-in account's owner id in rooms and matches; 0 when signed out.</summary>
         public long OwnOwner { get { return identity != null && identity.IsAuthenticated ? identity.Account.AccountId : 0L; } }
@@ -88,14 +87,7 @@ namespace CrystalCommand.Networking
         /// <summary>Drops the request in flight (its late answer is ignored); with <paramref name="leaveRoom"/> also leaves the room.</summary>
         public void Cancel(bool leaveRoom)
         {
-            if (pending != null)
-            {
-                generation++;
-                pending.Cancel();
-                pending.Dispose();
-                pending = null;
-                Error = PartyError.Canceled;
-            }
+            if (request.Cancel()) Error = PartyError.Canceled;
             if (leaveRoom && Room != null) _ = LeaveAsync();
         }
 
@@ -116,23 +108,19 @@ namespace CrystalCommand.Networking
             string session = identity != null ? identity.SessionToken : null;
             long owner = OwnOwner;
             if (session == null || owner == 0L) return await Refuse(PartyError.Authentication);
-            CancellationTokenSource cts = new CancellationTokenSource();
-            pending = cts;
-            long ticket = ++generation;
+            CancellationToken token = request.Begin(CancellationToken.None, out long ticket);
             PartyReply reply;
             try
             {
-                reply = await call(session, cts.Token);
+                reply = await call(session, token);
             }
             catch (Exception)
             {
-                if (ticket != generation) return false;
-                Finish(cts);
+                if (!request.End(ticket)) return false;
                 Error = PartyError.Transport;
                 return false;
             }
-            if (ticket != generation) return false;  // canceled meanwhile
-            Finish(cts);
+            if (!request.End(ticket)) return false;  // canceled meanwhile
             if (reply == null || reply.Protocol != Protocol || (reply.Error == null && reply.Room != null && !Readable(reply.Room)))
             {
                 Error = PartyError.Compatibility;
@@ -150,12 +138,6 @@ namespace CrystalCommand.Networking
             roomOwner = owner;
             Error = PartyError.None;
             return true;
-        }
-
-        private void Finish(CancellationTokenSource cts)
-        {
-            pending = null;
-            cts.Dispose();
         }
 
         private static bool Readable(PartyRoom value)

@@ -27,8 +27,7 @@ namespace CrystalCommand.Platform
     public sealed class IdentityAdapter
     {
         private readonly IIdentityService service;
-        private CancellationTokenSource pending;
-        private long generation;
+        private readonly PendingRequest request = new PendingRequest();
         private string session;
         private string[] recoveryCodes = Array.Empty<string>();
 
@@ -40,7 +39,7 @@ namespace CrystalCommand.Platform
         public IdentityStatus Status { get; private set; }
         public IdentityAccount Account { get; private set; }
         public bool IsAuthenticated { get { return Account != null && session != null; } }
-        public bool IsBusy { get { return pending != null; } }
+        public bool IsBusy { get { return request.IsBusy; } }
         public string SafeError { get; private set; } = string.Empty;
         /// <summary>The session token other online clients present for this account; null when signed out.</summary>
         public string SessionToken { get { return session; } }
@@ -108,11 +107,7 @@ namespace CrystalCommand.Platform
         /// <summary>Drops the request in flight; its late answer is ignored.</summary>
         public void Cancel()
         {
-            if (pending == null) return;
-            generation++;
-            pending.Cancel();
-            pending.Dispose();
-            pending = null;
+            if (!request.Cancel()) return;
             SafeError = string.Empty;
             Status = IsAuthenticated ? IdentityStatus.Authenticated : IdentityStatus.Canceled;
         }
@@ -139,23 +134,19 @@ namespace CrystalCommand.Platform
             }
             if (Status == IdentityStatus.ServiceClosed) return false;
             SafeError = string.Empty;
-            CancellationTokenSource cts = new CancellationTokenSource();
-            pending = cts;
-            long ticket = ++generation;
+            CancellationToken token = request.Begin(CancellationToken.None, out long ticket);
             IdentityReply reply;
             try
             {
-                reply = await call(cts.Token);
+                reply = await call(token);
             }
             catch (Exception)
             {
-                if (ticket != generation) return false;
-                Finish(cts);
+                if (!request.End(ticket)) return false;
                 SafeError = "The account service is unavailable. Try again.";
                 return false;
             }
-            if (ticket != generation) return false;  // canceled meanwhile
-            Finish(cts);
+            if (!request.End(ticket)) return false;  // canceled meanwhile
             if (reply == null)
             {
                 SafeError = "The account service is unavailable. Try again.";
@@ -168,12 +159,6 @@ namespace CrystalCommand.Platform
             }
             apply(reply);
             return true;
-        }
-
-        private void Finish(CancellationTokenSource cts)
-        {
-            pending = null;
-            cts.Dispose();
         }
 
         private void SignedIn(IdentityReply reply)
