@@ -15,8 +15,8 @@ namespace CrystalCommand.Servers
 {
     public sealed class MatchProfileServer
     {
-        public const int PageSize = 25;
-        public const int TopCount = 50;
+        private const int PageSize = OnlineProfileCoordinator.PageSize;
+        private const int TopCount = OnlineProfileCoordinator.TopCount;
         public const double MinEligibleSeconds = 120.0;
         private const int RecentKept = 10;
 
@@ -150,7 +150,7 @@ namespace CrystalCommand.Servers
             long totalXp = c != null ? c.TotalXp : 0L;
             return Json(200, new
             {
-                apiVersion = 1,
+                apiVersion = OnlineProfileCoordinator.ApiVersion,
                 username,
                 level = LocalProgress.LevelForXp(totalXp),
                 totalXp,
@@ -178,7 +178,7 @@ namespace CrystalCommand.Servers
             {
                 rows.Add(new { rank = i + 1, username = ranked[i].name, level = LocalProgress.LevelForXp(ranked[i].c.TotalXp), totalXp = ranked[i].c.TotalXp });
             }
-            return Json(200, new { apiVersion = 1, page, pageSize = PageSize, loadedCount = loaded, rows });
+            return Json(200, new { apiVersion = OnlineProfileCoordinator.ApiVersion, page, pageSize = PageSize, loadedCount = loaded, rows });
         }
 
         private static MatchHttpResponse Json(int status, object body)
