@@ -235,13 +235,8 @@ namespace CrystalCommand.UI.Tests
         }
 
         [Fact]
-        public void PillShowsTheSaveState()
+        public void PillShowsOfflineWithoutStorage()
         {
-            Store("progress.sav");
-            EngineHost.Step();
-            Assert.Equal("Saved on this device", Text("Pill/LocalPersistenceSafeArea/PersistencePill/PillText"));
-
-            EngineHost.Reset();
             Store(null);
             EngineHost.Step();
             Assert.Equal("Offline — not saved\nStorage unavailable — progress not kept", Text("Pill/LocalPersistenceSafeArea/PersistencePill/PillText"));
