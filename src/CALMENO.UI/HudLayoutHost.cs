@@ -123,6 +123,9 @@ namespace CrystalCommand.UI
                 UnitIconSet set = UnitIconSet.Load();
                 return set == null ? null : UnitIconKeys.Resolve(Faction.Player, id, set.Find);
             };
+            _production.SetEconomyView(_views);
+            _build.SetEconomyView(_views);
+            _minimap.SetEconomyView(_views);
             _production.Bind(_views, _trainView, unitId => RequestProduceUnit(_views.ActiveBuildingId, unitId),
                 (index, unitId) => RequestCancelProduction(_views.ActiveBuildingId, index, unitId));
             _production.BindBuildingActions(_views.SelectedOwnBuilding, key => _match.Sell(Me, key.Id), key => _match.Repair(Me, key.Id));
@@ -135,7 +138,14 @@ namespace CrystalCommand.UI
             _selectionPanel.Bind(() => _match.Project(LocalMatch.LocalTeam), _selection, (kind, payload) => _match.Command(Me, kind, payload));
             _selectionPanel.SetHostView(_views);
             _selectionPanel.OnRequestPossession = key => CenterOn(key);
-            _minimap.Bind(() => _match.Project(LocalMatch.LocalTeam));
+            _minimap.Bind(() =>
+            {
+                // The fog is painted when the minimap redraws, for the projection it draws.
+                ViewProjection view = _match.Project(LocalMatch.LocalTeam);
+                if (_fog.AppliedStamp != view.Stamp)
+                    _fog.Apply(48, 48, _match.VisibilityGrid(LocalMatch.LocalTeam, 48, 48), view.Stamp, LocalMatch.LocalTeam);
+                return view;
+            });
             _minimap.SetCameraAction(p => _views.Camera.CenterOn(p));
             _minimap.SetOrderAction(p => _match.Order(Me, _selection.SelectedUnits.Select(k => k.Id), p));
             _minimap.SetFogView(_fog);
@@ -145,8 +155,8 @@ namespace CrystalCommand.UI
             _score.SetScoreSource(ScoreRows);
             _blitz.Bind(() => _match.Kind == MatchKind.Blitz ? _match.BlitzRemaining : double.NaN, BlitzResult, RequestRestartMatch, ShowLobby);
             _sandbox.Bind(() => _match.Options, o => _match.SetOptions(o), () => _match.ResetScene(), ShowLobby);
-            _sandbox.SetCounts(() => _match.Entities.Count(e => e.Owner == Me && e.Kind == EntityKind.Unit),
-                () => _match.Entities.Count(e => e.Owner == Me && e.Kind == EntityKind.Building), LocalMatch.UnitLimit, LocalMatch.BuildingLimit);
+            _sandbox.SetCounts(() => _match.Count(Me, EntityKind.Unit), () => _match.Count(Me, EntityKind.Building),
+                LocalMatch.UnitLimit, LocalMatch.BuildingLimit);
             _sandbox.SetSpawnTools(() => FactionCatalog.DisplayName(Faction.Player, SpawnUnits[_spawnIndex], LocaleAdapter.CurrentLocale == UiLocale.Ro),
                 () => _spawnIndex = (_spawnIndex + 1) % SpawnUnits.Length, () => _spawnCount, () => _spawnCount = _spawnCount == 1 ? 5 : 1,
                 () => Spawn(Me), () => Spawn(LocalMatch.EnemyOwner));
@@ -257,12 +267,7 @@ namespace CrystalCommand.UI
             bool paused = (Mode == MatchKind.Sandbox || Mode == MatchKind.Training) && _settings.IsOpen;
             _settings.SetPaused(paused);
             if (!paused) _match.Advance(Time.deltaTime);
-
-            var economy = new SnapshotEconomyView(_match.Economy(Me));
-            _economy.Bind(economy);
-            _production.SetEconomyView(economy);
-            _build.SetEconomyView(economy);
-            _minimap.SetEconomyView(economy);
+            _economy.Bind(_views); // each frame: the pill shows a payment or refund at once (its own refresh waits 0.2 s)
             _views.FillTrainMenu(_trainView, _production.ActiveTab);
             _build.SetTopInset(_production.ContentTopInset);
             MatchEntity selected = _views.SelectedOwn();
@@ -274,10 +279,6 @@ namespace CrystalCommand.UI
                 var (cue, at) = _match.Alerts.Dequeue();
                 _alert.Show(LocaleBindings.CueAlertText(cue), at);
                 _minimap.ShowAlert(at);
-            }
-            if (_fog.AppliedStamp != _match.Stamp)
-            {
-                _fog.Apply(48, 48, _match.VisibilityGrid(LocalMatch.LocalTeam, 48, 48), _match.Stamp, LocalMatch.LocalTeam);
             }
             if (_placing != null)
             {
@@ -335,7 +336,7 @@ namespace CrystalCommand.UI
             if (_match.BuildState(Me, definitionId) == SafeRefusal.UpgradeLocked) return;
             _placing = definitionId;
             MatchEntity yard = _match.Entities.FirstOrDefault(e => e.Owner == Me && e.DefinitionId == "ConstructionYard");
-            int n = _match.Entities.Count(e => e.Owner == Me && e.Kind == EntityKind.Building);
+            int n = _match.Count(Me, EntityKind.Building);
             _placeAt = new WorldPosition((yard?.X ?? 160) + 30 * (n % 4 - 1), 0, (yard?.Z ?? 160) - 30 - 20 * (n / 4));
             _build.SetPlacementActive(definitionId);
         }

@@ -11,8 +11,8 @@ using UnityEngine.EventSystems;
 namespace CrystalCommand.UI
 {
     /// <summary>The view interfaces the HUD start fills from the running match (UiViewModels: "development hosts
-    /// provide implementations"): production queue, build menu, selection host, result, visible entities, UI capture.</summary>
-    public sealed class HudMatchViews : IHudProductionView, IHudBuildMenuView, IHudSelectionHostView, IMatchResultView,
+    /// provide implementations"): economy, production queue, build menu, selection host, result, visible entities, UI capture.</summary>
+    public sealed class HudMatchViews : IHudEconomyView, IHudProductionView, IHudBuildMenuView, IHudSelectionHostView, IMatchResultView,
         IVisibleEntityProvider, IUiCapture
     {
         private readonly Func<LocalMatch> _match;
@@ -29,8 +29,15 @@ namespace CrystalCommand.UI
         public bool IsHost { get; set; } = true;
         private LocalMatch M => _match();
 
-        // Production queue of the producer the open tab shows.
         public bool IsAvailable => M != null;
+
+        // Economy of the local player, read live (the panels pace their own refresh).
+        public double Credits => M.Player(LocalMatch.LocalOwner).Credits;
+        public double MaxStorage => M.MaxStorage(LocalMatch.LocalOwner);
+        public double EnergyProduced => M.EnergyProduced(LocalMatch.LocalOwner);
+        public double EnergyConsumed => M.EnergyConsumed(LocalMatch.LocalOwner);
+
+        // Production queue of the producer the open tab shows.
         public long ActiveBuildingId { get; private set; }
         public IReadOnlyList<IHudProductionItem> QueueItems => (M?.Get(ActiveBuildingId)?.Queue ?? new List<QueueItem>())
             .Select((q, i) => (IHudProductionItem)new Item(q, i + 1, M.LowPower(LocalMatch.LocalOwner))).ToList();

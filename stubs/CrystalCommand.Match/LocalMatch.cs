@@ -126,6 +126,9 @@ namespace CrystalCommand.Match
 
         public MatchEntity Get(long id) => entities.FirstOrDefault(e => e.Id == id);
 
+        /// <summary>How many units or buildings the owner has.</summary>
+        public int Count(long owner, EntityKind kind) => entities.Count(e => e.Owner == owner && e.Kind == kind);
+
         // ---- set-up ----
 
         private void Start()
@@ -235,7 +238,7 @@ namespace CrystalCommand.Match
             if (Outcome != null) return SafeRefusal.MatchAlreadyFinished;
             if (!BuildingDefinitions.TryGet(def, out BuildingDefinition bd)) return SafeRefusal.InvalidDefinition;
             if (!Holds(owner, "ConstructionYard") || !Unlocked(owner, bd.Prerequisites)) return SafeRefusal.UpgradeLocked;
-            if (entities.Count(e => e.Owner == owner && e.Kind == EntityKind.Building) >= BuildingLimit) return SafeRefusal.LimitReached;
+            if (Count(owner, EntityKind.Building) >= BuildingLimit) return SafeRefusal.LimitReached;
             return Options.FreeCredits || Player(owner).Credits >= bd.Cost ? SafeRefusal.None : SafeRefusal.InsufficientCredits;
         }
 
@@ -245,7 +248,7 @@ namespace CrystalCommand.Match
             if (Outcome != null) return SafeRefusal.MatchAlreadyFinished;
             if (!UnitDefinitions.TryGet(unitId, out UnitDefinition ud) || ud.Producer == null) return SafeRefusal.InvalidDefinition;
             if (!Holds(owner, ud.Producer) || !Unlocked(owner, ud.Prerequisites)) return SafeRefusal.UpgradeLocked;
-            if (entities.Count(e => e.Owner == owner && e.Kind == EntityKind.Unit) >= UnitLimit) return SafeRefusal.LimitReached;
+            if (Count(owner, EntityKind.Unit) >= UnitLimit) return SafeRefusal.LimitReached;
             return Options.FreeCredits || Player(owner).Credits >= ud.Cost ? SafeRefusal.None : SafeRefusal.InsufficientCredits;
         }
 
@@ -447,7 +450,7 @@ namespace CrystalCommand.Match
         public int Spawn(long owner, string unitId, int count, WorldPosition at)
         {
             int made = 0;
-            for (; made < count && UnitDefinitions.TryGet(unitId, out _) && entities.Count(e => e.Owner == owner && e.Kind == EntityKind.Unit) < UnitLimit; made++)
+            for (; made < count && UnitDefinitions.TryGet(unitId, out _) && Count(owner, EntityKind.Unit) < UnitLimit; made++)
                 Add(owner, unitId, Clamp(at.X + 6 * (made % 5)), Clamp(at.Z + 6 * (made / 5)));
             return made;
         }
@@ -520,7 +523,7 @@ namespace CrystalCommand.Match
                 if (item.Progress >= 1)
                 {
                     e.Queue.RemoveAt(0);
-                    int n = entities.Count(u => u.Owner == e.Owner && u.Kind == EntityKind.Unit);
+                    int n = Count(e.Owner, EntityKind.Unit);
                     Add(e.Owner, item.UnitId, Clamp(e.X + 14 + 5 * (n % 4)), Clamp(e.Z - 14 - 5 * (n / 4 % 4)));
                     if (e.Owner == LocalOwner) trainedInStep++;
                 }
@@ -686,11 +689,6 @@ namespace CrystalCommand.Match
             };
             return projection;
         }
-
-        public PlayerEconomySnapshot Economy(long owner) => Player(owner) == null ? null : new PlayerEconomySnapshot
-        {
-            Credits = Player(owner).Credits, MaxStorage = MaxStorage(owner), EnergyProduced = EnergyProduced(owner), EnergyConsumed = EnergyConsumed(owner),
-        };
 
         public TrainingSnapshot Training() => Kind != MatchKind.Training ? new TrainingSnapshot() : new TrainingSnapshot
         {
