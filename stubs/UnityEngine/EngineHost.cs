@@ -47,11 +47,9 @@ namespace UnityEngine
         {
             for (int i = 0; i < frames; i++)
             {
-                Time.frameCount++;
-                Time.unscaledDeltaTime = deltaTime;
-                Time.deltaTime = deltaTime * Time.timeScale;
+                Time.unscaledDeltaTime = Time.deltaTime = deltaTime;
                 Time.unscaledTime += deltaTime;
-                Time.time += Time.deltaTime;
+                Time.time += deltaTime;
                 Engine.Frame();
                 Array.Clear(Input.down, 0, Input.down.Length);
                 Array.Clear(Input.up, 0, Input.up.Length);
@@ -154,7 +152,6 @@ namespace UnityEngine
             PlayerPrefs.values.Clear();
             Application.openedUrls.Clear();
             Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
             Input.mousePosition = Vector3.zero;
             Array.Clear(Input.buttons, 0, Input.buttons.Length);
             pressed = hovered = null;
@@ -167,25 +164,23 @@ namespace UnityEngine
             int bestOrder = int.MinValue;
             foreach (GameObject root in Engine.Objects.ToArray())
                 if (root.transform.parent == null && root.activeInHierarchy)
-                    Hit(root.transform, point, 0, true, ref best, ref bestOrder);
+                    Hit(root.transform, point, 0, ref best, ref bestOrder);
             return best;
         }
 
-        private static void Hit(Transform t, Vector2 point, int sorting, bool raycasts, ref GameObject best, ref int bestOrder)
+        private static void Hit(Transform t, Vector2 point, int sorting, ref GameObject best, ref int bestOrder)
         {
             if (!t.gameObject.activeSelf) return;
             Canvas canvas = t.GetComponent<Canvas>();
-            if (canvas != null && canvas.enabled && (canvas.isRootCanvas || canvas.overrideSorting)) sorting = canvas.sortingOrder;
-            foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                if (g.enabled) raycasts = (g.ignoreParentGroups || raycasts) && g.blocksRaycasts;
+            if (canvas != null && canvas.enabled && canvas.isRootCanvas) sorting = canvas.sortingOrder;
             Graphic graphic = t.GetComponent<Graphic>();
-            if (raycasts && graphic != null && graphic.enabled && graphic.raycastTarget && t is RectTransform rt
+            if (graphic != null && graphic.enabled && graphic.raycastTarget && t is RectTransform rt
                 && rt.GetComponentInParent<Canvas>() != null && rt.ScreenRect().Contains(point) && sorting >= bestOrder)
             {
                 best = t.gameObject;
                 bestOrder = sorting;
             }
-            foreach (Transform c in t.children.ToArray()) Hit(c, point, sorting, raycasts, ref best, ref bestOrder);
+            foreach (Transform c in t.children.ToArray()) Hit(c, point, sorting, ref best, ref bestOrder);
         }
 
         private static PointerEventData Pointer(Vector2 position, int button) => new PointerEventData(EventSystem.current)

@@ -5,10 +5,10 @@ using System;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemSimulationSpace { Local = 0 }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5 }
+    public enum ParticleSystemNoiseQuality { Low = 0, High = 2 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
 
     public struct GradientColorKey
     {
@@ -45,7 +45,6 @@ namespace UnityEngine
             public float constantMax;
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
-            public float constant => constantMax;
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -74,13 +73,11 @@ namespace UnityEngine
 
         public class EmissionModule
         {
-            public bool enabled { get; set; } = true;
             public MinMaxCurve rateOverTime { get; set; } = new MinMaxCurve(10f);
         }
 
         public class ShapeModule
         {
-            public bool enabled { get; set; } = true;
             public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
             public Vector3 scale { get; set; } = Vector3.one;
         }
@@ -118,8 +115,7 @@ namespace UnityEngine
         private float emitStart, emitStop;
         private bool cleared = true;
 
-        public bool isPlaying { get; private set; }
-        public bool isEmitting { get; private set; }
+        private bool isEmitting;
 
         /// <summary>Live particles by count only: emission rate times time emitted, capped; after a stop they live out
         /// the longest start lifetime, then none are left.</summary>
@@ -136,16 +132,12 @@ namespace UnityEngine
             }
         }
 
-        public void Play() => Play(true);
-
         public void Play(bool withChildren)
         {
             if (!isEmitting) emitStart = Time.time;
-            isPlaying = isEmitting = true;
+            isEmitting = true;
             cleared = false;
         }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -154,7 +146,7 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear();
         }
 
-        public void Clear() { cleared = true; isPlaying = isEmitting; }
+        public void Clear() => cleared = true;
     }
 
     public class ParticleSystemRenderer : Component
@@ -168,5 +160,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }

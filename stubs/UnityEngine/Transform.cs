@@ -17,7 +17,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
 
         public virtual Vector3 position
         {
@@ -26,8 +25,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parentValue; set => SetParent(value); }
-        public Transform root { get { Transform t = this; while (t.parentValue != null) t = t.parentValue; return t; } }
-        public int childCount => children.Count;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -46,7 +43,6 @@ namespace UnityEngine
             if (wasActive != nowActive) Engine.Propagate(gameObject, nowActive);
         }
 
-        public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parentValue != null ? parentValue.children.IndexOf(this) : 0;
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
@@ -72,13 +68,6 @@ namespace UnityEngine
                 t = next;
             }
             return t;
-        }
-
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t.parentValue)
-                if (t == p) return true;
-            return false;
         }
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -140,27 +129,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            Vector2 parentSize = ParentSize();
-            Vector2 d = sizeDelta;
-            int i = (int)axis;
-            d[i] = size - parentSize[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = d;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(RectTransform.Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 aMin = anchorMin, aMax = anchorMax, d = sizeDelta, pos = anchoredPosition;
-            aMin[axis] = end ? 1f : 0f;
-            aMax[axis] = aMin[axis];
-            d[axis] = size;
-            pos[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
-            anchorMin = aMin; anchorMax = aMax; sizeDelta = d; anchoredPosition = pos;
-        }
-
         public void GetWorldCorners(Vector3[] corners)
         {
             Rect r = ScreenRect();
@@ -181,14 +149,12 @@ namespace UnityEngine
             }
         }
 
-        private Vector2 ParentSize() => parent is RectTransform p ? p.Size() : Vector2.zero;
-
         private Vector2 Size()
         {
             if (!(parent is RectTransform p))
             {
                 Canvas canvas = GetComponent<Canvas>();
-                if (canvas != null && !(canvas.renderMode == RenderMode.WorldSpace))
+                if (canvas != null)
                 {
                     float s = canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
                     return new Vector2(Screen.width / s, Screen.height / s);
@@ -220,9 +186,6 @@ namespace UnityEngine
             Vector2 pivotPos = anchorRefMin + Vector2.Scale(anchorRefMax - anchorRefMin, pivot) + anchoredPosition * s;
             return new Rect(pivotPos.x - pivot.x * size.x, pivotPos.y - pivot.y * size.y, size.x, size.y);
         }
-
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
     }
 
     public static class RectTransformUtility
@@ -236,11 +199,5 @@ namespace UnityEngine
             localPoint = (screenPoint - pivotPos) / s;
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
-            rect.ScreenRect().Contains(screenPoint);
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
-            RectangleContainsScreenPoint(rect, screenPoint);
     }
 }
