@@ -162,25 +162,26 @@ namespace UnityEngine
         {
             GameObject best = null;
             int bestOrder = int.MinValue;
-            foreach (GameObject root in Engine.Objects.ToArray())
+            foreach (GameObject root in Engine.Objects)
                 if (root.transform.parent == null && root.activeInHierarchy)
-                    Hit(root.transform, point, 0, ref best, ref bestOrder);
+                    Hit(root.transform, point, 0, false, ref best, ref bestOrder);
             return best;
         }
 
-        private static void Hit(Transform t, Vector2 point, int sorting, ref GameObject best, ref int bestOrder)
+        private static void Hit(Transform t, Vector2 point, int sorting, bool inCanvas, ref GameObject best, ref int bestOrder)
         {
             if (!t.gameObject.activeSelf) return;
             Canvas canvas = t.GetComponent<Canvas>();
+            inCanvas |= canvas != null;
             if (canvas != null && canvas.enabled && canvas.isRootCanvas) sorting = canvas.sortingOrder;
             Graphic graphic = t.GetComponent<Graphic>();
-            if (graphic != null && graphic.enabled && graphic.raycastTarget && t is RectTransform rt
-                && rt.GetComponentInParent<Canvas>() != null && rt.ScreenRect().Contains(point) && sorting >= bestOrder)
+            if (inCanvas && graphic != null && graphic.enabled && graphic.raycastTarget && t is RectTransform rt
+                && rt.ScreenRect().Contains(point) && sorting >= bestOrder)
             {
                 best = t.gameObject;
                 bestOrder = sorting;
             }
-            foreach (Transform c in t.children.ToArray()) Hit(c, point, sorting, ref best, ref bestOrder);
+            foreach (Transform c in t.children) Hit(c, point, sorting, inCanvas, ref best, ref bestOrder);
         }
 
         private static PointerEventData Pointer(Vector2 position, int button) => new PointerEventData(EventSystem.current)
