@@ -419,7 +419,7 @@ namespace CrystalCommand.UI
         {
             _rewarded = true;
             if (Mode == MatchKind.Sandbox || Mode == MatchKind.Training) return;
-            long xp = _match.ServerTime < MatchProfileServer.MinEligibleSeconds ? 0 : (_match.Outcome == "victory" ? 100 : 40) + 2 * Math.Min(30, (long)(_match.ServerTime / 60));
+            long xp = _match.ServerTime < LocalProgress.MinMatchSeconds ? 0 : LocalProgress.MatchXp(_match.Outcome == "victory", _match.ServerTime);
             if (xp > 0) _store.Award(xp);
             if (_partyMatch == null) return;
             long me = _partyRoom.OwnOwner;

@@ -21,5 +21,15 @@ namespace CrystalCommand.Core
             while (level < MaxLevel && XpForLevel(level + 1) <= xp) level++;
             return level;
         }
+
+        /// <summary>Seconds a versus match must last to give XP.</summary>
+        public const double MinMatchSeconds = 120.0;
+
+        /// <summary>XP a finished versus match gives: 100 for a win, 40 otherwise, plus 2 per full minute up to 30.</summary>
+        public static long MatchXp(bool won, double seconds)
+        {
+            long minutes = double.IsFinite(seconds) ? Math.Min(30L, (long)Math.Floor(Math.Max(0.0, seconds) / 60.0)) : 0L;
+            return (won ? 100L : 40L) + 2L * minutes;
+        }
     }
 }

@@ -17,7 +17,6 @@ namespace CrystalCommand.Servers
     {
         private const int PageSize = OnlineProfileCoordinator.PageSize;
         private const int TopCount = OnlineProfileCoordinator.TopCount;
-        public const double MinEligibleSeconds = 120.0;
         private const int RecentKept = 10;
 
         private sealed class Stats
@@ -89,10 +88,9 @@ namespace CrystalCommand.Servers
             {
                 if (!recorded.Add(match)) return;
                 bool known = mode == "pvp" || mode == "coop";
-                bool eligible = known && seconds >= MinEligibleSeconds && (mode == "coop" || (winners.Count > 0 && losers.Count > 0));
-                long minutes = double.IsFinite(seconds) ? Math.Min(30L, (long)Math.Floor(Math.Max(0.0, seconds) / 60.0)) : 0L;
-                foreach (long owner in winners) Credit(owner, match, mode, eligible, true, 100L + 2L * minutes);
-                foreach (long owner in losers) Credit(owner, match, mode, eligible, false, 40L + 2L * minutes);
+                bool eligible = known && seconds >= LocalProgress.MinMatchSeconds && (mode == "coop" || (winners.Count > 0 && losers.Count > 0));
+                foreach (long owner in winners) Credit(owner, match, mode, eligible, true, LocalProgress.MatchXp(true, seconds));
+                foreach (long owner in losers) Credit(owner, match, mode, eligible, false, LocalProgress.MatchXp(false, seconds));
             }
         }
 
