@@ -195,12 +195,33 @@ namespace CALMENO.UI.Tests
         }
 
         [Fact]
-        public void TableRowDataBind_ColoursTheRowItIsGiven()
+        public void TableRowDataBind_ChangesOnlyTheRowItIsGiven()
         {
-            string html = InputPage(t =>
-                t.TableRowDataBind += (s, e) => { if (e.Row.Cols["品名"].Text == "螺母") e.Row.BGColor = "#ff0000"; });
+            string html = InputPage(t => t.TableRowDataBind += (s, e) =>
+            {
+                if (e.Row.Cols["品名"].Text != "螺母") return;
+                e.Row.BGColor = "#ff0000";
+                e.Row.Cols["品名"].ReadOnly = true;
+            });
             Assert.Matches("id=\"tin__tr__4\"[^>]*bc=\"#ff0000\"[^>]*style=\"background-color:#ff0000;\"", html);
             Assert.DoesNotMatch("id=\"tin__tr__5\"[^>]*background-color", html);
+            Assert.Matches("value=\"螺母\"[^>]*readonly", html);
+            Assert.DoesNotMatch("value=\"(螺丝|垫片)\"[^>]*readonly", html);
+        }
+
+        [Fact]
+        public void TwoPartDataField_BindsAndRendersItsRows()
+        {
+            string html = PageHost.Render((page, form) =>
+            {
+                Table t = new Table { ID = "tl", TableLoadType = TableType.Page, PageSize = 10 };
+                form.Controls.Add(t);
+                t.ColumnsList.Add(Col("编号金额", "Code|Amount", TableColumnsType.None));
+                t.ColumnsList.Add(Col("编号", "Code", TableColumnsType.None));
+                t.DataSource = List(2);
+                t.DataBind();
+            });
+            Assert.Equal(new[] { "A001", "A002" }, Codes(html));
         }
 
         [Fact]
@@ -208,12 +229,14 @@ namespace CALMENO.UI.Tests
         {
             string html = InputPage(t =>
             {
-                t.ColumnsList.Add(Col("部门", "Name", TableColumnsType.Refer));
+                t.ColumnsList.Add(new TCols { ColumnsName = "部门", DataField = "Name", ColumnsType = TableColumnsType.Refer, NCheck = true, ShowNeedInput = true });
                 ((TCols)t.ColumnsList[2]).ColDataType = DataFieldType.Number;
                 ((TCols)t.ColumnsList[2]).ColDigits = 0;
             });
             Assert.Contains("<div class=\".t_reginfo\" style=\"color:red;\">" + new License().RegHtml + "</div>", html);
             Assert.DoesNotContain("R_ShowWindow", html);
+            // the required mark in both header rows, the fixed one and the one in the grid
+            Assert.Equal(2, Regex.Matches(html, "<span style=\"color:Red;\">\\*</span>").Count);
             Assert.Contains("value=\"12.5\"", html);
         }
     }

@@ -2284,7 +2284,7 @@ namespace CALMENO.UI
                     lb.ForeColor = Color.Red;
                     lb.Text = "*";
                     td.Controls.Add(lb);
-                    td1.Controls.Add(lb);
+                    td1.Controls.Add(new Label { ForeColor = Color.Red, Text = "*" });
                 }
 
                 if (!col.Visible)
@@ -2711,8 +2711,7 @@ namespace CALMENO.UI
             TCols[] arrCols = new TCols[_arrColumnsList.Count];
             for (int i = 0; i < _arrColumnsList.Count; i++)
             {
-                arrCols[i] = new TCols();
-                arrCols[i] = _arrColumnsList[i] as TCols;
+                arrCols[i] = (_arrColumnsList[i] as TCols).Copy();
                 arrCols[i].CellNumber = i + 1;
             }
             TableRow trData = new TableRow(arrCols, _iCurrentRow - 2);
@@ -3225,8 +3224,7 @@ namespace CALMENO.UI
             TCols[] arrCols = new TCols[_arrColumnsList.Count];
             for (int i = 0; i < _arrColumnsList.Count; i++)
             {
-                arrCols[i] = new TCols();
-                arrCols[i] = _arrColumnsList[i] as TCols;
+                arrCols[i] = (_arrColumnsList[i] as TCols).Copy();
                 arrCols[i].CellNumber = i + 1;
             }
 
@@ -3679,7 +3677,7 @@ namespace CALMENO.UI
                         }
                         else
                         {
-                            strFirstColumn1 = strDataFileds[2];
+                            strFirstColumn1 = strDataFileds[strDataFileds.Length - 1];
                         }
 
                         if (!_dtsource.Columns.Contains(strFirstColumn1))

@@ -466,6 +466,8 @@ namespace CALMENO.UI
 
         [Browsable(false)]
         public int CellNumber { get { return _iCellNumber; } set { _iCellNumber = value; } }
+        /// <summary>每行自己的列副本</summary>
+        internal TCols Copy() { return (TCols)MemberwiseClone(); }
         [Category("样式"), DefaultValue("bill_head"), Description("列头样式"), NotifyParentProperty(true)]
         public String ColHCss
         {
