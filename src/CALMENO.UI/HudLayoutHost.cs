@@ -100,22 +100,32 @@ namespace CrystalCommand.UI
             _views = new HudMatchViews(() => _match, _selection);
             _desktop = gameObject.AddComponent<DesktopActions>();
 
+            // Under the one HUD canvas a later panel draws and takes clicks over an earlier one: the panels are made in the
+            // order of the sorting order each gives a canvas of its own (none 0, HoverHint 8, SelectionPanel and Minimap 10,
+            // BaseAlertBanner 11, Sandbox 14, Score 20, SelectionBox 25, Settings 30, Party 35, PlacementConfirmBar,
+            // Profile and OnlineProgress 40, LocalPersistenceView 45, SignIn 50).
             _production = Panel<ProductionPanel>("ProductionPanel");
             _build = Panel<BuildPanel>("BuildPanel");
-            _placement = Panel<PlacementConfirmBar>("PlacementConfirmBar");
             _economy = Panel<EconomyHud>("EconomyHud");
-            _selectionPanel = Panel<SelectionPanel>("SelectionPanel");
-            _minimap = Panel<MinimapPanel>("MinimapPanel");
-            _score = Panel<ScorePanel>("ScorePanel");
             _blitz = Panel<BlitzPanel>("BlitzPanel");
-            _sandbox = Panel<SandboxPanel>("SandboxPanel");
             _training = Panel<TrainingPanel>("TrainingPanel");
             _result = Panel<MatchResult>("MatchResult");
-            _alert = Panel<BaseAlertBanner>("BaseAlertBanner");
-            _settings = Panel<SettingsPanel>("SettingsPanel");
             Panel<HoverHint>("HoverHint").Bind(_desktop, _views, _views.Camera, _views);
+            _selectionPanel = Panel<SelectionPanel>("SelectionPanel");
+            _minimap = Panel<MinimapPanel>("MinimapPanel");
+            _alert = Panel<BaseAlertBanner>("BaseAlertBanner");
+            _sandbox = Panel<SandboxPanel>("SandboxPanel");
+            _score = Panel<ScorePanel>("ScorePanel");
             Panel<SelectionBoxRenderer>("SelectionBoxRenderer").Bind(_desktop);
-            _storm = Panel<IonStormEffects>("IonStormEffects");
+            _settings = Panel<SettingsPanel>("SettingsPanel");
+            _party = Panel<PartyPanel>("PartyPanel");
+            _placement = Panel<PlacementConfirmBar>("PlacementConfirmBar");
+            _profile = Panel<ProfilePanel>("ProfilePanel");
+            _online = Panel<OnlineProgressPanel>("OnlineProgressPanel");
+            LocalPersistenceView savePill = Panel<LocalPersistenceView>("LocalPersistenceView");
+            _signIn = Panel<SignInPanel>("SignInPanel");
+            // The haze is a screen canvas of its own behind the HUD: its object stands outside the HUD canvas.
+            _storm = new GameObject("IonStormEffects").AddComponent<IonStormEffects>();
             _storm.Bind(cam);
 
             Func<string, string, Sprite> icons = (kind, id) =>
@@ -160,7 +170,7 @@ namespace CrystalCommand.UI
             _sandbox.SetSpawnTools(() => FactionCatalog.DisplayName(Faction.Player, SpawnUnits[_spawnIndex], LocaleAdapter.CurrentLocale == UiLocale.Ro),
                 () => _spawnIndex = (_spawnIndex + 1) % SpawnUnits.Length, () => _spawnCount, () => _spawnCount = _spawnCount == 1 ? 5 : 1,
                 () => Spawn(Me), () => Spawn(LocalMatch.EnemyOwner));
-            _training.Bind(() => _match.Training(), () => _match.Restart(), ShowLobby);
+            _training.Bind(() => _match.Training(), RequestRestartMatch, ShowLobby);
             _training.BindRetry(() => _match.RetryStep());
             _result.Bind(_views, RequestRestartMatch);
             _alert.SetJumpAction(p => _views.Camera.CenterOn(p));
@@ -182,14 +192,10 @@ namespace CrystalCommand.UI
             _partyRoom = new PartyCoordinator(PartyServer, _identity);
             _store = new LocalProgressStore(SavePath);
             _store.Load();
-            Panel<LocalPersistenceView>("LocalPersistenceView").Bind(() => _store.Status);
-            _profile = Panel<ProfilePanel>("ProfilePanel");
+            savePill.Bind(() => _store.Status);
             _profile.Bind(() => LocalPersistenceAdapter.ToProfileSnapshot(_store.Status, _store.Record, LocaleAdapter.CurrentLocale));
-            _online = Panel<OnlineProgressPanel>("OnlineProgressPanel");
             _online.Bind(ProfileServer.Connect(() => _identity.SessionToken));
-            _signIn = Panel<SignInPanel>("SignInPanel");
             _signIn.Bind(_identity);
-            _party = Panel<PartyPanel>("PartyPanel");
             _party.Bind(_partyRoom);
             _party.OnAccountRequested = _signIn.Show;
             _party.OnProfileRequested = _online.ShowProfile;
@@ -307,14 +313,15 @@ namespace CrystalCommand.UI
                 _match.Order(Me, _selection.SelectedUnits.Select(k => k.Id), ground);
         }
 
-        /// <summary>Hotkeys the player presses over the HUD.</summary>
+        /// <summary>Hotkeys the player presses over the HUD; the match HUD's act only while it shows. True when handled.</summary>
         public bool Hotkey(string key)
         {
+            if (key == "P") { _profile.Toggle(); return true; }
+            if (!_hudVisible) return false;
             switch (key)
             {
-                case "Tab": return _score.Toggle();
-                case "Escape": return _settings.Toggle();
-                case "P": return _profile.Toggle();
+                case "Tab": _score.Toggle(); return true;
+                case "Escape": _settings.Toggle(); return true;
                 case "R": return _selectionPanel.RequestAbility();
                 case "V": return _selectionPanel.RequestUnload();
                 case "I": return _selectionPanel.RequestFpsPossession();
@@ -410,7 +417,10 @@ namespace CrystalCommand.UI
             _partyMatch = match;
             _views.IsHost = _partyRoom.Room == null || _partyRoom.Room.HostOwner == _partyRoom.OwnOwner;
             _online.SetMatchContext(null);
-            StartMatch(new LocalMatch(match.Kind, match.Stamp.MatchUid));
+            // The match holds the room's players on their teams as this client sees them: its own team is the local one.
+            int mine = match.TeamFor(_partyRoom.OwnOwner);
+            StartMatch(new LocalMatch(match.Kind, match.Stamp.MatchUid, match.Players.OrderBy(p => p.Owner != _partyRoom.OwnOwner)
+                .Select(p => (p.Name, match.TeamFor(p.Owner) == mine ? LocalMatch.LocalTeam : 2)).ToList()));
         }
 
         /// <summary>A finished versus match gives XP: 100 for a win, 40 otherwise, plus 2 per full minute up to 30, when it

@@ -77,6 +77,7 @@ namespace CrystalCommand.Match
         private readonly List<MatchEntity> entities = new List<MatchEntity>();
         private readonly Dictionary<long, MatchPlayer> players = new Dictionary<long, MatchPlayer>();
         private readonly Dictionary<string, double> lastCue = new Dictionary<string, double>();
+        private readonly IReadOnlyList<(string Name, int Team)> roster;
         private List<MatchEntity> checkpoint;
         private double checkpointCredits;
         private long nextId;
@@ -84,10 +85,12 @@ namespace CrystalCommand.Match
         private int trainedInStep;
         private bool movedInStep;
 
-        public LocalMatch(MatchKind kind, long matchUid = 1)
+        /// <param name="roster">A private room's players (name, team), the local player first; none: the stand-in's own.</param>
+        public LocalMatch(MatchKind kind, long matchUid = 1, IReadOnlyList<(string Name, int Team)> roster = null)
         {
             Kind = kind;
             MatchUid = matchUid;
+            this.roster = roster;
             Start();
         }
 
@@ -180,8 +183,25 @@ namespace CrystalCommand.Match
                     Add(AllyOwner, "PowerPlant", 190, 640);
                 }
             }
+            if (roster != null) Seat();
             SaveCheckpoint();
             projection = null;
+        }
+
+        /// <summary>A room's match: the local player takes the local seat, each other player the enemy or ally base of their
+        /// team while it is free, else a seat of their own; a base no player takes stays the computer's.</summary>
+        private void Seat()
+        {
+            Player(LocalOwner).Name = roster[0].Name;
+            var taken = new HashSet<long> { LocalOwner };
+            long next = AllyOwner + 1;
+            foreach (var (name, team) in roster.Skip(1))
+            {
+                long seat = team == LocalTeam ? AllyOwner : EnemyOwner;
+                if (!taken.Add(seat)) seat = next++;
+                if (Player(seat) != null) Player(seat).Name = name;
+                else AddPlayer(seat, team, name, team == LocalTeam ? Faction.Player : Faction.Syndicate, 1500);
+            }
         }
 
         private void AddPlayer(long owner, int team, string name, Faction faction, double credits)

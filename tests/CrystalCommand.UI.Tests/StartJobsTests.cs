@@ -120,9 +120,11 @@ namespace CrystalCommand.UI.Tests
         {
             Start(MatchKind.Pvp);
             Assert.Equal("Requires Communications Center", Text("Card_Airfield/TextBlock/Price"));
+            Tap(760, 380); // a rifleman: the selection panel shows where the placement row lies
+            EngineHost.Step(20);
             Click("Card_CommunicationsCenter");
             Assert.True(Find("PlaceButton").GetComponent<Button>().interactable);
-            Click("PlaceButton");
+            Tap(678, 34); // on the Place button
             Assert.False(Shown("PlacementConfirmRow"));
             Assert.Contains(hud.Match.Entities, e => e.DefinitionId == "CommunicationsCenter" && !e.Built);
             EngineHost.Step(16, 1f);
@@ -218,7 +220,9 @@ namespace CrystalCommand.UI.Tests
             Assert.Equal("1500", Text("Row_0/Col_4"));
             Assert.Equal("—", Text("Row_1/Col_4"));
             Assert.NotEqual(Find("Row_0/Col_0").GetComponent<Text>().color, Find("Row_1/Col_0").GetComponent<Text>().color);
-            Assert.False(hud.Hotkey("Tab"));
+            Assert.True(hud.Hotkey("Tab"));
+            EngineHost.Step();
+            Assert.False(Shown("RowsContainer"));
         }
 
         [Fact]
@@ -261,11 +265,33 @@ namespace CrystalCommand.UI.Tests
             Tap(640, 500, 1);
             EngineHost.Step(20, 1f);
             Assert.Equal("Step 2 / 5", Text("TrainingCard/Progress"));
+            hud.Hotkey("Up");
+            hud.Hotkey("Up");
+            Tap(640, 540, 1); // the outpost
+            EngineHost.Step(60, 1f);
+            Place("Barracks", 30);
+            Click("Tab_Infantry");
+            Click("Card_Rifleman");
+            Click("Card_Rifleman");
+            EngineHost.Step(30, 1f);
+            Assert.Equal("Step 5 / 5", Text("TrainingCard/Progress"));
+            Drag(560, 300, 760, 560);
+            for (int i = 0; i < 6; i++) hud.Hotkey("Up");
+            Tap(640, 440, 1); // the enemy base
+            // the restart question stays open while the base falls; the final report's replay starts a clean run
+            Click("MenuBtn", 5);
+            Click("RestartBtn", 5);
+            EngineHost.Step(200, 1f);
+            Click("ReplayBtn", 2);
+            Assert.Equal("Step 1 / 5", Text("TrainingCard/Progress"));
+            Assert.False(Shown("ConfirmBox"));
+            Assert.True(Find("MenuBtn").GetComponent<Button>().interactable);
+            Assert.Equal(2, hud.Match.Attempt);
             Click("MenuBtn", 20);
             Click("RestartBtn", 20);
             Click("YesBtn", 20);
             Assert.Equal("Step 1 / 5", Text("TrainingCard/Progress"));
-            Assert.Equal(2, hud.Match.Attempt);
+            Assert.Equal(3, hud.Match.Attempt);
         }
 
         [Fact]
@@ -304,6 +330,7 @@ namespace CrystalCommand.UI.Tests
         public void AccountFromTheLobbyRegistersShowsTheCodesOnceAndSignsOut()
         {
             Lobby();
+            Assert.False(hud.Hotkey("Tab")); // the match HUD's keys rest in the lobby
             Register("vega");
             Assert.Equal("Account created successfully! Signed in as vega.", Text("IdentityStatus"));
             Assert.Matches("^[a-z2-9]{4}-[a-z2-9]{4}-[a-z2-9]{4}$", Text("RecoveryCodeGrid/Code8/Label"));
@@ -339,6 +366,9 @@ namespace CrystalCommand.UI.Tests
             Assert.Equal("PWR 110/90", Text("EconomyPill/Power"));
             friend.RefreshAsync().Wait();
             Assert.Equal(friend.Room.Descriptor.Stamp.MatchUid, hud.Match.MatchUid);
+            hud.Hotkey("Tab");
+            EngineHost.Step(20);
+            Assert.Equal(new[] { "vega", "T1", "rigel", "T2" }, new[] { "Row_0/Col_0", "Row_0/Col_1", "Row_1/Col_0", "Row_1/Col_1" }.Select(Text));
         }
 
         [Fact]
@@ -426,6 +456,9 @@ namespace CrystalCommand.UI.Tests
             Assert.False(Shown("IonStormEffects/[IonStormHaze]"));
             EngineHost.Step(185, 1f);
             Assert.True(Shown("[IonStormHaze]/Haze"));
+            var corners = new Vector3[4];
+            Find("[IonStormHaze]/Haze").GetComponent<RectTransform>().GetWorldCorners(corners);
+            Assert.Equal((0f, 0f, 1280f, 720f), (corners[0].x, corners[0].y, corners[2].x, corners[2].y));
             Assert.Equal("RADAR JAMMED — ION STORM", Text("RadarOffline/Text"));
             EngineHost.Step(60, 1f);
             Assert.False(Shown("RadarOffline"));
