@@ -20,7 +20,7 @@ namespace CALMENO.UI
             HtmlTable _table = new HtmlTable();
 
             HtmlGenericControl _div = new HtmlGenericControl();
-            return null;
+            return _div;
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -46,7 +46,7 @@ namespace CALMENO.UI
 			{
                 HtmlGenericControl _div = GetBillContentForTable();
              
-               // null本Div不显示
+               // 空Div，不显示内容
                 Controls.Add(_div);
 			}
             

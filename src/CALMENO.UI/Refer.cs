@@ -751,7 +751,7 @@ namespace CALMENO.UI
             {
                 try
                 {                
-                    hidden_ID.Value = value.ToString();
+                    hidden_ID.Value = value;
                 }
                 catch { }
             }
@@ -961,7 +961,8 @@ namespace CALMENO.UI
             {
                 this.txtName.CssClass = _strInputCssName;
             }
-            this.imgRefer.Attributes.Add("onclick", _strOnDbClick);
+            if (!_blnReadOnly)
+                this.imgRefer.Attributes.Add("onclick", _strOnDbClick);
             if (_strAlt != "")
             {
                 this.txtName.Attributes.Add("alt", _strAlt);

@@ -48,11 +48,12 @@ namespace CALMENO.UI.Tests
         public void Windows_HidesItsWindowAndMakesItDraggable()
         {
             string html = PageHost.Render((page, form) =>
-                form.Controls.Add(new Windows { ID = "w", WindowsID = "win1", DragControlID = "win1Title" }));
+                form.Controls.Add(new Windows { ID = "w", WindowsID = "win1", DragControlID = "win1Title", CloseControlID = "win1X" }));
             Assert.Contains("document.getElementById('win1').style.display='none';", html);
             Assert.Contains("_Win_Drag_w.onmousedown=function(){Windows_StartDrag(_Win_Drag_w,'win1');};", html);
             Assert.Contains("_Win_Drag_w.onmousemove=function(){Windows_Drag(_Win_Drag_w,'win1');};", html);
             Assert.Contains("<div id=\"win1BGDV\"", html);
+            Assert.Contains("_Win_Close_w.addEventListener('mousedown',function(){Windows_Close('win1');});", html);
         }
     }
 }

@@ -225,6 +225,48 @@ namespace CALMENO.UI.Tests
         }
 
         [Fact]
+        public void ListAndPhoneCells_ShowMarkupInTheDataAsText()
+        {
+            DataTable dt = List(1);
+            dt.Rows[0]["Code"] = "<b>A&B</b>";
+            string html = PageHost.Render((page, form) =>
+            {
+                Table list = new Table { ID = "tl", TableLoadType = TableType.Page };
+                Table phone = new Table { ID = "tp", TableLoadType = TableType.Page, DisplayPhone = true, DisplayFormat_Phone = "<i>$Code$</i>" };
+                form.Controls.Add(list);
+                form.Controls.Add(phone);
+                list.ColumnsList.Add(Col("编号", "Code", TableColumnsType.None));
+                phone.ColumnsList.Add(new TCols { ColumnsName = "编号", DataField = "Code", PhoneReturn = true });
+                list.DataSource = dt;
+                phone.DataSource = dt;
+                list.DataBind();
+                phone.DataBind();
+            });
+            Assert.Contains("class=\"t_i\">&lt;b&gt;A&amp;B&lt;/b&gt;</td>", html);
+            Assert.Contains("<i>&lt;b&gt;A&amp;B&lt;/b&gt;</i>", html);
+            Assert.Contains("编号=\"&lt;b>A&amp;B&lt;/b>\"", html);
+            Assert.DoesNotContain("<b>A", html);
+        }
+
+        [Fact]
+        public void TColsDesigner_ConvertsANameAndKeepsSumAndAverage()
+        {
+            TCols col = (TCols)System.ComponentModel.TypeDescriptor.GetConverter(typeof(TCols)).ConvertFrom("数量");
+            Assert.Equal("数量", col.ColumnsName);
+            col.SumCol = col.AvaCol = true;
+            System.ComponentModel.PropertyDescriptorCollection props = System.ComponentModel.TypeDescriptor.GetProperties(col);
+            Assert.True(props["SumCol"].ShouldSerializeValue(col));
+            Assert.True(props["AvaCol"].ShouldSerializeValue(col));
+        }
+
+        [Fact]
+        public void RoundPro_KeepsTheSignOfANegativeFraction()
+        {
+            Assert.Equal(-0.6m, new Table().RoundPro(-0.56m, 1));
+            Assert.Equal(-1.6m, new Table().RoundPro(-1.56m, 1));
+        }
+
+        [Fact]
         public void Unregistered_ShowsTheNoticeAndSkipsReferCellsAndFormatting()
         {
             string html = InputPage(t =>

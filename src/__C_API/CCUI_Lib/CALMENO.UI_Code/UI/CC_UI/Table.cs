@@ -462,6 +462,9 @@ namespace CALMENO.UI
                     xeln = xmldoc.CreateElement("ShowSelectAll");
                     xeln.InnerText = tc.ShowSelectAll.ToString();
                     xele.AppendChild(xeln);
+                    xeln = xmldoc.CreateElement("ImeMode");
+                    xeln.InnerText = tc.ImeMode.ToString();
+                    xele.AppendChild(xeln);
                     xeln = xmldoc.CreateElement("PhoneReturn");
                     xeln.InnerText = tc.PhoneReturn.ToString();
                     xele.AppendChild(xeln);
@@ -839,6 +842,11 @@ namespace CALMENO.UI
                 if (xn != null && xn.InnerText != "")
                 {
                     tc.ColumnsName = xn.InnerText;
+                }
+                xn = lstcols[i].SelectSingleNode("ColumnsKey");
+                if (xn != null && xn.InnerText != "")
+                {
+                    tc.ColumnsKey = xn.InnerText;
                 }
                 xn = lstcols[i].SelectSingleNode("ColumnsType");
                 if (xn != null && xn.InnerText != "")
@@ -2043,17 +2051,21 @@ namespace CALMENO.UI
         private void SetDefaultHeader(System.Web.UI.WebControls.Table _billtable, System.Web.UI.WebControls.Table _billhead)
         {
             System.Web.UI.WebControls.TableHeaderRow tmpRow = new System.Web.UI.WebControls.TableHeaderRow();
+            System.Web.UI.WebControls.TableHeaderRow tmpRow1 = new System.Web.UI.WebControls.TableHeaderRow();
 
             for (int j = 0; j < 5; j++)
             {
                 System.Web.UI.WebControls.TableHeaderCell tmpCell = new System.Web.UI.WebControls.TableHeaderCell();
+                System.Web.UI.WebControls.TableHeaderCell tmpCell1 = new System.Web.UI.WebControls.TableHeaderCell();
 
                 tmpCell.Text = "第" + j.ToString() + "列";
+                tmpCell1.Text = tmpCell.Text;
                 tmpRow.Cells.Add(tmpCell);
+                tmpRow1.Cells.Add(tmpCell1);
             }
 
             _billtable.Rows.Add(tmpRow);
-            _billhead.Rows.Add(tmpRow);
+            _billhead.Rows.Add(tmpRow1);
         }
         #endregion
 
@@ -2219,7 +2231,7 @@ namespace CALMENO.UI
                     string strColIndex = _strColTitle;
                     if (AllowSort && TableLoadType != TableType.Input && col.DataField != "" && _dtsource != null && _dtsource.Rows.Count > 0)
                     {
-                        strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort('" + ClientID + "','" + col.DataField + "'," + PageIndex.ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</font>";
+                        strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort('" + ClientID + "','" + col.DataField + "'," + PageIndex.ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
                         string[] strTmp = SortField.Trim().Split(' ');
                         if (strTmp.Length == 1)
                         {
@@ -2249,7 +2261,7 @@ namespace CALMENO.UI
                         //客户端
                         if (TableLoadType == TableType.Input)
                         {
-                            strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort_Client('" + ClientID + "'," + (iCol + 1).ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</font>";
+                            strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort_Client('" + ClientID + "'," + (iCol + 1).ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
 
                         }
                         else
@@ -3003,7 +3015,7 @@ namespace CALMENO.UI
                     {
                         tbTemp.ToolTip = _colvaluetitle;
                     }
-                    string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + strPrefixValue + "</span>";
+                    string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + HttpUtility.HtmlEncode(strPrefixValue) + "</span>";
                     if (_iCurrentRow == 2 && strPrefixValue == "" && col.PrefixField != "")
                     {
                         strPrefix = "<span t=\"1\"></span>";
@@ -3017,8 +3029,8 @@ namespace CALMENO.UI
                         trBarCell.Controls.Add(pt);
                     }
                     trBarCell.Controls.Add(tbTemp);
-                    string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + strSuffixValue + "</span>";
-                    if (_iCurrentRow == 2 && strPrefixValue == "" && col.SuffixField != "")
+                    string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + HttpUtility.HtmlEncode(strSuffixValue) + "</span>";
+                    if (_iCurrentRow == 2 && strSuffixValue == "" && col.SuffixField != "")
                     {
                         strSuffix = "<span t=\"2\"></span>";
                     }
@@ -3155,21 +3167,21 @@ namespace CALMENO.UI
                     {
                         strClassName += " t_C";
                     }
-                    string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + strPrefixValue + "</span>";
+                    string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + HttpUtility.HtmlEncode(strPrefixValue) + "</span>";
 
                     if (_iCurrentRow == 2 && strPrefixValue == "" && col.PrefixField != "")
                     {
                         strPrefix = "<span t=\"1\"></span>";
                     }
-                    string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + strSuffixValue + "</span>";
+                    string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + HttpUtility.HtmlEncode(strSuffixValue) + "</span>";
 
-                    if (_iCurrentRow == 2 && strPrefixValue == "" && col.SuffixField != "")
+                    if (_iCurrentRow == 2 && strSuffixValue == "" && col.SuffixField != "")
                     {
                         strSuffix = "<span t=\"2\"></span>";
                     }
                     if (_colvalue != "")
                     {
-                        trBarCell.Text = strPrefix + _colvalue + strSuffix;
+                        trBarCell.Text = strPrefix + HttpUtility.HtmlEncode(_colvalue) + strSuffix;
                     }
                     if (_colvaluetitle != "")
                     {
@@ -3374,30 +3386,30 @@ namespace CALMENO.UI
                     strD = strD.Replace("$NO.$", (_iCurrentRow - 2).ToString());
                 }
 
-                string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + strPrefixValue + "</span>";
+                string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + HttpUtility.HtmlEncode(strPrefixValue) + "</span>";
 
                 if (_iCurrentRow == 2 && strPrefixValue == "" && col.PrefixField != "")
                 {
                     strPrefix = "<span t=\"1\"></span>";
                 }
 
-                string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + strSuffixValue + "</span>";
+                string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + HttpUtility.HtmlEncode(strSuffixValue) + "</span>";
 
-                if (_iCurrentRow == 2 && strPrefixValue == "" && col.SuffixField != "")
+                if (_iCurrentRow == 2 && strSuffixValue == "" && col.SuffixField != "")
                 {
                     strSuffix = "<span t=\"2\"></span>";
                 }
                 //格式化处理显示结果
                 if (_colvalue != "")
                 {
-                    _colvalue = strPrefix + _colvalue + strSuffix;
+                    _colvalue = strPrefix + HttpUtility.HtmlEncode(_colvalue) + strSuffix;
                 }
 
                 //格式化手机返回结果
                 strD = strD.Replace("$" + col.DataField + "$", _colvalue);
                 if (trDataBindArgs.Row.Cell[j].PhoneReturn)
                 {
-                    trData.Attributes.Add(col.ColumnsName, _colvalue);
+                    trData.Attributes.Add(col.ColumnsName, HttpUtility.HtmlDecode(_colvalue));
                 }
 
             }
@@ -4006,7 +4018,7 @@ namespace CALMENO.UI
                     dblTemp = dblTemp + Convert.ToDecimal(System.Math.Pow(10, -1 * (intDot + 1)));
                 }
 
-                rng = Convert.ToDecimal(strTemp1) >= 0 ? Convert.ToDecimal(strTemp1) + dblTemp : Convert.ToDecimal(strTemp1) - dblTemp;
+                rng = dblValue >= 0 ? Convert.ToDecimal(strTemp1) + dblTemp : Convert.ToDecimal(strTemp1) - dblTemp;
                 rng = Math.Round(rng, intDot);
             }
 

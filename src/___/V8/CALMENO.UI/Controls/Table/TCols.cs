@@ -125,9 +125,9 @@ namespace CALMENO.UI
         /// </summary>
         [Bindable(true), Category("行为"), DefaultValue(""), Localizable(true), Description("清除参照内容之后要执行的代码")]
         public String ClearScript { get { return _strClearScript; } set { _strClearScript = value; } }
-        [Category("行为"), DefaultValue(true), Description("是否合计列")]
+        [Category("行为"), DefaultValue(false), Description("是否合计列")]
         public bool SumCol { get { return _blnSumCol; } set { _blnSumCol = value; } }
-        [Category("行为"), DefaultValue(true), Description("是否平均列")]
+        [Category("行为"), DefaultValue(false), Description("是否平均列")]
         public bool AvaCol { get { return _blnAvaCol; } set { _blnAvaCol = value; } }
         private String _strText = "";//文本
         private String _strOtherValue = "";//控件隐藏域内容
@@ -838,7 +838,8 @@ namespace CALMENO.UI
                 }
                 else
                 {
-                    return tcols.ColumnsName;
+                    tcols.ColumnsName = (String)value;
+                    return tcols;
                 }
             }
             return base.ConvertFrom(context, culture, value);
@@ -942,7 +943,7 @@ namespace CALMENO.UI
                 if (p.Form.Controls[i].GetType().Name == "ContextMenu")
                 {
                     count++;
-                    controlList = p.Form.Controls[i].GetType().Name + ",";
+                    controlList += p.Form.Controls[i].ID + ",";
                 }
             }
 
@@ -999,7 +1000,7 @@ namespace CALMENO.UI
                     _dicColumnsList = new System.Collections.Generic.Dictionary<string, TCols>();
                     for (int i = 0; i < this.Cell.Length; i++)
                     {
-                        _dicColumnsList.Add(this.Cell[i].ColumnsName.Trim(), this.Cell[i]);
+                        _dicColumnsList[this.Cell[i].ColumnsName.Trim()] = this.Cell[i];
                     }
                 }
                 return _dicColumnsList;

@@ -105,7 +105,7 @@ namespace CALMENO.UI
 				if(this._strCloseControlID!=null&&this._strCloseControlID!="")
 				{
 					js=js+"var _Win_Close_"+this.ClientID+"=document.getElementById('"+this._strCloseControlID+"');";
-					js=js+"_Win_Close_"+this.ClientID+".attachEvent('onmousedown',function(){Windows_Close('"+this._strWindowsID+"');});";
+					js=js+"_Win_Close_"+this.ClientID+".addEventListener('mousedown',function(){Windows_Close('"+this._strWindowsID+"');});";
 				}
 			}
 			js+="</script>";
