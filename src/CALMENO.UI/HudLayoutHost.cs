@@ -95,7 +95,7 @@ namespace CrystalCommand.UI
         {
             _match = new LocalMatch(Mode);
             HudCanvasUtil.EnsureCanvas(gameObject, out _);
-            if (EventSystem.current == null) new GameObject("EventSystem", typeof(EventSystem));
+            if (EventSystem.current == null) new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule));
             Camera cam = Camera.main ?? new GameObject("Main Camera", typeof(Camera)).GetComponent<Camera>();
             _views = new HudMatchViews(() => _match, _selection);
             _desktop = gameObject.AddComponent<DesktopActions>();

@@ -877,6 +877,12 @@ namespace CrystalCommand.UI
             if (revealFogBtnText != null) revealFogBtnText.font = labelFont;
             if (instantBtnText != null) instantBtnText.font = labelFont;
 
+            if (spawnTitleText != null) spawnTitleText.font = bodyFont;
+            if (spawnUnitText != null) spawnUnitText.font = labelFont;
+            if (spawnCountText != null) spawnCountText.font = labelFont;
+            if (spawnOwnText != null) spawnOwnText.font = labelFont;
+            if (spawnTargetText != null) spawnTargetText.font = labelFont;
+
             if (resetBtnText != null) resetBtnText.font = labelFont;
             if (leaveBtnText != null) leaveBtnText.font = labelFont;
 

@@ -648,7 +648,7 @@ namespace CrystalCommand.UI
             pendingConfirm = ConfirmAction.None;
 
             TrainingSnapshot snapshot = SafeGetSnapshot();
-            if (snapshot == null || !snapshot.Valid || snapshot.RunId != cachedRunId)
+            if (snapshot == null || !snapshot.Valid || snapshot.RunId != cachedRunId || snapshot.Attempt != cachedAttempt)
             {
                 // Stale session - ignore safely
                 ForceRefresh();

@@ -63,6 +63,7 @@ namespace CrystalCommand.Presentation
                 throw new ArgumentException("visibility grid does not match its size");
             if (FogTexture == null || FogTexture.width != width || FogTexture.height != height)
             {
+                if (FogTexture != null) UnityEngine.Object.Destroy(FogTexture);
                 FogTexture = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 FogTexture.filterMode = FilterMode.Bilinear;
                 FogTexture.wrapMode = TextureWrapMode.Clamp;

@@ -597,8 +597,8 @@ namespace CrystalCommand.UI
         {
             showMap = false;
             showOffline = false;
-            if (!_visible || proj == null) return;
-            bool stormActive = proj.Storm != null && proj.Storm.Active;
+            if (!_visible) return;
+            bool stormActive = proj != null && proj.Storm != null && proj.Storm.Active;
             if (stormActive != _stormJammed && _offlineText != null)
             {
                 _offlineText.text = stormActive
@@ -613,7 +613,7 @@ namespace CrystalCommand.UI
                 showOffline = true;
                 return;
             }
-            if (!TryLocalOwner(out long localOwner)) return;
+            if (proj == null || !TryLocalOwner(out long localOwner)) return;
 
             bool hasOperational = false;
             if (proj.Entities != null)

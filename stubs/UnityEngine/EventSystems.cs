@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine.EventSystems: UIBehaviour, EventSystem, pointer event data, the pointer
-// handler interfaces and EventTrigger). Events are delivered by EngineHost (click, press/release, drag, enter/exit).
+// Stand-in for the Unity engine (UnityEngine.EventSystems: UIBehaviour, EventSystem, its input module, pointer event
+// data, the pointer handler interfaces and EventTrigger). Events are delivered by EngineHost (click, press/release, drag, enter/exit).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -48,6 +48,8 @@ namespace UnityEngine.EventSystems
         /// <summary>True when the host's pointer is over an active raycast target of a screen-space canvas.</summary>
         public bool IsPointerOverGameObject() => UnityEngine.EngineHost.HitAt(Input.mousePosition) != null;
     }
+
+    public class StandaloneInputModule : UIBehaviour { }
 
     public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5 }
 

@@ -58,6 +58,20 @@ namespace CrystalCommand.UI.Tests
         }
 
         [Fact]
+        public void MinimapDropsTheStormStaticWhenNoProjectionComes()
+        {
+            var view = new CrystalCommand.Core.ViewProjection { Storm = new CrystalCommand.Core.StormSnapshot { Active = true } };
+            new GameObject("Minimap").AddComponent<MinimapPanel>().Bind(() => view);
+            bool jammed() => System.Linq.Enumerable.Any(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None),
+                t => t.name == "RadarStatic" && t.gameObject.activeInHierarchy);
+            EngineHost.Step(2);
+            Assert.True(jammed());
+            view = null;
+            EngineHost.Step(2, 1f);
+            Assert.False(jammed());
+        }
+
+        [Fact]
         public void UiScaleStepSavesAndRescalesEveryConstantPixelSizeCanvas()
         {
             EngineHost.SetScreen(3840, 2160);

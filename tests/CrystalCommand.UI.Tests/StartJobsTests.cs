@@ -91,6 +91,7 @@ namespace CrystalCommand.UI.Tests
         public void ProductionTrainsFromTheCardQueuesWithGrowingProgressCancelsWithRefundAndSellsTheSelectedBuilding()
         {
             Start(MatchKind.Pvp);
+            Assert.NotNull(UnityEngine.EventSystems.EventSystem.current.GetComponent<UnityEngine.EventSystems.StandaloneInputModule>());
             Click("Tab_Infantry");
             Click("Card_Rifleman");
             Click("Card_Rifleman", 60);
@@ -157,6 +158,13 @@ namespace CrystalCommand.UI.Tests
             EngineHost.Step(20);
             Assert.Equal("SUPPORT\n[R]", Text("AbilityButton/Text"));
             Assert.True(Shown("FpsButton"));
+            var ability = new Vector3[4];
+            var fps = new Vector3[4];
+            Find("AbilityButton").GetComponent<RectTransform>().GetWorldCorners(ability);
+            Find("FpsButton").GetComponent<RectTransform>().GetWorldCorners(fps);
+            Assert.True(fps[2].x <= ability[0].x, "the FPS button stands left of the ability button");
+            Click("CloseButton", 20);
+            Assert.False(hud.Hotkey("I")); // nothing selected: no possession
             Drag(740, 350, 800, 400);
             Assert.StartsWith("Selected: 3\n3× Rifleman", Text("SelectionPanelRoot/InfoText"));
             Click("AbilityButton", 20);

@@ -36,7 +36,8 @@ namespace CrystalCommand.UI
                     return Rect.zero;
                 }
 
-                return new Rect(_boxRect.anchoredPosition, _boxRect.sizeDelta);
+                float scale = _canvas != null && _canvas.scaleFactor > 0f ? _canvas.scaleFactor : 1f;
+                return new Rect(_boxRect.anchoredPosition * scale, _boxRect.sizeDelta * scale);
             }
         }
 

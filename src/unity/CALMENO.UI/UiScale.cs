@@ -43,8 +43,8 @@ namespace CrystalCommand.UI
         public static void SetUser(float value)
         {
             float clamped = Clamp(value);
+            if (Mathf.Approximately(clamped, User)) return;
             loaded = true;
-            if (Mathf.Approximately(clamped, user)) return;
             user = clamped;
             try
             {

@@ -121,6 +121,7 @@ namespace CrystalCommand.UI
             xRect.offsetMax = Vector2.zero;
             var xText = xGo.GetComponent<Text>();
             xText.text = "x";
+            xText.font = labelFont;
             xText.fontSize = 12;
             xText.fontStyle = FontStyle.Bold;
             xText.alignment = TextAnchor.MiddleCenter;

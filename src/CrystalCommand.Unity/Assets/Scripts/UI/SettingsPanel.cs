@@ -831,6 +831,7 @@ namespace CrystalCommand.UI
 
             ApplyFonts();
             UpdateLauncherVisibility();
+            UpdateLeaveButtonVisibility();
             UpdateTouchLayoutSizes();
             RebuildAudioRows();
             UpdatePanelDimensions();

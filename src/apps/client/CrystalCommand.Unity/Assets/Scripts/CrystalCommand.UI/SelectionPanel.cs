@@ -738,6 +738,7 @@ namespace CrystalCommand.UI
 
         private void RecomputePanelContent()
         {
+            _visibleOwnUnitKeys.Clear();
             if (!_visible || (_touch && _buildModeActive) || _view == null || _selection == null)
             {
                 SetPanelActive(false);
@@ -1308,7 +1309,7 @@ namespace CrystalCommand.UI
                 _abilityButtonRect.sizeDelta = new Vector2(abilityWidth, 44f);
                 _abilityButtonRect.anchoredPosition = narrow
                     ? new Vector2(-8f - unloadToolbarWidth, 8f)
-                    : new Vector2(-(closeWidth + supportToolbarWidth), 0f);
+                    : new Vector2(-(closeWidth + unloadToolbarWidth + decoyButtonWidth), 0f);
 
                 string supportSignature = (_touch ? "icon:" : truckLabel + "\n[R]") + (_supplyDeployed ? "+on" : string.Empty);
                 if (_cachedTruckLabel != supportSignature || _cachedAbilityMode != AbilityButtonMode.None)
@@ -1347,7 +1348,7 @@ namespace CrystalCommand.UI
                     _abilityButtonRect.sizeDelta = new Vector2(abilityWidth, hBtn);
                     _abilityButtonRect.anchoredPosition = narrow
                         ? new Vector2(showUnload ? -58f : -8f, 8f)
-                        : new Vector2(-(closeWidth + supportToolbarWidth), 0f);
+                        : new Vector2(-(closeWidth + unloadToolbarWidth + decoyButtonWidth), 0f);
 
                     AbilityButtonMode targetMode;
                     int secondsVal = 0;
