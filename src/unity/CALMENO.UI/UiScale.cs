@@ -44,7 +44,6 @@ namespace CrystalCommand.UI
         {
             float clamped = Clamp(value);
             if (Mathf.Approximately(clamped, User)) return;
-            loaded = true;
             user = clamped;
             try
             {

@@ -3015,7 +3015,7 @@ namespace CALMENO.UI
                     {
                         tbTemp.ToolTip = _colvaluetitle;
                     }
-                    string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + HttpUtility.HtmlEncode(strPrefixValue) + "</span>";
+                    string strPrefix = strPrefixValue == "" ? "" : "<span t=\"1\">" + strPrefixValue + "</span>";
                     if (_iCurrentRow == 2 && strPrefixValue == "" && col.PrefixField != "")
                     {
                         strPrefix = "<span t=\"1\"></span>";
@@ -3029,7 +3029,7 @@ namespace CALMENO.UI
                         trBarCell.Controls.Add(pt);
                     }
                     trBarCell.Controls.Add(tbTemp);
-                    string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + HttpUtility.HtmlEncode(strSuffixValue) + "</span>";
+                    string strSuffix = strSuffixValue == "" ? "" : "<span t=\"2\">" + strSuffixValue + "</span>";
                     if (_iCurrentRow == 2 && strSuffixValue == "" && col.SuffixField != "")
                     {
                         strSuffix = "<span t=\"2\"></span>";
