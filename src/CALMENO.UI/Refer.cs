@@ -48,8 +48,8 @@ namespace CALMENO.UI
         private string _strScript = "";
         private string _strClearScript = "";
 
-        private Unit _intPopWidth = 400;
-        private Unit _intPopHeight = 400;
+        private Unit _unPopWidth = 400;
+        private Unit _unPopHeight = 400;
         private string _strAlt = "";
 
         private string _strReferImagePath = "";
@@ -336,11 +336,11 @@ namespace CALMENO.UI
         {
             get
             {
-                return _intPopWidth;
+                return _unPopWidth;
             }
             set
             {
-                _intPopWidth = value;
+                _unPopWidth = value;
             }
         }
         /// <summary>
@@ -355,11 +355,11 @@ namespace CALMENO.UI
         {
             get
             {
-                return _intPopHeight;
+                return _unPopHeight;
             }
             set
             {
-                _intPopHeight = value;
+                _unPopHeight = value;
             }
         }
         /// <summary>
@@ -809,14 +809,14 @@ namespace CALMENO.UI
         [AjaxMethod(HttpSessionStateRequirement.Read)] 
         public string ReferAjaxGetName(string strCode,string strOther,bool IsNotEnd, string ClassName)
         {
-            Assembly ass = Assembly.Load("BLL");
-            Type _Type = ass.GetType("BLL."+ClassName);
-            if (_Type == null || _Type.IsAbstract || !typeof(IReferAjaxGetName).IsAssignableFrom(_Type))
+            Assembly bll = Assembly.Load("BLL");
+            Type bllType = bll.GetType("BLL."+ClassName);
+            if (bllType == null || bllType.IsAbstract || !typeof(IReferAjaxGetName).IsAssignableFrom(bllType))
             {
                 throw new ArgumentException("ClassName");
             }
-            IReferAjaxGetName _obj = (IReferAjaxGetName)Activator.CreateInstance(_Type);
-            return _obj.ReferAjaxGetName(strCode, strOther, IsNotEnd);
+            IReferAjaxGetName bllInstance = (IReferAjaxGetName)Activator.CreateInstance(bllType);
+            return bllInstance.ReferAjaxGetName(strCode, strOther, IsNotEnd);
         }
 
         /// <summary>
@@ -862,12 +862,12 @@ namespace CALMENO.UI
             if (!this.DesignMode) Ajax.Utility.RegisterTypeForAjax(typeof(Refer));
 
             string _strOnDbClick = _strOnDblClick;
-            string _blnBool = this.ShowWindowToParent ? "true" : "false";
+            string toParent = this.ShowWindowToParent ? "true" : "false";
             if (!_license.Registered) 
             {
                 _strScript = "";
             }
-            _strOnDbClick = _strOnDbClick+" return R_ShowWindow('" + this.ClientID + "','" + _strPath + "','"+_blnIsNotEnd.ToString().ToLower()+"','" + PopWidth.ToString() + "','" + PopHeight.ToString() + "','" + _strScript + "'," + _blnBool + ",'" + CurrentFrameID + "')";
+            _strOnDbClick = _strOnDbClick+" return R_ShowWindow('" + this.ClientID + "','" + _strPath + "','"+_blnIsNotEnd.ToString().ToLower()+"','" + PopWidth.ToString() + "','" + PopHeight.ToString() + "','" + _strScript + "'," + toParent + ",'" + CurrentFrameID + "')";
             if (_blnReadOnly)
             {
                 txtName.Attributes.Add("readonly", "readonly");
