@@ -346,7 +346,7 @@ namespace CrystalCommand.UI
             _scrollRect.horizontal = false;
             _scrollRect.vertical = true;
             _scrollRect.movementType = ScrollRect.MovementType.Clamped;
-            _scrollRect.scrollSensitivity = 48f;
+            _scrollRect.scrollSensitivity = HudSidebarLayout.ScrollWheelStep;
 
             GameObject viewportObj = new GameObject("Viewport", typeof(RectTransform), typeof(RectMask2D), typeof(Image));
             viewportObj.transform.SetParent(scrollObj.transform, false);

@@ -277,7 +277,7 @@ namespace CrystalCommand.UI
         public void UpdateVisuals(IHudBuildEntry entry, bool isSelected, Sprite icon, string fallbackAbbr, string prereqNames, float currentCredits, UiLocale? locale = null)
         {
             UiLocale activeLocale = locale ?? LocaleAdapter.CurrentLocale;
-            long creditsFloor = currentCredits >= 0f ? (long)Math.Floor((double)currentCredits) : -1L;
+            long creditsFloor = currentCredits >= 0f ? (long)Math.Floor(currentCredits) : -1L;
             bool identical = _hasAppliedVisuals
                 && entry.State == _lastState
                 && entry.Cost == _lastCost
