@@ -146,7 +146,7 @@ namespace CrystalCommand.UI
         public static bool HasValidProgress(ProfileDisplaySnapshot s)
         {
             if (s == null || s.IsTrusted) return false;
-            if (s.Level < 1 || s.Level > 100) return false;
+            if (s.Level < 1 || s.Level > LocalProgress.MaxLevel) return false;
             if (double.IsNaN(s.Xp) || double.IsInfinity(s.Xp) || s.Xp < 0 || s.Xp > 9.007199254740991E+15) return false; // exact double integer range (2^53-1)
             long xpLong = (long)Math.Floor(s.Xp);
             try
@@ -301,7 +301,7 @@ namespace CrystalCommand.UI
                 long xpLong = (long)Math.Floor(snap.Xp);
                 SetTextSafe(_xpText, LocaleBindings.Format("profileXp", loc, xpLong));
 
-                if (snap.Level >= 100)
+                if (snap.Level >= LocalProgress.MaxLevel)
                 {
                     SetTextSafe(_progressText, LocaleBindings.Text("profileMaxLevel", loc));
                     if (_barFillImage != null) _barFillImage.fillAmount = 1f;
