@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace CrystalCommand.UI
 {
     /// <summary>
-    /// 上部の経済 HUD（FR-020）。所持 Credits・保管上限・電力収支を読み取り専用で表示する。
+    /// 上部の経済 HUD。所持 Credits・保管上限・電力収支を読み取り専用で表示する。
     /// 値は <see cref="IHudEconomyView"/> から得、シム状態を直接読んだり可変にしたりしない。
     /// 窓幅・言語が変わったときだけ寸法と文言を更新する。
     /// </summary>
