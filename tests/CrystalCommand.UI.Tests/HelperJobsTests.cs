@@ -45,19 +45,19 @@ namespace CrystalCommand.UI.Tests
         public void PowerShakesRedOnlyInADeficitAndCreditsShowThousands()
         {
             var economy = new Economy { Credits = 12345.9, EnergyProduced = 40, EnergyConsumed = 60 };
-            var deficit = SliceHudPresenter.FormatPower(economy, 0f);
+            var deficit = HudPresenter.FormatPower(economy, 0f);
             economy.EnergyProduced = 60;
-            var even = SliceHudPresenter.FormatPower(economy, 0f);
+            var even = HudPresenter.FormatPower(economy, 0f);
 
             Assert.Equal("⚡ 40/60", deficit.Text);
             Assert.True(deficit.Shaking);
             Assert.True(deficit.TextColor.r > deficit.TextColor.g);
             Assert.Equal("⚡ 60/60", even.Text);
             Assert.False(even.Shaking);
-            Assert.Equal("$ 12,345", SliceHudPresenter.FormatCredits(economy));
+            Assert.Equal("$ 12,345", HudPresenter.FormatCredits(economy));
             economy.IsAvailable = false;
-            Assert.Equal("⚡ -", SliceHudPresenter.FormatPower(economy, 0f).Text);
-            Assert.Equal("$ -", SliceHudPresenter.FormatCredits(economy));
+            Assert.Equal("⚡ -", HudPresenter.FormatPower(economy, 0f).Text);
+            Assert.Equal("$ -", HudPresenter.FormatCredits(economy));
         }
 
         [Fact]

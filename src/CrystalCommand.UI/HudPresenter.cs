@@ -8,7 +8,7 @@ namespace CrystalCommand.UI
     /// <summary>
     /// Headless presenter for HUD strings and states.
     /// </summary>
-    public sealed class SliceHudPresenter
+    public sealed class HudPresenter
     {
         public static (string Text, Color TextColor, bool Shaking) FormatPower(IHudEconomyView view, float pulseTime)
         {
