@@ -4,12 +4,12 @@ using CrystalCommand.Core;
 namespace CrystalCommand.UI
 {
     /// <summary>
-    /// 経済 HUD の表示整形（FR-020）。Unity に依存しない純粋ロジック。
+    /// 経済 HUD の表示整形。Unity に依存しない純粋ロジック。
     /// 値が無いときは落ちずにプレースホルダーを返す。
     /// </summary>
     public static class HudEconomyFormat
     {
-        /// <summary>所持 Credits の表示。値が無いときはプレースホルダー（FR-020 欠落明示）。</summary>
+        /// <summary>所持 Credits の表示。値が無いときはプレースホルダー（欠落明示）。</summary>
         public static string Credits(IHudEconomyView view)
         {
             if (view == null) return "$ -";

@@ -7,7 +7,7 @@ using CrystalCommand.Presentation;
 namespace CrystalCommand.UI
 {
     /// <summary>
-    /// C-4 (§5, T-09) Ion Storm atmosphere — restrained, comfort-first:
+    /// Ion Storm atmosphere — restrained, comfort-first:
     ///  * capped mote particles (70 on low tier, 180 otherwise), local space, NO emission burst on trigger (opening only fades in);
     ///  * echo-green ambient haze via a scene-unscaled HUD overlay, alpha ≤ 0.09;
     ///  * fade in/out 1.5 s; zero gameplay/economy/decision coupling;
@@ -21,7 +21,7 @@ namespace CrystalCommand.UI
         private static readonly Color HazeColor = new Color(0.35f, 1f, 0.62f, 1f); // echo green #59FF9E
         private const float FadeSeconds = 1.5f;
         private const float HazeAlphaMin = 0.050f;
-        private const float HazeAlphaMax = 0.085f; // ≤ 0.09 cap, §5/T-09
+        private const float HazeAlphaMax = 0.085f; // ≤ 0.09 cap
 
         private Camera _camera;
         private GameObject _motesGo;
@@ -135,7 +135,7 @@ namespace CrystalCommand.UI
             var main = _motes.main;
             main.loop = true;
             main.playOnAwake = false;
-            main.simulationSpace = ParticleSystemSimulationSpace.Local; // local space: follows camera (C-4)
+            main.simulationSpace = ParticleSystemSimulationSpace.Local; // local space: follows camera
             main.startLifetime = new ParticleSystem.MinMaxCurve(2.5f, 4.5f);
             main.startSpeed = new ParticleSystem.MinMaxCurve(0f, 0.2f); // drift dominated by velocity-over-lifetime
             main.startSize = new ParticleSystem.MinMaxCurve(0.05f, 0.16f);

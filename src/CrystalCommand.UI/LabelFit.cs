@@ -5,7 +5,7 @@ using UnityEngine.UI;
 namespace CrystalCommand.UI
 {
     /// <summary>
-    /// 呼称・状態語の表示収容（WO-UI-D7）。
+    /// 呼称・状態語の表示収容。
     /// 文字列が設計幅を超えても枠を押し広げず、測れるときは幅で、測れないときは文字数で末尾を省略する。
     /// </summary>
     public static class LabelFit
@@ -90,7 +90,7 @@ namespace CrystalCommand.UI
         }
 
         /// <summary>
-        /// Text をベストフィットで枠内に収める（WO-UI-D7）。
+        /// Text をベストフィットで枠内に収める。
         /// 最小サイズは 8 以上、はみ出しは折り返し・切り捨てにする。
         /// </summary>
         public static void ConfigureBestFit(Text label, int minSize, int maxSize)
