@@ -52,7 +52,7 @@ namespace CrystalCommand.UI
 
         public static float SandboxLauncherTop(float safeWidth)
         {
-            return safeWidth < 640f ? 112f : PlacementButtonSpacing;
+            return safeWidth < 640f ? 112f : 12f;
         }
 
         /// <summary>
@@ -61,12 +61,12 @@ namespace CrystalCommand.UI
         /// </summary>
         public static Rect ResourceBounds(float safeWidth)
         {
-            return new Rect(8f, ContextCellWidth, Mathf.Max(0f, safeWidth - HudSidebarLayout.SidebarWidth(true) - 24f), PlacementButtonHeight);
+            return new Rect(8f, 56f, Mathf.Max(0f, safeWidth - HudSidebarLayout.SidebarWidth(true) - 24f), 52f);
         }
 
         public static Rect StatusBounds(float safeWidth)
         {
-            return new Rect(8f, PlacementButtonSpacing, Mathf.Max(0f, safeWidth - HudSidebarLayout.SidebarWidth(true) - 76f), 36f);
+            return new Rect(8f, 12f, Mathf.Max(0f, safeWidth - HudSidebarLayout.SidebarWidth(true) - 76f), 36f);
         }
 
         public static Rect CalculateContextBarGeometry(
@@ -130,7 +130,7 @@ namespace CrystalCommand.UI
             }
 
             float availableHeight = safeHeight - CommandTop(safeWidth) - bottom;
-            int maxVisibleRows = Mathf.Max(1, Mathf.FloorToInt((availableHeight + CameraSpacing) / ContextBarHeight));
+            int maxVisibleRows = Mathf.Max(1, Mathf.FloorToInt((availableHeight + CameraSpacing) / (CameraCell + CameraSpacing)));
             int rows = Mathf.Min(maxVisibleRows, Mathf.Max(1, count));
             int columns = count > 0 ? Mathf.CeilToInt(count / (float)rows) : 0;
             if (columns > 0)
