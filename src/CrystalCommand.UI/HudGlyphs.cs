@@ -49,13 +49,13 @@ namespace CrystalCommand.UI
             GameObject bar = new GameObject("Bar", typeof(RectTransform), typeof(Image));
             bar.transform.SetParent(root, false);
             RectTransform rect = (RectTransform)bar.transform;
-            Vector2 from2 = (from - new Vector2(0.5f, 0.5f)) * size;
-            Vector2 to2 = (to - new Vector2(0.5f, 0.5f)) * size;
-            Vector2 delta = to2 - from2;
+            Vector2 fromPos = (from - new Vector2(0.5f, 0.5f)) * size;
+            Vector2 toPos = (to - new Vector2(0.5f, 0.5f)) * size;
+            Vector2 delta = toPos - fromPos;
             rect.pivot = new Vector2(0.5f, 0.5f);
             rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
             rect.sizeDelta = new Vector2(delta.magnitude + thickness * 0.5f, thickness);
-            rect.anchoredPosition = (from2 + to2) * 0.5f;
+            rect.anchoredPosition = (fromPos + toPos) * 0.5f;
             rect.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg);
             Image img = bar.GetComponent<Image>();
             img.color = color;
