@@ -31,10 +31,10 @@ namespace CrystalCommand.UI
         public static void OpenHelp() => OpenUrl(HelpUrl);
 
         /// <summary>Opens the contact form as feedback, with the version/platform query attached.</summary>
-        public static void OpenFeedback() => OpenUrl("https://www.game-studio.example/contact/?type=feedback&" + BuildQuery());
+        public static void OpenFeedback() => OpenUrl(FeedbackUrl + "?type=feedback&" + BuildQuery());
 
         /// <summary>Opens the contact form as a bug report, with the version/platform query attached.</summary>
-        public static void OpenBugReport() => OpenUrl("https://www.game-studio.example/contact/?type=bug&" + BuildQuery());
+        public static void OpenBugReport() => OpenUrl(FeedbackUrl + "?type=bug&" + BuildQuery());
 
         /// <summary>The version/platform query the contact form reads, already URL-encoded.</summary>
         public static string BuildQuery()
