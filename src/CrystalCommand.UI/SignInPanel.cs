@@ -81,7 +81,7 @@ namespace CrystalCommand.UI
             public MenuKit.FontRole Role;
         }
 
-        public bool IsOpen { get { return visible && !disposed; } }  // INV-19
+        public bool IsOpen { get { return visible && !disposed; } }
 
         public void Bind(IdentityAdapter identity)
         {
@@ -111,7 +111,7 @@ namespace CrystalCommand.UI
         public void Hide()
         {
             if (disposed) return;
-            uiGeneration++;          // INV-20
+            uiGeneration++;
             visible = false;
             if (adapter != null && adapter.IsBusy) adapter.Cancel();
             ClearInputs();
@@ -511,7 +511,7 @@ namespace CrystalCommand.UI
             long generation = ++uiGeneration;
             notice = string.Empty; isSuccessNotice = false;
             await adapter.LogoutAsync();
-            if (generation != uiGeneration || disposed || !visible) return; // INV-20: stale after reopen/hide
+            if (generation != uiGeneration || disposed || !visible) return; // stale after reopen/hide
             bool ro = LocaleAdapter.CurrentLocale == UiLocale.Ro;
             isSuccessNotice = true;
             notice = ro ? "Te-ai deconectat." : "You have been signed out.";
@@ -528,7 +528,7 @@ namespace CrystalCommand.UI
             try
             {
                 bool success = await operation();
-                if (generation != uiGeneration || disposed || !visible) return;  // INV-20
+                if (generation != uiGeneration || disposed || !visible) return;
                 ClearInputs();
                 bool ro = LocaleAdapter.CurrentLocale == UiLocale.Ro;
                 if (success && registration)
@@ -537,7 +537,7 @@ namespace CrystalCommand.UI
                     isSuccessNotice = true;
                     notice = ro ? "Cont creat cu succes! Te-ai autentificat ca " + username + "." : "Account created successfully! Signed in as " + username + ".";
                     // Show the one-time recovery codes before the account page; Back clears them.
-                    // The returned array is wiped once joined (INV-15).
+                    // The returned array is wiped once joined.
                     string[] codes = adapter.TakeRecoveryCodes();
                     if (codes.Length > 0) { codesText.text = string.Join("\n", codes); page = Page.RecoveryCodes; Array.Clear(codes, 0, codes.Length); }
                     else page = Page.Account;
@@ -727,7 +727,7 @@ namespace CrystalCommand.UI
 
         private void ClearInputs()
         {
-            // Clear password / credential fields (INV-09)
+            // Clear password / credential fields
             if (password != null) password.text = string.Empty;
             if (regPassword != null) regPassword.text = string.Empty;
             if (regConfirmPassword != null) regConfirmPassword.text = string.Empty;
@@ -747,7 +747,7 @@ namespace CrystalCommand.UI
 
         // ---------------- Atom builders ----------------
         // Every control built here reports into these lists so ApplyResponsiveLayout can rescale it
-        // (INV-21) when the breakpoint flips.
+        // when the breakpoint flips.
 
         private Text Label(Transform parent, string name, MenuKit.FontRole role, int size, Color color, TextAnchor anchor = TextAnchor.MiddleLeft)
         {
@@ -861,7 +861,7 @@ namespace CrystalCommand.UI
         {
             Text text = Label(parent, "Label", MenuKit.FontRole.Body, InputFontSize - 2, MenuKit.Muted, TextAnchor.UpperLeft);
             text.text = value;
-            text.verticalOverflow = VerticalWrapMode.Overflow;   // INV-23
+            text.verticalOverflow = VerticalWrapMode.Overflow;
             var pad = text.gameObject.AddComponent<LayoutElement>();
             pad.preferredHeight = height;
             return text;
