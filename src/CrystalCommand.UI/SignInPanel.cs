@@ -238,7 +238,7 @@ namespace CrystalCommand.UI
             username = Field(loginPage.transform, "Username", "Username (3-24 characters)", false, 24);
             password = Field(loginPage.transform, "Password", "Password (min 6 characters)", true, 128);
             {
-                Button signInLink = LinkButton(loginPage.transform, "Don't have an account? Create one", () => SwitchToRegister(), out switchToRegisterText);
+                Button createAccountLink = LinkButton(loginPage.transform, "Don't have an account? Create one", () => SwitchToRegister(), out switchToRegisterText);
                 Button forgotLink = LinkButton(loginPage.transform, "Use a recovery code", () => SwitchToRecovery(), out forgotPasswordText);
             }
 
@@ -249,7 +249,7 @@ namespace CrystalCommand.UI
             regPassword = Field(registerPage.transform, "RegPassword", "Password (min 6 characters)", true, 128);
             regConfirmPassword = Field(registerPage.transform, "RegConfirmPassword", "Confirm password", true, 128);
             {
-                Button registerLink = LinkButton(registerPage.transform, "Already have an account? Sign in", () => SwitchToLogin(), out switchToLoginText);
+                Button signInLink = LinkButton(registerPage.transform, "Already have an account? Sign in", () => SwitchToLogin(), out switchToLoginText);
             }
 
             // ---------- Page: RECOVERY ----------
@@ -259,7 +259,7 @@ namespace CrystalCommand.UI
             recoveryCode = Field(recoveryPage.transform, "RecoveryCode", "Recovery code", true, 43);
             newPassword = Field(recoveryPage.transform, "NewPassword", "New password (min 6 characters)", true, 128);
             {
-                Button recoveryRegisterLink = LinkButton(recoveryPage.transform, "Back to sign in", () => SwitchToLogin(), out Text recoveryRegisterText);
+                Button backToSignInLink = LinkButton(recoveryPage.transform, "Back to sign in", () => SwitchToLogin(), out Text backToSignInText);
             }
 
             // ---------- Page: ACCOUNT (signed-in) ----------
@@ -321,8 +321,8 @@ namespace CrystalCommand.UI
                 fontsHooked = true;
             }
 
-            float s = canvas != null && canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
-            Vector2 initialSafeUnits = new Vector2(Screen.safeArea.width / s, Screen.safeArea.height / s);
+            float scale = canvas != null && canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
+            Vector2 initialSafeUnits = new Vector2(Screen.safeArea.width / scale, Screen.safeArea.height / scale);
             breakpoint = MenuLayout.Classify(initialSafeUnits);
             lastSafeSize = initialSafeUnits;
             ApplyResponsiveLayout(breakpoint, initialSafeUnits);
@@ -478,13 +478,13 @@ namespace CrystalCommand.UI
         private void DoRegister()
         {
             string u = regUsername != null ? regUsername.text : string.Empty;
-            string p1 = Take(regPassword);
-            string p2 = Take(regConfirmPassword);
+            string chosenPassword = Take(regPassword);
+            string repeatedPassword = Take(regConfirmPassword);
             bool ro = LocaleAdapter.CurrentLocale == UiLocale.Ro;
-            if (string.IsNullOrEmpty(u) || string.IsNullOrEmpty(p1)) { isSuccessNotice = false; notice = ro ? "Introdu numele de utilizator și parola." : "Please enter a username and password."; Render(); return; }
-            if (p1.Length < 6) { isSuccessNotice = false; notice = ro ? "Parola trebuie să aibă minimum 6 caractere." : "Password must be at least 6 characters."; Render(); return; }
-            if (p1 != p2) { isSuccessNotice = false; notice = ro ? "Parolele introduse nu coincid." : "Passwords do not match."; Render(); return; }
-            Execute(() => adapter.RegisterAsync(u, p1), registration: true);
+            if (string.IsNullOrEmpty(u) || string.IsNullOrEmpty(chosenPassword)) { isSuccessNotice = false; notice = ro ? "Introdu numele de utilizator și parola." : "Please enter a username and password."; Render(); return; }
+            if (chosenPassword.Length < 6) { isSuccessNotice = false; notice = ro ? "Parola trebuie să aibă minimum 6 caractere." : "Password must be at least 6 characters."; Render(); return; }
+            if (chosenPassword != repeatedPassword) { isSuccessNotice = false; notice = ro ? "Parolele introduse nu coincid." : "Passwords do not match."; Render(); return; }
+            Execute(() => adapter.RegisterAsync(u, chosenPassword), registration: true);
         }
 
         private void DoRecover()
