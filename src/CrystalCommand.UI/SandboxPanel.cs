@@ -761,20 +761,20 @@ namespace CrystalCommand.UI
 
             lastActionTime = now;
 
-            bool fC = view.FreeCredits;
-            bool uT = view.UnlockTech;
-            bool rF = view.RevealFog;
-            bool ins = view.Instant;
+            bool freeCredits = view.FreeCredits;
+            bool unlockTech = view.UnlockTech;
+            bool revealFog = view.RevealFog;
+            bool instant = view.Instant;
 
             switch (index)
             {
-                case 0: fC = !fC; break;
-                case 1: uT = !uT; break;
-                case 2: rF = !rF; break;
-                case 3: ins = !ins; break;
+                case 0: freeCredits = !freeCredits; break;
+                case 1: unlockTech = !unlockTech; break;
+                case 2: revealFog = !revealFog; break;
+                case 3: instant = !instant; break;
             }
 
-            var updated = new SandboxOptionsDefinition(fC, uT, rF, ins);
+            var updated = new SandboxOptionsDefinition(freeCredits, unlockTech, revealFog, instant);
             SafeInvoke(() => setOptionsHandler(updated));
             ForceSync();
         }
@@ -893,9 +893,9 @@ namespace CrystalCommand.UI
 
         private Text CreateText(Transform parent, string name, int size, FontStyle style, Color color, TextAnchor anchor)
         {
-            GameObject obj = new GameObject(name, typeof(RectTransform), typeof(Text));
-            obj.transform.SetParent(parent, false);
-            Text txt = obj.GetComponent<Text>();
+            GameObject textObj = new GameObject(name, typeof(RectTransform), typeof(Text));
+            textObj.transform.SetParent(parent, false);
+            Text txt = textObj.GetComponent<Text>();
             txt.font = bodyFont;
             txt.fontSize = size;
             txt.fontStyle = style;
