@@ -268,13 +268,13 @@ namespace CrystalCommand.UI
                 catch (Exception caught) { LogExceptionOnce(caught); hasNewData = false; }
             }
 
-            int newSecs = hasNewData ? (int)Math.Ceiling(newSeconds) : -1;
+            int wholeSeconds = hasNewData ? (int)Math.Ceiling(newSeconds) : -1;
 
             // Flag state changes that demand immediate updates
             bool newResultEmpty = string.IsNullOrEmpty(newResult);
             bool oldResultWasRunning = string.IsNullOrEmpty(lastResult);
             bool resultChanged = !string.Equals(newResult, lastResult, StringComparison.Ordinal);
-            bool secondChanged = newSecs != lastSeconds;
+            bool secondChanged = wholeSeconds != lastSeconds;
             bool localeChanged = currentLocale != lastLocale;
             bool dataPresenceChanged = hasNewData != lastHasCountdownData;
 
@@ -295,7 +295,7 @@ namespace CrystalCommand.UI
 
             lastLocale = currentLocale;
             lastResult = newResult;
-            lastSeconds = newSecs;
+            lastSeconds = wholeSeconds;
             lastHasCountdownData = hasNewData;
             lastRefreshTime = now;
 
@@ -316,13 +316,13 @@ namespace CrystalCommand.UI
 
                     if (countdownText != null)
                     {
-                        int mins = newSecs / 60;
-                        int secs = newSecs % 60;
+                        int mins = wholeSeconds / 60;
+                        int secs = wholeSeconds % 60;
                         string timeStr = string.Format("{0}:{1:D2}", mins, secs);
 
                         string primaryTxt = string.Format(GetLiteral("blitz_timer", currentLocale), timeStr);
 
-                        if (newSecs <= 60)
+                        if (wholeSeconds <= 60)
                         {
                             string warningFmt = GetLiteral("blitz_warning", currentLocale);
                             string warningTxt = string.Format(warningFmt, timeStr);
@@ -592,7 +592,7 @@ namespace CrystalCommand.UI
             }
 
             float rowHeight = touchLayout ? 44f : 36f;
-            float btnW = Mathf.Min(380f, areaW - 24f);
+            float cardW = Mathf.Min(380f, areaW - 24f);
             float cardH = touchLayout ? 240f : 210f;
 
             if (resultCardRect != null)
@@ -601,7 +601,7 @@ namespace CrystalCommand.UI
                 resultCardRect.anchorMax = new Vector2(0.5f, 0.5f);
                 resultCardRect.pivot = new Vector2(0.5f, 0.5f);
                 resultCardRect.anchoredPosition = Vector2.zero;
-                resultCardRect.sizeDelta = new Vector2(btnW, cardH);
+                resultCardRect.sizeDelta = new Vector2(cardW, cardH);
             }
 
             if (resultTitleText != null)
@@ -644,9 +644,9 @@ namespace CrystalCommand.UI
 
         private Text CreateText(Transform parent, string name, int size, FontStyle style, Color color, TextAnchor anchor)
         {
-            var obj = new GameObject(name, typeof(RectTransform), typeof(Text));
-            obj.transform.SetParent(parent, false);
-            var text = obj.GetComponent<Text>();
+            var textObj = new GameObject(name, typeof(RectTransform), typeof(Text));
+            textObj.transform.SetParent(parent, false);
+            var text = textObj.GetComponent<Text>();
             text.font = bodyFont;
             text.fontSize = size;
             text.fontStyle = style;
