@@ -75,7 +75,7 @@ namespace CrystalCommand.UI
         public void Present(bool visible, bool canPlace, float reservedLeft, float reservedRight)
         {
             EnsureHierarchy();
-            bool geometry = !Mathf.Approximately(reservedLeft, _left) || !Mathf.Approximately(reservedRight, _right);
+            bool geometryChanged = !Mathf.Approximately(reservedLeft, _left) || !Mathf.Approximately(reservedRight, _right);
             _left = reservedLeft;
             _right = reservedRight;
             if (_shown != visible)
@@ -84,7 +84,7 @@ namespace CrystalCommand.UI
                 _row.gameObject.SetActive(visible);
             }
             if (!visible) return;
-            UpdateScaleAndSafeArea(geometry);
+            UpdateScaleAndSafeArea(geometryChanged);
             if (_canPlace == canPlace && _lastLocale == LocaleAdapter.CurrentLocale) return;
             _canPlace = canPlace;
             _lastLocale = LocaleAdapter.CurrentLocale;
@@ -133,15 +133,15 @@ namespace CrystalCommand.UI
 
         private Button CreateButton(string name, Color bg, out Image image, out Text text, out RectTransform glyph, bool check)
         {
-            var obj = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button), typeof(Outline));
-            obj.transform.SetParent(_row, false);
-            var rect = (RectTransform)obj.transform;
+            var buttonObj = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button), typeof(Outline));
+            buttonObj.transform.SetParent(_row, false);
+            var rect = (RectTransform)buttonObj.transform;
             rect.anchorMin = new Vector2(0.5f, 0f);
             rect.anchorMax = new Vector2(0.5f, 0f);
             rect.pivot = new Vector2(0.5f, 0f);
-            image = obj.GetComponent<Image>();
+            image = buttonObj.GetComponent<Image>();
             image.color = bg; image.raycastTarget = true;
-            var outline = obj.GetComponent<Outline>();
+            var outline = buttonObj.GetComponent<Outline>();
             outline.effectColor = new Color(0.8352941f, 0.6627451f, 0.26666668f, 0.9f); outline.effectDistance = new Vector2(1.5f, -1.5f);
 
             // 圖示固定於按鈕左緣。
@@ -175,7 +175,7 @@ namespace CrystalCommand.UI
             text.color = Ink;
             text.raycastTarget = false;
 
-            return obj.GetComponent<Button>();
+            return buttonObj.GetComponent<Button>();
         }
 
         private void UpdateScaleAndSafeArea(bool force)
