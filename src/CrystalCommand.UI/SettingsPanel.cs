@@ -699,8 +699,8 @@ namespace CrystalCommand.UI
             _langLabelText.color = new Color(0.886f, 0.902f, 0.922f, 1f);
             _langLabelText.raycastTarget = false;
 
-            _btnLangEn = CreateLangButton(_langRowRect, "EN", () => SelectLocale("en"), out _btnLangEnBg, out _btnLangEnText);
-            _btnLangRo = CreateLangButton(_langRowRect, "RO", () => SelectLocale("ro"), out _btnLangRoBg, out _btnLangRoText);
+            _btnLangEn = CreateButton(_langRowRect, "EN", () => SelectLocale("en"), out _btnLangEnBg, out _btnLangEnText);
+            _btnLangRo = CreateButton(_langRowRect, "RO", () => SelectLocale("ro"), out _btnLangRoBg, out _btnLangRoText);
 
             // 7. Graphics Row
             GameObject gfxRowGo = new GameObject("GraphicsRow", typeof(RectTransform));
@@ -724,10 +724,10 @@ namespace CrystalCommand.UI
             _gfxLabelText.color = new Color(0.886f, 0.902f, 0.922f, 1f);
             _gfxLabelText.raycastTarget = false;
 
-            _btnGfxAuto = CreateLangButton(_gfxRowRect, "Auto", () => SelectGraphicsTier(GraphicsQuality.Auto), out _btnGfxAutoBg, out _btnGfxAutoText);
-            _btnGfxLow = CreateLangButton(_gfxRowRect, "Low", () => SelectGraphicsTier(GraphicsQuality.Low), out _btnGfxLowBg, out _btnGfxLowText);
-            _btnGfxMed = CreateLangButton(_gfxRowRect, "Medium", () => SelectGraphicsTier(GraphicsQuality.Medium), out _btnGfxMedBg, out _btnGfxMedText);
-            _btnGfxHigh = CreateLangButton(_gfxRowRect, "High", () => SelectGraphicsTier(GraphicsQuality.High), out _btnGfxHighBg, out _btnGfxHighText);
+            _btnGfxAuto = CreateButton(_gfxRowRect, "Auto", () => SelectGraphicsTier(GraphicsQuality.Auto), out _btnGfxAutoBg, out _btnGfxAutoText);
+            _btnGfxLow = CreateButton(_gfxRowRect, "Low", () => SelectGraphicsTier(GraphicsQuality.Low), out _btnGfxLowBg, out _btnGfxLowText);
+            _btnGfxMed = CreateButton(_gfxRowRect, "Medium", () => SelectGraphicsTier(GraphicsQuality.Medium), out _btnGfxMedBg, out _btnGfxMedText);
+            _btnGfxHigh = CreateButton(_gfxRowRect, "High", () => SelectGraphicsTier(GraphicsQuality.High), out _btnGfxHighBg, out _btnGfxHighText);
 
             bool hasGfx = (_getGraphicsTier != null || _setGraphicsTier != null);
             _gfxRowRect.gameObject.SetActive(hasGfx);
@@ -754,7 +754,7 @@ namespace CrystalCommand.UI
             _displayLabelText.color = new Color(0.886f, 0.902f, 0.922f, 1f);
             _displayLabelText.raycastTarget = false;
 
-            _btnFullscreen = CreateLangButton(_displayRowRect, "Fullscreen", OnFullscreenClicked, out _, out _btnFullscreenText);
+            _btnFullscreen = CreateButton(_displayRowRect, "Fullscreen", OnFullscreenClicked, out _, out _btnFullscreenText);
             _btnFullscreen.gameObject.name = "BtnFullscreen";
             _displayRowRect.gameObject.SetActive(false);
 
@@ -874,8 +874,8 @@ namespace CrystalCommand.UI
             value.font = label.font;
 
             Image bgUnused;
-            prevBtn = CreateLangButton(row, prevGlyph, prev, out bgUnused, out prevTxt);
-            nextBtn = CreateLangButton(row, nextGlyph, next, out bgUnused, out nextTxt);
+            prevBtn = CreateButton(row, prevGlyph, prev, out bgUnused, out prevTxt);
+            nextBtn = CreateButton(row, nextGlyph, next, out bgUnused, out nextTxt);
             prevTxt.font = nextTxt.font = label.font;
 
             // Hidden until a Bind function shows it.
@@ -891,13 +891,13 @@ namespace CrystalCommand.UI
             float sideW = _touch ? 52f : 40f;
             float valueW = _touch ? 120f : 104f;
             const float pad = 12f;
-            SetGfxBtnLayout(next, sideW, btnH, -pad);
+            SetButtonLayout(next, sideW, btnH, -pad);
             RectTransform vRT = value.rectTransform;
             vRT.pivot = new Vector2(1f, 0.5f);
             vRT.anchorMin = vRT.anchorMax = new Vector2(1f, 0.5f);
             vRT.sizeDelta = new Vector2(valueW, btnH);
             vRT.anchoredPosition = new Vector2(-pad - sideW - 4f, 0f);
-            SetGfxBtnLayout(prev, sideW, btnH, -pad - sideW - 4f - valueW - 4f);
+            SetButtonLayout(prev, sideW, btnH, -pad - sideW - 4f - valueW - 4f);
         }
 
         private void SyncScaleValues()
@@ -913,7 +913,7 @@ namespace CrystalCommand.UI
             }
         }
 
-        private Button CreateLangButton(RectTransform parent, string label, Action onClick, out Image bg, out Text txt)
+        private Button CreateButton(RectTransform parent, string label, Action onClick, out Image bg, out Text txt)
         {
             GameObject go = new GameObject("BtnLang_" + label, typeof(RectTransform), typeof(Image), typeof(Button), typeof(Outline));
             go.transform.SetParent(parent, false);
@@ -985,15 +985,15 @@ namespace CrystalCommand.UI
             _musicRowRect = CreateContentRow("MusicPlayerRow");
             _musicLabelText = CreateRowText(_musicRowRect, "MusicLabel", 11, TextAnchor.MiddleLeft, primary);
             _musicTitleText = CreateRowText(_musicRowRect, "MusicTitle", 11, TextAnchor.MiddleLeft, new Color(1f, 0.8235294f, 0.47843137f, 1f));
-            _btnMusicPrev = CreateLangButton(_musicRowRect, "◂", () => {
+            _btnMusicPrev = CreateButton(_musicRowRect, "◂", () => {
                 try { _musicPrev?.Invoke(); } catch (Exception ex) { LogExceptionOnce(ex); }
                 _nextSyncTime = 0f;
             }, out _, out _btnMusicPrevText);
-            _btnMusicToggle = CreateLangButton(_musicRowRect, "STOP", () => {
+            _btnMusicToggle = CreateButton(_musicRowRect, "STOP", () => {
                 try { _musicToggle?.Invoke(); } catch (Exception ex) { LogExceptionOnce(ex); }
                 _nextSyncTime = 0f;
             }, out _, out _btnMusicToggleText);
-            _btnMusicNext = CreateLangButton(_musicRowRect, "▸", () => {
+            _btnMusicNext = CreateButton(_musicRowRect, "▸", () => {
                 try { _musicNext?.Invoke(); } catch (Exception ex) { LogExceptionOnce(ex); }
                 _nextSyncTime = 0f;
             }, out _, out _btnMusicNextText);
@@ -1018,9 +1018,9 @@ namespace CrystalCommand.UI
 
             // Split across the bottom bar beside Leave; positioned by
             // LayoutBottomBar.
-            _btnFeedback = CreateLangButton(_linksRowRect, "FEEDBACK", () => WebLink.OpenFeedback(),
+            _btnFeedback = CreateButton(_linksRowRect, "FEEDBACK", () => WebLink.OpenFeedback(),
                 out _, out _btnFeedbackText);
-            _btnBug = CreateLangButton(_linksRowRect, "REPORT BUG", () => WebLink.OpenBugReport(),
+            _btnBug = CreateButton(_linksRowRect, "REPORT BUG", () => WebLink.OpenBugReport(),
                 out _, out _btnBugText);
             _btnFeedback.gameObject.name = "BtnFeedback";
             _btnBug.gameObject.name = "BtnReportBug";
@@ -1060,9 +1060,9 @@ namespace CrystalCommand.UI
                     float toggleW = _touch ? 72f : 52f;
                     float gap = 4f;
                     float pad = 8f;
-                    SetGfxBtnLayout(_btnMusicNext, sideW, controlH, -pad);
-                    SetGfxBtnLayout(_btnMusicToggle, toggleW, controlH, -pad - sideW - gap);
-                    SetGfxBtnLayout(_btnMusicPrev, sideW, controlH, -pad - sideW - gap - toggleW - gap);
+                    SetButtonLayout(_btnMusicNext, sideW, controlH, -pad);
+                    SetButtonLayout(_btnMusicToggle, toggleW, controlH, -pad - sideW - gap);
+                    SetButtonLayout(_btnMusicPrev, sideW, controlH, -pad - sideW - gap - toggleW - gap);
                     float controlsW = pad + sideW + gap + toggleW + gap + sideW + 6f;
                     RectTransform labelRT = _musicLabelText.rectTransform;
                     labelRT.anchorMin = Vector2.zero;
@@ -1284,10 +1284,10 @@ namespace CrystalCommand.UI
 
             float gfxBtnWidth = _touch ? 66f : 58f;
             float gfxBtnOffset = -12f;
-            SetGfxBtnLayout(_btnGfxHigh, gfxBtnWidth, langBtnHeight, gfxBtnOffset);
-            SetGfxBtnLayout(_btnGfxMed, gfxBtnWidth, langBtnHeight, gfxBtnOffset - (gfxBtnWidth + 6f));
-            SetGfxBtnLayout(_btnGfxLow, gfxBtnWidth, langBtnHeight, gfxBtnOffset - ((gfxBtnWidth + 6f) * 2f));
-            SetGfxBtnLayout(_btnGfxAuto, gfxBtnWidth, langBtnHeight, gfxBtnOffset - ((gfxBtnWidth + 6f) * 3f));
+            SetButtonLayout(_btnGfxHigh, gfxBtnWidth, langBtnHeight, gfxBtnOffset);
+            SetButtonLayout(_btnGfxMed, gfxBtnWidth, langBtnHeight, gfxBtnOffset - (gfxBtnWidth + 6f));
+            SetButtonLayout(_btnGfxLow, gfxBtnWidth, langBtnHeight, gfxBtnOffset - ((gfxBtnWidth + 6f) * 2f));
+            SetButtonLayout(_btnGfxAuto, gfxBtnWidth, langBtnHeight, gfxBtnOffset - ((gfxBtnWidth + 6f) * 3f));
 
             if (_btnFullscreen != null)
             {
@@ -1355,7 +1355,7 @@ namespace CrystalCommand.UI
             }
         }
 
-        private static void SetGfxBtnLayout(Button btn, float w, float h, float x)
+        private static void SetButtonLayout(Button btn, float w, float h, float x)
         {
             if (btn == null) return;
             RectTransform rt = btn.GetComponent<RectTransform>();
