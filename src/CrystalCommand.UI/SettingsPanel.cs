@@ -1407,15 +1407,15 @@ namespace CrystalCommand.UI
             float dispH = hasDisplay ? (_touch ? 52f : 36f) : 0f;
             bool hasScreenSettings = DesktopDisplay.Available;
             float screenSettingsH = hasScreenSettings ? (_touch ? 52f : 36f) : 0f;
-            float audioH = _touch ? 52f : 36f;
-            float fsH = screenSettingsH + audioH;
+            float uiScaleH = _touch ? 52f : 36f;
+            float steppersH = screenSettingsH + uiScaleH;
             float sectionH = _touch ? 56f : 40f;
             float scrollH = (_audioRows.Count + ContentExtraRows) * sectionH;
             float leaveH = _touch ? 52f : 36f;
             float safePad = 12f;
 
             // Total height: header + lang + gfx + display + steppers + scroll + leave + padding
-            float height = headerH + langH + gfxH + dispH + fsH + scrollH + leaveH + safePad + 12f;
+            float height = headerH + langH + gfxH + dispH + steppersH + scrollH + leaveH + safePad + 12f;
             height = Mathf.Min(height, safeHeight - 16f);
 
             _panelRoot.anchorMin = new Vector2(0.5f, 0.5f);
@@ -1453,27 +1453,27 @@ namespace CrystalCommand.UI
                 }
             }
 
-            float srRowH = _touch ? 44f : 28f;
+            float stepperBtnH = _touch ? 44f : 28f;
             float afterGfxDisp = headerH + langH + gfxH + dispH;
             if (_resRowRect != null)
             {
                 _resRowRect.gameObject.SetActive(hasScreenSettings);
                 if (hasScreenSettings)
                 {
-                    LayoutStepper(_resRowRect, _resValueText, _btnResPrev, _btnResNext, srRowH, afterGfxDisp, screenSettingsH);
+                    LayoutStepper(_resRowRect, _resValueText, _btnResPrev, _btnResNext, stepperBtnH, afterGfxDisp, screenSettingsH);
                 }
             }
 
             if (_uiRowRect != null)
             {
                 _uiRowRect.gameObject.SetActive(true);
-                LayoutStepper(_uiRowRect, _uiValueText, _btnUiMinus, _btnUiPlus, srRowH, afterGfxDisp + screenSettingsH, audioH);
+                LayoutStepper(_uiRowRect, _uiValueText, _btnUiMinus, _btnUiPlus, stepperBtnH, afterGfxDisp + screenSettingsH, uiScaleH);
             }
 
             if (_scrollRect != null)
             {
                 RectTransform scrollRT = _scrollRect.GetComponent<RectTransform>();
-                float topMargin = headerH + langH + gfxH + dispH + fsH;
+                float topMargin = headerH + langH + gfxH + dispH + steppersH;
                 float bottomHeight = leaveH + safePad + 8f;
                 scrollRT.offsetMin = new Vector2(8f, bottomHeight);
                 scrollRT.offsetMax = new Vector2(-8f, -topMargin - 4f);
@@ -1905,7 +1905,7 @@ namespace CrystalCommand.UI
                 float sliderH = touch ? 28f : 16f;
                 _sliderRect.sizeDelta = new Vector2(0f, sliderH);
                 _sliderRect.offsetMin = new Vector2(8f, 2f);
-                _sliderRect.offsetMax = new Vector2(HasMuteButton ? -8f : -8f, 2f + sliderH);
+                _sliderRect.offsetMax = new Vector2(-8f, 2f + sliderH);
 
                 if (_slider.handleRect != null)
                 {
