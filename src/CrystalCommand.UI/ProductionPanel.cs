@@ -620,7 +620,7 @@ namespace CrystalCommand.UI
             _sidebarHandle = handleGo.GetComponent<RectTransform>();
             _sidebarHandle.anchorMin = _sidebarHandle.anchorMax = new Vector2(1f, 0.5f);
             _sidebarHandle.pivot = new Vector2(1f, 0.5f);
-            _sidebarHandle.sizeDelta = new Vector2(44f, 72f);
+            _sidebarHandle.sizeDelta = new Vector2(HudSidebarLayout.HandleHitWidth, HudSidebarLayout.HandleHeight);
             Image hitbox = handleGo.GetComponent<Image>();
             hitbox.color = new Color(0f, 0f, 0f, 0f);
             hitbox.raycastTarget = true;
@@ -634,7 +634,7 @@ namespace CrystalCommand.UI
             tabRt.anchorMin = new Vector2(1f, 0f);
             tabRt.anchorMax = new Vector2(1f, 1f);
             tabRt.pivot = new Vector2(1f, 0.5f);
-            tabRt.sizeDelta = new Vector2(28f, 0f);
+            tabRt.sizeDelta = new Vector2(HudSidebarLayout.HandleVisualWidth, 0f);
             tabRt.anchoredPosition = Vector2.zero;
             Image tabImage = tab.GetComponent<Image>();
             tabImage.color = new Color(0.149f, 0.165f, 0.125f, 0.98f);
@@ -863,7 +863,7 @@ namespace CrystalCommand.UI
             _trainScrollRect.horizontal = false;
             _trainScrollRect.vertical = true;
             _trainScrollRect.movementType = ScrollRect.MovementType.Clamped;
-            _trainScrollRect.scrollSensitivity = 48f;
+            _trainScrollRect.scrollSensitivity = HudSidebarLayout.ScrollWheelStep;
 
             GameObject viewportGo = new GameObject("Viewport", typeof(RectTransform), typeof(RectMask2D), typeof(Image));
             viewportGo.transform.SetParent(trainGo.transform, false);
@@ -928,7 +928,7 @@ namespace CrystalCommand.UI
             _queueScrollRect.horizontal = false;
             _queueScrollRect.vertical = true;
             _queueScrollRect.movementType = ScrollRect.MovementType.Clamped;
-            _queueScrollRect.scrollSensitivity = 48f;
+            _queueScrollRect.scrollSensitivity = HudSidebarLayout.ScrollWheelStep;
 
             GameObject qViewportGo = new GameObject("Viewport", typeof(RectTransform), typeof(RectMask2D), typeof(Image));
             qViewportGo.transform.SetParent(queueGo.transform, false);
