@@ -2501,8 +2501,8 @@ namespace CALMENO.UI
                 _objColumn = _dtsource.Rows[_dtsource.Rows.Count - 1].ItemArray;
                 DataTable dtTemp = _dtsource.Clone();
                 dtTemp.Rows.Add(_objColumn);
-                DataRowView drColumn;
-                drColumn = dtTemp.DefaultView[0];
+                DataRowView drvSumRow;
+                drvSumRow = dtTemp.DefaultView[0];
                 //移除最后一行
                 DataView dv = _dtsource.DefaultView;
                 dv.Delete(dv.Count - 1);
@@ -2588,40 +2588,40 @@ namespace CALMENO.UI
                 }
 
                 #endregion
-                int j6 = 0;
+                int iSumRowOffset = 0;
                 //第一行汇总
                 if (_tsumcolpos == TableSumColPos.Top)
                 {
-                    j6 = 1;
+                    iSumRowOffset = 1;
                     if (_tyloadtable == TableType.Page || (_tyloadtable == TableType.Asyn && PageIndex == 0) || _tyloadtable == TableType.General || _tyloadtable == TableType.Input)
                     {
                         System.Web.UI.WebControls.TableRow tmpRow = new System.Web.UI.WebControls.TableRow();
                         if (_blnDisplayPhone == false)
                         {
-                            tmpRow = CreateTableRow(2 + iCurrPage_First + 1, null, drColumn, dtColor,true);
+                            tmpRow = CreateTableRow(2 + iCurrPage_First + 1, null, drvSumRow, dtColor,true);
                         }
                         else
                         {
-                            tmpRow = CreateTableRow_Phone(2 + iCurrPage_First + 1, null, drColumn, dtColor);
+                            tmpRow = CreateTableRow_Phone(2 + iCurrPage_First + 1, null, drvSumRow, dtColor);
                         }
                         _billtable.Rows.Add(tmpRow);
                     }
                 }
 
-                int j1 = iCurrPage_First;
-                int j2 = iRecordCount > iCurrPage_Last ? iCurrPage_Last : iRecordCount;
-                for (; j1 < iRecordCount && j1 < j2; j1++)
+                int iRow = iCurrPage_First;
+                int iRowEnd = iRecordCount > iCurrPage_Last ? iCurrPage_Last : iRecordCount;
+                for (; iRow < iRecordCount && iRow < iRowEnd; iRow++)
                 {
                     System.Web.UI.WebControls.TableRow tmpRow = new System.Web.UI.WebControls.TableRow();
-                    DataRowView drv1 = dv[j1];
+                    DataRowView drv1 = dv[iRow];
                     if (_blnDisplayPhone == false)
                     {
-                        tmpRow = CreateTableRow(2 + j1 + 1 + j6, null, drv1, dtColor,false);
+                        tmpRow = CreateTableRow(2 + iRow + 1 + iSumRowOffset, null, drv1, dtColor,false);
 
                     }
                     else
                     {
-                        tmpRow = CreateTableRow_Phone(2 + j1 + 1 + j6, null, drv1, dtColor);
+                        tmpRow = CreateTableRow_Phone(2 + iRow + 1 + iSumRowOffset, null, drv1, dtColor);
                     }
                     _billtable.Rows.Add(tmpRow);
                 }
@@ -2637,11 +2637,11 @@ namespace CALMENO.UI
 
                         if (_blnDisplayPhone == false)
                         {
-                            tmpRow = CreateTableRow(2 + (j2 > j1 ? j1 : j2) + 1, null, drColumn, dtColor,true);
+                            tmpRow = CreateTableRow(2 + (iRowEnd > iRow ? iRow : iRowEnd) + 1, null, drvSumRow, dtColor,true);
                         }
                         else
                         {
-                            tmpRow = CreateTableRow_Phone(2 + (j2 > j1 ? j1 : j2) + 1, null, drColumn, dtColor);
+                            tmpRow = CreateTableRow_Phone(2 + (iRowEnd > iRow ? iRow : iRowEnd) + 1, null, drvSumRow, dtColor);
                         }
                         _billtable.Rows.Add(tmpRow);
                     }
