@@ -1959,25 +1959,25 @@ namespace CALMENO.UI
                 }
                 else
                 {
-                    string aa = "";
+                    string strPager = "";
                     if (PageIndex > 0)
                     {
-                        aa = aa + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex - 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
+                        strPager = strPager + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex - 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
                     }
                     else
                     {
-                        aa = aa + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
+                        strPager = strPager + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
                     }
 
                     if (PageCount > 1 && (PageIndex + 1) < PageCount)
                     {
-                        aa = aa + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex + 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
+                        strPager = strPager + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex + 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
                     }
                     else
                     {
-                        aa = aa + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
+                        strPager = strPager + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
                     }
-                    tmpCell1.InnerHtml = aa;
+                    tmpCell1.InnerHtml = strPager;
                 }
             }
             tmpCell1.Style.Add("height", "30px");
@@ -2228,16 +2228,16 @@ namespace CALMENO.UI
                     td.Attributes.Add("SuffixField", col.SuffixField);
                     td.Attributes.Add("NC", col.NCheck.ToString().ToLower().Trim());
                     td.Attributes.Add("id", ClientID + col.ColumnsName); //用于列排序
-                    string strColIndex = _strColTitle;
+                    string strHeaderText = _strColTitle;
                     if (AllowSort && TableLoadType != TableType.Input && col.DataField != "" && _dtsource != null && _dtsource.Rows.Count > 0)
                     {
-                        strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort('" + ClientID + "','" + col.DataField + "'," + PageIndex.ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
+                        strHeaderText += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort('" + ClientID + "','" + col.DataField + "'," + PageIndex.ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
                         string[] strTmp = SortField.Trim().Split(' ');
                         if (strTmp.Length == 1)
                         {
                             if (strTmp[0] == col.DataField)
                             {
-                                strColIndex += "↑";
+                                strHeaderText += "↑";
                             }
                         }
                         else if (strTmp.Length == 2)
@@ -2246,12 +2246,12 @@ namespace CALMENO.UI
                             {
                                 if (strTmp[1].ToLower() == "asc")
                                 {
-                                    strColIndex += "↑";
+                                    strHeaderText += "↑";
 
                                 }
                                 else
                                 {
-                                    strColIndex += "↓";
+                                    strHeaderText += "↓";
                                 }
                             }
                         }
@@ -2261,12 +2261,12 @@ namespace CALMENO.UI
                         //客户端
                         if (TableLoadType == TableType.Input)
                         {
-                            strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort_Client('" + ClientID + "'," + (iCol + 1).ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
+                            strHeaderText += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort_Client('" + ClientID + "'," + (iCol + 1).ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
 
                         }
                         else
                         {
-                            strColIndex += col.ColumnsName;
+                            strHeaderText += col.ColumnsName;
                         }
                     }
                     //当ShowSelectAll==true时，才显示全选
@@ -2284,8 +2284,8 @@ namespace CALMENO.UI
                     }
                     else
                     {
-                        td.Text = strColIndex;
-                        td1.Text = strColIndex;
+                        td.Text = strHeaderText;
+                        td1.Text = strHeaderText;
                     }
                 }
                 //主要用于列从0开始排序
@@ -2842,7 +2842,7 @@ namespace CALMENO.UI
             //如果当前行数据有背景色属性，则定制背景色属性
             string strRowCssClass = "";
             string strCSSClass = "";
-            string strTrBGColor = "";
+            string strTrForeColor = "";
             string link_text_class = "";
             if (trData.BGColor != null && trData.BGColor != "" && _iCurrentRow != 2)
             {
@@ -2850,28 +2850,28 @@ namespace CALMENO.UI
                 //如果背景色不是白色，则文本色取反
                 if (trData.BGColor.ToLower().Trim() != "#ffffff")
                 {
-                    strTrBGColor = "#ffffff";
+                    strTrForeColor = "#ffffff";
                     strCSSClass = "f_white";
                 }
                 else
                 {
-                    strTrBGColor = "#000000";
+                    strTrForeColor = "#000000";
                     strCSSClass = "f_black";
                 }
             }
             else
             {
                 link_text_class = "b_white";
-                strTrBGColor = "#000000";
+                strTrForeColor = "#000000";
                 strCSSClass = "f_black";
             }
             trBar.Attributes.Add("bc", trData.BGColor);
-            trBar.Attributes.Add("fc", strTrBGColor);
+            trBar.Attributes.Add("fc", strTrForeColor);
 
             //如果没有前景色属性，使用默认前景色
             if (trData.ForeColor == null || trData.ForeColor == "")
             {
-                trData.ForeColor = strTrBGColor;
+                trData.ForeColor = strTrForeColor;
             }
             if (trData.ForeColor != null && trData.ForeColor != "" && _iCurrentRow != 2)
             {
@@ -3101,35 +3101,35 @@ namespace CALMENO.UI
                 else if (col.ColumnsType == TableColumnsType.eWebEditor)
                 {
 
-                    HtmlTextArea ddlTemp = new HtmlTextArea();
+                    HtmlTextArea taTemp = new HtmlTextArea();
 
-                    ddlTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
-                    ddlTemp.Attributes.Add("alt", col.ColumnsName);
-                    ddlTemp.Style.Add("display", "none");
-                    ddlTemp.Rows = 1;
-                    ddlTemp.Cols = 1;
+                    taTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
+                    taTemp.Attributes.Add("alt", col.ColumnsName);
+                    taTemp.Style.Add("display", "none");
+                    taTemp.Rows = 1;
+                    taTemp.Cols = 1;
                     if (_iCurrentRow == 2)
                     {
                         //当为第二行时，是表格编辑公共模板，可以为XML后台替换值
-                        ddlTemp.Attributes.Add("ncheck", col.NCheck ? "##1##" : "##0##");
+                        taTemp.Attributes.Add("ncheck", col.NCheck ? "##1##" : "##0##");
                     }
                     else
                     {
-                        ddlTemp.Attributes.Add("ncheck", col.NCheck.ToString().ToLower());
+                        taTemp.Attributes.Add("ncheck", col.NCheck.ToString().ToLower());
                     }
                     if (_colvalue != "")
                     {
                         try
                         {
                             string[] arrValue = _colvalue.Split(new char[] { '∨' });
-                            ddlTemp.Value = arrValue[0];
+                            taTemp.Value = arrValue[0];
                         }
                         catch { }
                     }
-                    trBarCell.Text += "<iframe " + (col.eWebEditor_OnBlur == "" ? "" : (" onblur=\"" + col.eWebEditor_OnBlur + "\"")) + (col.eWebEditor_OnFocus == "" ? "" : (" onfocus=\"" + col.eWebEditor_OnFocus + "\"")) + " id=\"" + this.ClientID + "__eWebE__" + (_iCurrentRow) + "__" + (j + 1) + "\" src=\"" + col.eWebEditorURL + "?id=" + this.ClientID + "_" + ddlTemp.ClientID + "&style=" + col.eWebEditorStyle + "\" frameborder=\"0\" scrolling=\"no\" width=\"" + col.eWebEditorWidth + "\" height=\"" + col.eWebEditorHeight + "\"></iframe>";
+                    trBarCell.Text += "<iframe " + (col.eWebEditor_OnBlur == "" ? "" : (" onblur=\"" + col.eWebEditor_OnBlur + "\"")) + (col.eWebEditor_OnFocus == "" ? "" : (" onfocus=\"" + col.eWebEditor_OnFocus + "\"")) + " id=\"" + this.ClientID + "__eWebE__" + (_iCurrentRow) + "__" + (j + 1) + "\" src=\"" + col.eWebEditorURL + "?id=" + this.ClientID + "_" + taTemp.ClientID + "&style=" + col.eWebEditorStyle + "\" frameborder=\"0\" scrolling=\"no\" width=\"" + col.eWebEditorWidth + "\" height=\"" + col.eWebEditorHeight + "\"></iframe>";
 
 
-                    trBarCell.Controls.Add(ddlTemp);
+                    trBarCell.Controls.Add(taTemp);
                 }
                 else if (col.ColumnsType == TableColumnsType.CheckBox)
                 {
@@ -3142,20 +3142,20 @@ namespace CALMENO.UI
                         strClassName += " t_C";
                     }
 
-                    HtmlInputCheckBox ddlSAT = GetCheckBox(col, _iCurrentRow);
-                    ddlSAT.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
+                    HtmlInputCheckBox cbkTemp = GetCheckBox(col, _iCurrentRow);
+                    cbkTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
                     if (_colvalue != "")
                     {
                         if (_colvalue.ToString().Trim() == "1" || _colvalue.ToString().Trim().ToLower() == "true")
                         {
                             try
                             {
-                                ddlSAT.Checked = true;
+                                cbkTemp.Checked = true;
                             }
                             catch { }
                         }
                     }
-                    trBarCell.Controls.Add(ddlSAT);
+                    trBarCell.Controls.Add(cbkTemp);
                 }
                 else if (col.ColumnsType == TableColumnsType.None)
                 {
@@ -3633,14 +3633,14 @@ namespace CALMENO.UI
             //ContextMenu
             if (_strContextMenu != "" && _strContextMenu != "")
             {
-                int i = 1;
+                int iFirstRowIndex = 1;
                 if (_tyloadtable == TableType.Input)
                 {
-                    i = 1;
+                    iFirstRowIndex = 1;
                 }
                 else
                 {
-                    i = 2;
+                    iFirstRowIndex = 2;
                 }
 
                 sb.AppendLine(
@@ -3651,7 +3651,7 @@ namespace CALMENO.UI
                     "document.getElementById(" +
                     "\"" + ClientID + "__tbIS" + "\").oncontextmenu = function(" +
                     "){" +
-                    "CM_Show('" + _strContextMenu + "'" + "," + i + "," + this.ClientID + "__tbIS" + ");" +
+                    "CM_Show('" + _strContextMenu + "'" + "," + iFirstRowIndex + "," + this.ClientID + "__tbIS" + ");" +
                     "return false;" +
                     "};"
                     );
