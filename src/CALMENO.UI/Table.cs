@@ -3435,13 +3435,13 @@ namespace CALMENO.UI
 
             string strWhere1 = strWhere_Color;
             //判断strWhere1中是否存在#SYSDATE#，如果存在，则需要改变SQL语句
-            int _iCompareChar1Pro = 0;
-            int _iCompareChar2Pro = 0;
-            _iCompareChar1Pro = strWhere1.IndexOf('#');
-            _iCompareChar2Pro = strWhere1.LastIndexOf('#');
+            int iFirstHash = 0;
+            int iLastHash = 0;
+            iFirstHash = strWhere1.IndexOf('#');
+            iLastHash = strWhere1.LastIndexOf('#');
             string _strDate = "";//获取当前时间
 
-            if (_iCompareChar1Pro == strWhere1.Length - 1 - 8 && _iCompareChar2Pro == strWhere1.Length - 1 && strWhere1.Substring(_iCompareChar1Pro + 1, 7).ToLower() == "sysdate")
+            if (iFirstHash == strWhere1.Length - 1 - 8 && iLastHash == strWhere1.Length - 1 && strWhere1.Substring(iFirstHash + 1, 7).ToLower() == "sysdate")
             {
                 _strDate = DateTime.Now.ToString("yyyy-MM-dd");
                 strWhere1 = strWhere1.Replace("sysdate", _strDate);
@@ -4080,26 +4080,26 @@ namespace CALMENO.UI
             ClientScriptManager cs = this.Page.Page.ClientScript;
             if (!cs.IsStartupScriptRegistered(this.GetType(), "CALMENO.UI.Table"))
             {
-                string _strlbFresh = GetResURL_NoKeyUp(this.Page.Page);
+                string strResTags = GetResURL_NoKeyUp(this.Page.Page);
                 Literal child = new Literal();
-                child.Text = _strlbFresh;
+                child.Text = strResTags;
                 this.Page.Header.Controls.AddAt(0, child);
                 cs.RegisterStartupScript(this.GetType(), "CALMENO.UI.Table", "");
             }
             if (!cs.IsStartupScriptRegistered(this.GetType(), "CALMENO.UI.Table.KPKeyDown"))
             {
-                string _strlbFresh_KP = new TableUtility().GetResURL_KeyUp(this.Page.Page);
+                string strKeyUpTags = new TableUtility().GetResURL_KeyUp(this.Page.Page);
                 Literal childctrl = new Literal();
-                childctrl.Text = _strlbFresh_KP;
+                childctrl.Text = strKeyUpTags;
                 this.Page.Header.Controls.AddAt(0, childctrl);
                 cs.RegisterStartupScript(this.GetType(), "CALMENO.UI.Table.KPKeyDown", "");
             }
 
             if (!cs.IsStartupScriptRegistered(this.GetType(), "CALMENO.UI.Refer"))
             {
-                string _strlbFresh = new Refer(_license).GetResURL(this.Page.Page);
+                string strResTags = new Refer(_license).GetResURL(this.Page.Page);
                 Literal child = new Literal();
-                child.Text = _strlbFresh;
+                child.Text = strResTags;
                 this.Page.Header.Controls.AddAt(0, child);
                 cs.RegisterStartupScript(this.GetType(), "CALMENO.UI.Refer", "");
             }
@@ -4108,26 +4108,26 @@ namespace CALMENO.UI
         public string GetResURL(Page _p)
         {
             ClientScriptManager cs = _p.ClientScript;
-            string _strlbFresh = "";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_KeyUpDown.js") + "\" type=\"text/javascript\"></script>";
+            string strResTags = "";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_KeyUpDown.js") + "\" type=\"text/javascript\"></script>";
 
-            return _strlbFresh;
+            return strResTags;
         }
 
         private string GetResURL_NoKeyUp(Page _p)
         {
             ClientScriptManager cs = _p.ClientScript;
-            string _strlbFresh = "";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
+            string strResTags = "";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
 
-            return _strlbFresh;
+            return strResTags;
         }
 
         #endregion
