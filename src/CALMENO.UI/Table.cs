@@ -1737,7 +1737,7 @@ namespace CALMENO.UI
                             //原值
                             if (_dtsource.Columns.Contains(arrDataField[0]))
                             {
-                                col.DataType = _dtsource.Columns[arrDataField[0]].DataType.Name.ToString().ToLower();
+                                col.DataType = _dtsource.Columns[arrDataField[0]].DataType.Name.ToLower();
                             }
                             else
                             {
@@ -2221,7 +2221,7 @@ namespace CALMENO.UI
                         }
                     }
                     td.Attributes.Add("ColType", col.ColumnsType.GetHashCode().ToString());
-                    td.Attributes.Add("DataType", col.DataType.ToString().Trim().ToLower());
+                    td.Attributes.Add("DataType", col.DataType.Trim().ToLower());
                     td.Attributes.Add("PrefixField", col.PrefixField);
                     td.Attributes.Add("PrefixValue", col.PrefixValue);
                     td.Attributes.Add("SuffixValue", col.SuffixValue);
@@ -3146,7 +3146,7 @@ namespace CALMENO.UI
                     cbkTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
                     if (_colvalue != "")
                     {
-                        if (_colvalue.ToString().Trim() == "1" || _colvalue.ToString().Trim().ToLower() == "true")
+                        if (_colvalue.Trim() == "1" || _colvalue.Trim().ToLower() == "true")
                         {
                             try
                             {
@@ -3997,9 +3997,9 @@ namespace CALMENO.UI
             }
 
             //小数点前面的数
-            string strTemp1 = Convert.ToDecimal(dblValue).ToString().Substring(0, (dblValue.ToString().IndexOf(".")));
+            string strTemp1 = dblValue.ToString().Substring(0, (dblValue.ToString().IndexOf(".")));
             //小数点后面的数
-            string strTemp2 = Convert.ToDecimal(dblValue).ToString().Substring(dblValue.ToString().IndexOf(".") + 1);
+            string strTemp2 = dblValue.ToString().Substring(dblValue.ToString().IndexOf(".") + 1);
             decimal dblTemp = Math.Abs(dblValue - Convert.ToDecimal(strTemp1));
             int intTemp = strTemp2.Length;
             if (intDot > intTemp)
@@ -4013,7 +4013,7 @@ namespace CALMENO.UI
             else if (intDot < intTemp)
             {
                 //如果舍入位是5，则在后面加一个微小值
-                if (strTemp2.ToString().Substring(intDot, 1) == "5")
+                if (strTemp2.Substring(intDot, 1) == "5")
                 {
                     dblTemp = dblTemp + Convert.ToDecimal(System.Math.Pow(10, -1 * (intDot + 1)));
                 }
