@@ -3829,7 +3829,7 @@ namespace CALMENO.UI
         {
             HtmlGenericControl[] arrInfos = GetBillContentForTable();
             HtmlGenericControl divcontent = arrInfos[0];
-            HtmlGenericControl divcotentin = arrInfos[1];
+            HtmlGenericControl divhead = arrInfos[1];
             StringBuilder[] sbContents = new StringBuilder[2] { new StringBuilder(), new StringBuilder() };
             System.IO.StringWriter sw = new System.IO.StringWriter();
             HtmlTextWriter tw = new HtmlTextWriter(sw);
@@ -3837,7 +3837,7 @@ namespace CALMENO.UI
             sbContents[0].Append(sw.ToString());
             sw = new System.IO.StringWriter();
             tw = new HtmlTextWriter(sw);
-            divcotentin.Controls[0].RenderControl(tw);
+            divhead.Controls[0].RenderControl(tw);
             sbContents[1].Append(sw.ToString());
             //输出PageTable
             if (ShowPageFooter)
