@@ -1737,7 +1737,7 @@ namespace CALMENO.UI
                             //原值
                             if (_dtsource.Columns.Contains(arrDataField[0]))
                             {
-                                col.DataType = _dtsource.Columns[arrDataField[0]].DataType.Name.ToString().ToLower();
+                                col.DataType = _dtsource.Columns[arrDataField[0]].DataType.Name.ToLower();
                             }
                             else
                             {
@@ -1959,25 +1959,25 @@ namespace CALMENO.UI
                 }
                 else
                 {
-                    string aa = "";
+                    string strPager = "";
                     if (PageIndex > 0)
                     {
-                        aa = aa + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex - 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
+                        strPager = strPager + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex - 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
                     }
                     else
                     {
-                        aa = aa + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
+                        strPager = strPager + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">前一页</span>";
                     }
 
                     if (PageCount > 1 && (PageIndex + 1) < PageCount)
                     {
-                        aa = aa + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex + 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
+                        strPager = strPager + "<span class=\"p\" onclick=\"return T_LoadPage('" + this.ClientID + "'," + (this.PageIndex + 1).ToString() + ");\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
                     }
                     else
                     {
-                        aa = aa + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
+                        strPager = strPager + "<span class=\"p disable\" onclick=\"return false;\" id=\"t_imgPrevious\" disabled=\"disabled\">下一页</span>";
                     }
-                    tmpCell1.InnerHtml = aa;
+                    tmpCell1.InnerHtml = strPager;
                 }
             }
             tmpCell1.Style.Add("height", "30px");
@@ -2221,23 +2221,23 @@ namespace CALMENO.UI
                         }
                     }
                     td.Attributes.Add("ColType", col.ColumnsType.GetHashCode().ToString());
-                    td.Attributes.Add("DataType", col.DataType.ToString().Trim().ToLower());
+                    td.Attributes.Add("DataType", col.DataType.Trim().ToLower());
                     td.Attributes.Add("PrefixField", col.PrefixField);
                     td.Attributes.Add("PrefixValue", col.PrefixValue);
                     td.Attributes.Add("SuffixValue", col.SuffixValue);
                     td.Attributes.Add("SuffixField", col.SuffixField);
                     td.Attributes.Add("NC", col.NCheck.ToString().ToLower().Trim());
                     td.Attributes.Add("id", ClientID + col.ColumnsName); //用于列排序
-                    string strColIndex = _strColTitle;
+                    string strHeaderText = _strColTitle;
                     if (AllowSort && TableLoadType != TableType.Input && col.DataField != "" && _dtsource != null && _dtsource.Rows.Count > 0)
                     {
-                        strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort('" + ClientID + "','" + col.DataField + "'," + PageIndex.ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
+                        strHeaderText += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort('" + ClientID + "','" + col.DataField + "'," + PageIndex.ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
                         string[] strTmp = SortField.Trim().Split(' ');
                         if (strTmp.Length == 1)
                         {
                             if (strTmp[0] == col.DataField)
                             {
-                                strColIndex += "↑";
+                                strHeaderText += "↑";
                             }
                         }
                         else if (strTmp.Length == 2)
@@ -2246,12 +2246,12 @@ namespace CALMENO.UI
                             {
                                 if (strTmp[1].ToLower() == "asc")
                                 {
-                                    strColIndex += "↑";
+                                    strHeaderText += "↑";
 
                                 }
                                 else
                                 {
-                                    strColIndex += "↓";
+                                    strHeaderText += "↓";
                                 }
                             }
                         }
@@ -2261,12 +2261,12 @@ namespace CALMENO.UI
                         //客户端
                         if (TableLoadType == TableType.Input)
                         {
-                            strColIndex += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort_Client('" + ClientID + "'," + (iCol + 1).ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
+                            strHeaderText += "<a href=\"#\" class=\"t_sort\" onclick=\"return T_LoadSort_Client('" + ClientID + "'," + (iCol + 1).ToString() + ");\" style=\"cursor:pointer\">" + col.ColumnsName + "</a>";
 
                         }
                         else
                         {
-                            strColIndex += col.ColumnsName;
+                            strHeaderText += col.ColumnsName;
                         }
                     }
                     //当ShowSelectAll==true时，才显示全选
@@ -2284,8 +2284,8 @@ namespace CALMENO.UI
                     }
                     else
                     {
-                        td.Text = strColIndex;
-                        td1.Text = strColIndex;
+                        td.Text = strHeaderText;
+                        td1.Text = strHeaderText;
                     }
                 }
                 //主要用于列从0开始排序
@@ -2501,8 +2501,8 @@ namespace CALMENO.UI
                 _objColumn = _dtsource.Rows[_dtsource.Rows.Count - 1].ItemArray;
                 DataTable dtTemp = _dtsource.Clone();
                 dtTemp.Rows.Add(_objColumn);
-                DataRowView drColumn;
-                drColumn = dtTemp.DefaultView[0];
+                DataRowView drvSumRow;
+                drvSumRow = dtTemp.DefaultView[0];
                 //移除最后一行
                 DataView dv = _dtsource.DefaultView;
                 dv.Delete(dv.Count - 1);
@@ -2588,40 +2588,40 @@ namespace CALMENO.UI
                 }
 
                 #endregion
-                int j6 = 0;
+                int iSumRowOffset = 0;
                 //第一行汇总
                 if (_tsumcolpos == TableSumColPos.Top)
                 {
-                    j6 = 1;
+                    iSumRowOffset = 1;
                     if (_tyloadtable == TableType.Page || (_tyloadtable == TableType.Asyn && PageIndex == 0) || _tyloadtable == TableType.General || _tyloadtable == TableType.Input)
                     {
                         System.Web.UI.WebControls.TableRow tmpRow = new System.Web.UI.WebControls.TableRow();
                         if (_blnDisplayPhone == false)
                         {
-                            tmpRow = CreateTableRow(2 + iCurrPage_First + 1, null, drColumn, dtColor,true);
+                            tmpRow = CreateTableRow(2 + iCurrPage_First + 1, null, drvSumRow, dtColor,true);
                         }
                         else
                         {
-                            tmpRow = CreateTableRow_Phone(2 + iCurrPage_First + 1, null, drColumn, dtColor);
+                            tmpRow = CreateTableRow_Phone(2 + iCurrPage_First + 1, null, drvSumRow, dtColor);
                         }
                         _billtable.Rows.Add(tmpRow);
                     }
                 }
 
-                int j1 = iCurrPage_First;
-                int j2 = iRecordCount > iCurrPage_Last ? iCurrPage_Last : iRecordCount;
-                for (; j1 < iRecordCount && j1 < j2; j1++)
+                int iRow = iCurrPage_First;
+                int iRowEnd = iRecordCount > iCurrPage_Last ? iCurrPage_Last : iRecordCount;
+                for (; iRow < iRecordCount && iRow < iRowEnd; iRow++)
                 {
                     System.Web.UI.WebControls.TableRow tmpRow = new System.Web.UI.WebControls.TableRow();
-                    DataRowView drv1 = dv[j1];
+                    DataRowView drv1 = dv[iRow];
                     if (_blnDisplayPhone == false)
                     {
-                        tmpRow = CreateTableRow(2 + j1 + 1 + j6, null, drv1, dtColor,false);
+                        tmpRow = CreateTableRow(2 + iRow + 1 + iSumRowOffset, null, drv1, dtColor,false);
 
                     }
                     else
                     {
-                        tmpRow = CreateTableRow_Phone(2 + j1 + 1 + j6, null, drv1, dtColor);
+                        tmpRow = CreateTableRow_Phone(2 + iRow + 1 + iSumRowOffset, null, drv1, dtColor);
                     }
                     _billtable.Rows.Add(tmpRow);
                 }
@@ -2637,11 +2637,11 @@ namespace CALMENO.UI
 
                         if (_blnDisplayPhone == false)
                         {
-                            tmpRow = CreateTableRow(2 + (j2 > j1 ? j1 : j2) + 1, null, drColumn, dtColor,true);
+                            tmpRow = CreateTableRow(2 + (iRowEnd > iRow ? iRow : iRowEnd) + 1, null, drvSumRow, dtColor,true);
                         }
                         else
                         {
-                            tmpRow = CreateTableRow_Phone(2 + (j2 > j1 ? j1 : j2) + 1, null, drColumn, dtColor);
+                            tmpRow = CreateTableRow_Phone(2 + (iRowEnd > iRow ? iRow : iRowEnd) + 1, null, drvSumRow, dtColor);
                         }
                         _billtable.Rows.Add(tmpRow);
                     }
@@ -2842,7 +2842,7 @@ namespace CALMENO.UI
             //如果当前行数据有背景色属性，则定制背景色属性
             string strRowCssClass = "";
             string strCSSClass = "";
-            string strTrBGColor = "";
+            string strTrForeColor = "";
             string link_text_class = "";
             if (trData.BGColor != null && trData.BGColor != "" && _iCurrentRow != 2)
             {
@@ -2850,28 +2850,28 @@ namespace CALMENO.UI
                 //如果背景色不是白色，则文本色取反
                 if (trData.BGColor.ToLower().Trim() != "#ffffff")
                 {
-                    strTrBGColor = "#ffffff";
+                    strTrForeColor = "#ffffff";
                     strCSSClass = "f_white";
                 }
                 else
                 {
-                    strTrBGColor = "#000000";
+                    strTrForeColor = "#000000";
                     strCSSClass = "f_black";
                 }
             }
             else
             {
                 link_text_class = "b_white";
-                strTrBGColor = "#000000";
+                strTrForeColor = "#000000";
                 strCSSClass = "f_black";
             }
             trBar.Attributes.Add("bc", trData.BGColor);
-            trBar.Attributes.Add("fc", strTrBGColor);
+            trBar.Attributes.Add("fc", strTrForeColor);
 
             //如果没有前景色属性，使用默认前景色
             if (trData.ForeColor == null || trData.ForeColor == "")
             {
-                trData.ForeColor = strTrBGColor;
+                trData.ForeColor = strTrForeColor;
             }
             if (trData.ForeColor != null && trData.ForeColor != "" && _iCurrentRow != 2)
             {
@@ -3101,35 +3101,35 @@ namespace CALMENO.UI
                 else if (col.ColumnsType == TableColumnsType.eWebEditor)
                 {
 
-                    HtmlTextArea ddlTemp = new HtmlTextArea();
+                    HtmlTextArea taTemp = new HtmlTextArea();
 
-                    ddlTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
-                    ddlTemp.Attributes.Add("alt", col.ColumnsName);
-                    ddlTemp.Style.Add("display", "none");
-                    ddlTemp.Rows = 1;
-                    ddlTemp.Cols = 1;
+                    taTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
+                    taTemp.Attributes.Add("alt", col.ColumnsName);
+                    taTemp.Style.Add("display", "none");
+                    taTemp.Rows = 1;
+                    taTemp.Cols = 1;
                     if (_iCurrentRow == 2)
                     {
                         //当为第二行时，是表格编辑公共模板，可以为XML后台替换值
-                        ddlTemp.Attributes.Add("ncheck", col.NCheck ? "##1##" : "##0##");
+                        taTemp.Attributes.Add("ncheck", col.NCheck ? "##1##" : "##0##");
                     }
                     else
                     {
-                        ddlTemp.Attributes.Add("ncheck", col.NCheck.ToString().ToLower());
+                        taTemp.Attributes.Add("ncheck", col.NCheck.ToString().ToLower());
                     }
                     if (_colvalue != "")
                     {
                         try
                         {
                             string[] arrValue = _colvalue.Split(new char[] { '∨' });
-                            ddlTemp.Value = arrValue[0];
+                            taTemp.Value = arrValue[0];
                         }
                         catch { }
                     }
-                    trBarCell.Text += "<iframe " + (col.eWebEditor_OnBlur == "" ? "" : (" onblur=\"" + col.eWebEditor_OnBlur + "\"")) + (col.eWebEditor_OnFocus == "" ? "" : (" onfocus=\"" + col.eWebEditor_OnFocus + "\"")) + " id=\"" + this.ClientID + "__eWebE__" + (_iCurrentRow) + "__" + (j + 1) + "\" src=\"" + col.eWebEditorURL + "?id=" + this.ClientID + "_" + ddlTemp.ClientID + "&style=" + col.eWebEditorStyle + "\" frameborder=\"0\" scrolling=\"no\" width=\"" + col.eWebEditorWidth + "\" height=\"" + col.eWebEditorHeight + "\"></iframe>";
+                    trBarCell.Text += "<iframe " + (col.eWebEditor_OnBlur == "" ? "" : (" onblur=\"" + col.eWebEditor_OnBlur + "\"")) + (col.eWebEditor_OnFocus == "" ? "" : (" onfocus=\"" + col.eWebEditor_OnFocus + "\"")) + " id=\"" + this.ClientID + "__eWebE__" + (_iCurrentRow) + "__" + (j + 1) + "\" src=\"" + col.eWebEditorURL + "?id=" + this.ClientID + "_" + taTemp.ClientID + "&style=" + col.eWebEditorStyle + "\" frameborder=\"0\" scrolling=\"no\" width=\"" + col.eWebEditorWidth + "\" height=\"" + col.eWebEditorHeight + "\"></iframe>";
 
 
-                    trBarCell.Controls.Add(ddlTemp);
+                    trBarCell.Controls.Add(taTemp);
                 }
                 else if (col.ColumnsType == TableColumnsType.CheckBox)
                 {
@@ -3142,20 +3142,20 @@ namespace CALMENO.UI
                         strClassName += " t_C";
                     }
 
-                    HtmlInputCheckBox ddlSAT = GetCheckBox(col, _iCurrentRow);
-                    ddlSAT.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
+                    HtmlInputCheckBox cbkTemp = GetCheckBox(col, _iCurrentRow);
+                    cbkTemp.Attributes.Add("id", this.ClientID + "__td__" + (_iCurrentRow) + "__" + (j + 1));
                     if (_colvalue != "")
                     {
-                        if (_colvalue.ToString().Trim() == "1" || _colvalue.ToString().Trim().ToLower() == "true")
+                        if (_colvalue.Trim() == "1" || _colvalue.Trim().ToLower() == "true")
                         {
                             try
                             {
-                                ddlSAT.Checked = true;
+                                cbkTemp.Checked = true;
                             }
                             catch { }
                         }
                     }
-                    trBarCell.Controls.Add(ddlSAT);
+                    trBarCell.Controls.Add(cbkTemp);
                 }
                 else if (col.ColumnsType == TableColumnsType.None)
                 {
@@ -3435,13 +3435,13 @@ namespace CALMENO.UI
 
             string strWhere1 = strWhere_Color;
             //判断strWhere1中是否存在#SYSDATE#，如果存在，则需要改变SQL语句
-            int _iCompareChar1Pro = 0;
-            int _iCompareChar2Pro = 0;
-            _iCompareChar1Pro = strWhere1.IndexOf('#');
-            _iCompareChar2Pro = strWhere1.LastIndexOf('#');
+            int iFirstHash = 0;
+            int iLastHash = 0;
+            iFirstHash = strWhere1.IndexOf('#');
+            iLastHash = strWhere1.LastIndexOf('#');
             string _strDate = "";//获取当前时间
 
-            if (_iCompareChar1Pro == strWhere1.Length - 1 - 8 && _iCompareChar2Pro == strWhere1.Length - 1 && strWhere1.Substring(_iCompareChar1Pro + 1, 7).ToLower() == "sysdate")
+            if (iFirstHash == strWhere1.Length - 1 - 8 && iLastHash == strWhere1.Length - 1 && strWhere1.Substring(iFirstHash + 1, 7).ToLower() == "sysdate")
             {
                 _strDate = DateTime.Now.ToString("yyyy-MM-dd");
                 strWhere1 = strWhere1.Replace("sysdate", _strDate);
@@ -3633,14 +3633,14 @@ namespace CALMENO.UI
             //ContextMenu
             if (_strContextMenu != "" && _strContextMenu != "")
             {
-                int i = 1;
+                int iFirstRowIndex = 1;
                 if (_tyloadtable == TableType.Input)
                 {
-                    i = 1;
+                    iFirstRowIndex = 1;
                 }
                 else
                 {
-                    i = 2;
+                    iFirstRowIndex = 2;
                 }
 
                 sb.AppendLine(
@@ -3651,7 +3651,7 @@ namespace CALMENO.UI
                     "document.getElementById(" +
                     "\"" + ClientID + "__tbIS" + "\").oncontextmenu = function(" +
                     "){" +
-                    "CM_Show('" + _strContextMenu + "'" + "," + i + "," + this.ClientID + "__tbIS" + ");" +
+                    "CM_Show('" + _strContextMenu + "'" + "," + iFirstRowIndex + "," + this.ClientID + "__tbIS" + ");" +
                     "return false;" +
                     "};"
                     );
@@ -3829,7 +3829,7 @@ namespace CALMENO.UI
         {
             HtmlGenericControl[] arrInfos = GetBillContentForTable();
             HtmlGenericControl divcontent = arrInfos[0];
-            HtmlGenericControl divcotentin = arrInfos[1];
+            HtmlGenericControl divhead = arrInfos[1];
             StringBuilder[] sbContents = new StringBuilder[2] { new StringBuilder(), new StringBuilder() };
             System.IO.StringWriter sw = new System.IO.StringWriter();
             HtmlTextWriter tw = new HtmlTextWriter(sw);
@@ -3837,7 +3837,7 @@ namespace CALMENO.UI
             sbContents[0].Append(sw.ToString());
             sw = new System.IO.StringWriter();
             tw = new HtmlTextWriter(sw);
-            divcotentin.Controls[0].RenderControl(tw);
+            divhead.Controls[0].RenderControl(tw);
             sbContents[1].Append(sw.ToString());
             //输出PageTable
             if (ShowPageFooter)
@@ -3997,9 +3997,9 @@ namespace CALMENO.UI
             }
 
             //小数点前面的数
-            string strTemp1 = Convert.ToDecimal(dblValue).ToString().Substring(0, (dblValue.ToString().IndexOf(".")));
+            string strTemp1 = dblValue.ToString().Substring(0, (dblValue.ToString().IndexOf(".")));
             //小数点后面的数
-            string strTemp2 = Convert.ToDecimal(dblValue).ToString().Substring(dblValue.ToString().IndexOf(".") + 1);
+            string strTemp2 = dblValue.ToString().Substring(dblValue.ToString().IndexOf(".") + 1);
             decimal dblTemp = Math.Abs(dblValue - Convert.ToDecimal(strTemp1));
             int intTemp = strTemp2.Length;
             if (intDot > intTemp)
@@ -4013,7 +4013,7 @@ namespace CALMENO.UI
             else if (intDot < intTemp)
             {
                 //如果舍入位是5，则在后面加一个微小值
-                if (strTemp2.ToString().Substring(intDot, 1) == "5")
+                if (strTemp2.Substring(intDot, 1) == "5")
                 {
                     dblTemp = dblTemp + Convert.ToDecimal(System.Math.Pow(10, -1 * (intDot + 1)));
                 }
@@ -4080,26 +4080,26 @@ namespace CALMENO.UI
             ClientScriptManager cs = this.Page.Page.ClientScript;
             if (!cs.IsStartupScriptRegistered(this.GetType(), "CALMENO.UI.Table"))
             {
-                string _strlbFresh = GetResURL_NoKeyUp(this.Page.Page);
+                string strResTags = GetResURL_NoKeyUp(this.Page.Page);
                 Literal child = new Literal();
-                child.Text = _strlbFresh;
+                child.Text = strResTags;
                 this.Page.Header.Controls.AddAt(0, child);
                 cs.RegisterStartupScript(this.GetType(), "CALMENO.UI.Table", "");
             }
             if (!cs.IsStartupScriptRegistered(this.GetType(), "CALMENO.UI.Table.KPKeyDown"))
             {
-                string _strlbFresh_KP = new TableUtility().GetResURL_KeyUp(this.Page.Page);
+                string strKeyUpTags = new TableUtility().GetResURL_KeyUp(this.Page.Page);
                 Literal childctrl = new Literal();
-                childctrl.Text = _strlbFresh_KP;
+                childctrl.Text = strKeyUpTags;
                 this.Page.Header.Controls.AddAt(0, childctrl);
                 cs.RegisterStartupScript(this.GetType(), "CALMENO.UI.Table.KPKeyDown", "");
             }
 
             if (!cs.IsStartupScriptRegistered(this.GetType(), "CALMENO.UI.Refer"))
             {
-                string _strlbFresh = new Refer(_license).GetResURL(this.Page.Page);
+                string strResTags = new Refer(_license).GetResURL(this.Page.Page);
                 Literal child = new Literal();
-                child.Text = _strlbFresh;
+                child.Text = strResTags;
                 this.Page.Header.Controls.AddAt(0, child);
                 cs.RegisterStartupScript(this.GetType(), "CALMENO.UI.Refer", "");
             }
@@ -4108,26 +4108,26 @@ namespace CALMENO.UI
         public string GetResURL(Page _p)
         {
             ClientScriptManager cs = _p.ClientScript;
-            string _strlbFresh = "";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_KeyUpDown.js") + "\" type=\"text/javascript\"></script>";
+            string strResTags = "";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_KeyUpDown.js") + "\" type=\"text/javascript\"></script>";
 
-            return _strlbFresh;
+            return strResTags;
         }
 
         private string GetResURL_NoKeyUp(Page _p)
         {
             ClientScriptManager cs = _p.ClientScript;
-            string _strlbFresh = "";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
-            _strlbFresh = _strlbFresh + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
+            string strResTags = "";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_Control.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<link href=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.CSS.Table_DragCol.css") + "\" rel=\"stylesheet\" type=\"text/css\" />";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_Control.js") + "\" type=\"text/javascript\"></script>";
+            strResTags = strResTags + "<script src=\"" + cs.GetWebResourceUrl(this.GetType(), "CALMENO.UI.Resources_min.JavaScript.Table_DragCol.js") + "\" type=\"text/javascript\"></script>";
 
-            return _strlbFresh;
+            return strResTags;
         }
 
         #endregion
