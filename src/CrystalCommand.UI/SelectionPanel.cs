@@ -215,7 +215,7 @@ namespace CrystalCommand.UI
                 ReadOnlyCollection<EntityKey> selUnits = _selection.SelectedUnits;
                 if (selUnits == null || selUnits.Count == 0) return false;
                 bool issued = false;
-                List<long> emptyGarrisons = null;
+                List<long> garrisonedIds = null;
                 for (int i = 0; i < selUnits.Count; i++)
                 {
                     EntityKey key = selUnits[i];
@@ -223,8 +223,8 @@ namespace CrystalCommand.UI
                     if (entity.Owner != localPlayer) continue;
                     if (entity.IsGarrisoned)
                     {
-                        emptyGarrisons ??= new List<long>();
-                        if (emptyGarrisons.Count < 30) emptyGarrisons.Add(key.Id);
+                        garrisonedIds ??= new List<long>();
+                        if (garrisonedIds.Count < 30) garrisonedIds.Add(key.Id);
                         continue;
                     }
                     if (!UnitDefinitions.TryGet(entity.DefinitionId, out UnitDefinition def) || def == null || def.IsTransport != true)
@@ -234,9 +234,9 @@ namespace CrystalCommand.UI
                     _request(CommandKind.Unload, CommandPayload.Entity(key));
                     issued = true;
                 }
-                if (emptyGarrisons != null)
+                if (garrisonedIds != null)
                 {
-                    _request(CommandKind.Ungarrison, CommandPayload.Units(emptyGarrisons.ToArray()));
+                    _request(CommandKind.Ungarrison, CommandPayload.Units(garrisonedIds.ToArray()));
                     issued = true;
                 }
                 return issued;
@@ -807,7 +807,7 @@ namespace CrystalCommand.UI
             int ownMcvCount = 0;
             int ownEngineerCount = 0;
             int armedReclaimCount = 0;
-            bool anyDeveloper = false;
+            bool anyAbilityUnit = false;
             UnitAbilityKind firstAbilityKind = default;
             bool anyActive = false;
             bool anyReady = false;
@@ -816,15 +816,15 @@ namespace CrystalCommand.UI
             double serverNow = proj.ServerTime;
             UiLocale curLoc = LocaleAdapter.CurrentLocale;
 
-            int ownRankMax = 0;
-            ViewEntityDto soloOwnRef = null;
+            int veteranCount = 0;
+            ViewEntityDto firstEntity = null;
 
             for (int i = 0; i < selUnits.Count; i++)
             {
                 EntityKey key = selUnits[i];
                 if (!_cachedEntities.TryGetValue(key, out ViewEntityDto entity) || entity == null) continue;
-                if (soloOwnRef == null) soloOwnRef = entity;
-                if (entity.Rank > 0) ownRankMax++;
+                if (firstEntity == null) firstEntity = entity;
+                if (entity.Rank > 0) veteranCount++;
 
                 _allVisibleSelectedUnitIds.Add(key.Id);
 
@@ -855,9 +855,9 @@ namespace CrystalCommand.UI
                         ownEngineerCount++;
                         if (proj.OwnReclaimArmed != null)
                         {
-                            foreach (EntityKey wreck in proj.OwnReclaimArmed)
+                            foreach (EntityKey armedEngineer in proj.OwnReclaimArmed)
                             {
-                                if (wreck.Equals(key))
+                                if (armedEngineer.Equals(key))
                                 {
                                     armedReclaimCount++;
                                     break;
@@ -890,7 +890,7 @@ namespace CrystalCommand.UI
 
                         if (def.Ability != null)
                         {
-                            anyDeveloper = true;
+                            anyAbilityUnit = true;
                             firstAbilityKind = def.Ability.Name;
                             UnitAbilitySnapshot state = null;
                             bool hasAbility = false;
@@ -947,9 +947,9 @@ namespace CrystalCommand.UI
             string selectedStr = curLoc == UiLocale.Ro ? "Selectate: " : "Selected: ";
             _sb.Append(selectedStr).Append(_allVisibleSelectedUnitIds.Count);
 
-            if (ownRankMax > 0 && _allVisibleSelectedUnitIds.Count > 1)
+            if (veteranCount > 0 && _allVisibleSelectedUnitIds.Count > 1)
             {
-                string vets = curLoc == UiLocale.Ro ? $" ({ownRankMax} veterani)" : $" ({ownRankMax} veterans)";
+                string vets = curLoc == UiLocale.Ro ? $" ({veteranCount} veterani)" : $" ({veteranCount} veterans)";
                 _sb.Append(vets);
             }
 
@@ -958,7 +958,7 @@ namespace CrystalCommand.UI
             string rngLbl = curLoc == UiLocale.Ro ? "raza" : "rng";
             string spdLbl = curLoc == UiLocale.Ro ? "vit" : "spd";
 
-            UnitDefinition def2 = null;
+            UnitDefinition unitDef = null;
             for (int t = 0; t < _orderedUnitTypes.Count && lineCount < 4; t++)
             {
                 string defId = _orderedUnitTypes[t];
@@ -966,26 +966,26 @@ namespace CrystalCommand.UI
                 _sb.Append('\n');
                 lineCount++;
 
-                Faction faction = FactionView.Of(soloOwnRef);
-                if (FactionCatalog.TryUnit(faction, defId, out def2) && def2 != null)
+                Faction faction = FactionView.Of(firstEntity);
+                if (FactionCatalog.TryUnit(faction, defId, out unitDef) && unitDef != null)
                 {
                     string name = FactionCatalog.DisplayName(faction, defId, curLoc == UiLocale.Ro);
-                    if (_allVisibleSelectedUnitIds.Count == 1 && soloOwnRef != null && soloOwnRef.Rank > 0)
+                    if (_allVisibleSelectedUnitIds.Count == 1 && firstEntity != null && firstEntity.Rank > 0)
                     {
-                        string stars = soloOwnRef.Rank >= 2 ? " ★★" : " ★";
-                        int boostedDmg = (int)Math.Round(def2.Damage * (1.0 + 0.25 * soloOwnRef.Rank));
-                        string dmgStr = soloOwnRef.Rank >= 2 ? " (+50%)" : " (+25%)";
+                        string stars = firstEntity.Rank >= 2 ? " ★★" : " ★";
+                        int boostedDmg = (int)Math.Round(unitDef.Damage * (1.0 + 0.25 * firstEntity.Rank));
+                        string dmgStr = firstEntity.Rank >= 2 ? " (+50%)" : " (+25%)";
                         _sb.Append(cnt).Append("× ").Append(name).Append(stars).Append("   ")
                             .Append(dmgLbl).Append(' ').Append(boostedDmg).Append(dmgStr).Append(" · ")
-                            .Append(rngLbl).Append(' ').Append((int)def2.Range).Append(" · ")
-                            .Append(spdLbl).Append(' ').Append((int)def2.Speed);
+                            .Append(rngLbl).Append(' ').Append((int)unitDef.Range).Append(" · ")
+                            .Append(spdLbl).Append(' ').Append((int)unitDef.Speed);
                     }
                     else
                     {
                         _sb.Append(cnt).Append("× ").Append(name).Append("   ")
-                            .Append(dmgLbl).Append(' ').Append((int)def2.Damage).Append(" · ")
-                            .Append(rngLbl).Append(' ').Append((int)def2.Range).Append(" · ")
-                            .Append(spdLbl).Append(' ').Append((int)def2.Speed);
+                            .Append(dmgLbl).Append(' ').Append((int)unitDef.Damage).Append(" · ")
+                            .Append(rngLbl).Append(' ').Append((int)unitDef.Range).Append(" · ")
+                            .Append(spdLbl).Append(' ').Append((int)unitDef.Speed);
                     }
                 }
                 else
@@ -1002,17 +1002,17 @@ namespace CrystalCommand.UI
                     if (UnitDefinitions.TryGet(foundEntity.DefinitionId, out UnitDefinition foundDef) && foundDef != null && foundDef.IsTransport == true)
                     {
                         TransportSnapshot tSnap = null;
-                        bool has = false;
+                        bool hasTransport = false;
                         try
                         {
-                            has = _hostView != null && _hostView.TryGetTransport(foundKey, out tSnap);
+                            hasTransport = _hostView != null && _hostView.TryGetTransport(foundKey, out tSnap);
                         }
                         catch (Exception exception)
                         {
                             LogExceptionOnce(exception);
                         }
-                        int current = (has && tSnap?.Passengers != null) ? tSnap.Passengers.Count : 0;
-                        int maxCap = (has && tSnap != null) ? tSnap.Capacity : (foundDef.Capacity ?? 0);
+                        int current = (hasTransport && tSnap?.Passengers != null) ? tSnap.Passengers.Count : 0;
+                        int maxCap = (hasTransport && tSnap != null) ? tSnap.Capacity : (foundDef.Capacity ?? 0);
                         _sb.Append('\n').Append(LocaleBindings.Format("passengers", curLoc, current, maxCap));
                     }
                 }
@@ -1125,8 +1125,8 @@ namespace CrystalCommand.UI
                     : (ro ? "STRÂNGE" : "PACK");
 
             _supplyUnloadLabel = supplyUnloadLabel;
-            bool abilityVisibility = anyDeveloper || ownTruckCount > 0;
-            if (anyDeveloper)
+            bool abilityVisibility = anyAbilityUnit || ownTruckCount > 0;
+            if (anyAbilityUnit)
             {
                 tacticalLabel = null;
             }
