@@ -325,7 +325,7 @@ namespace CrystalCommand.UI
 
         private void Awake()
         {
-            // CA-Lifecycle: Dynamically manage our own Canvas hierarchy on Awake
+            // Dynamically manage our own Canvas hierarchy on Awake
             EnsureHierarchy();
 
             GameDefinition d = GameDefinition.Default;
@@ -631,20 +631,20 @@ namespace CrystalCommand.UI
 
             if (!hasOperational) return; // Locked normally when requirement missing
 
-            bool hasPower = false;
+            bool lowPower = false;
             if (_economyView != null)
             {
                 try
                 {
                     if (_economyView.IsAvailable && _economyView.EnergyProduced < _economyView.EnergyConsumed)
                     {
-                        hasPower = true;
+                        lowPower = true;
                     }
                 }
                 catch (Exception ex) { LogExceptionOnce(ex); return; }
             }
 
-            if (hasPower)
+            if (lowPower)
             {
                 showOffline = true;
                 return;
@@ -737,17 +737,17 @@ namespace CrystalCommand.UI
                             obs.CenterX - obs.SizeX * 0.5, obs.CenterZ - obs.SizeZ * 0.5,
                             obs.SizeX, obs.SizeZ, style.WaterColor, ref rasterBudget);
                     }
-                    for (int oi2 = 0; oi2 < _blueprint.Obstacles.Count && rasterBudget > 0; oi2++)
+                    for (int oi = 0; oi < _blueprint.Obstacles.Count && rasterBudget > 0; oi++)
                     {
-                        ObstacleGeometry obs = _blueprint.Obstacles[oi2];
+                        ObstacleGeometry obs = _blueprint.Obstacles[oi];
                         if (obs.Kind != ObstacleKind.Bridge) continue;
                         RasterRect(pixels, tw, th,
                             obs.CenterX - obs.SizeX * 0.5, obs.CenterZ - obs.SizeZ * 0.5,
                             obs.SizeX, obs.SizeZ, style.BridgeColor, ref rasterBudget);
                     }
-                    for (int oi3 = 0; oi3 < _blueprint.Obstacles.Count && rasterBudget > 0; oi3++)
+                    for (int oi = 0; oi < _blueprint.Obstacles.Count && rasterBudget > 0; oi++)
                     {
-                        ObstacleGeometry obs = _blueprint.Obstacles[oi3];
+                        ObstacleGeometry obs = _blueprint.Obstacles[oi];
                         if (obs.Kind != ObstacleKind.BlockingRock &&
                             !(obs.Kind == ObstacleKind.Cover && obs.BlocksNavigation)) continue;
                         RasterRect(pixels, tw, th,
@@ -1329,8 +1329,8 @@ namespace CrystalCommand.UI
                 return false;
             }
 
-            double wx = (double)Mathf.Clamp01(local.x / size) * _mapWidth;
-            double wz = (double)Mathf.Clamp01(local.y / size) * _mapHeight;
+            double wx = Mathf.Clamp01(local.x / size) * _mapWidth;
+            double wz = Mathf.Clamp01(local.y / size) * _mapHeight;
             world = new WorldPosition(wx, 0, wz);
             return true;
         }
